@@ -51,6 +51,8 @@ namespace CityTradeNetwork
         [JsonProperty]public string Id,Kind="贸易",SellerId,BuyerId,ItemId,Status="待议事",Transport="自动",BatchId;[JsonProperty]public bool BatchRequired,BatchLaunched;[JsonProperty]public int Quantity,UnitPrice,Collected,Accepted;
         [JsonProperty]public int Escrow,ProcurementCash,SupplyEscrow;[JsonProperty]public bool Approved,Recalled,Closed,DemandMandate;[JsonProperty]public double CreatedHour,Deadline;[JsonProperty]public string LeaderId;[JsonProperty]public bool SellerApproved,BuyerApproved;[JsonProperty]public double MeetingDeadline;
         [JsonProperty]public bool ReceiptAllocationInitialized;
+        /// <summary>Campaign hour at which both sides approved the order and its funds were reserved.</summary>
+        [JsonProperty]public double ApprovedAt;
         /// <summary>
         /// Supply lists the source cities and Recipients the receiving cities. New orders start
         /// with empty lists.

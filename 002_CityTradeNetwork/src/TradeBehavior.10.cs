@@ -72,7 +72,7 @@ namespace CityTradeNetwork
             var home = CityReceiver(t, true);
             // Feasibility keeps the minimum at or below 10, so this random range is never empty.
             // With no receiver, the accident starts blocked and its deadline is paused.
-            if (home != null) { var distance = CityDistance(MobileParty.MainParty, home), days = distance / (Math.Max(1f, MobileParty.MainParty.Speed) * 24), minimum = CityEscortRules.MinimumReportDays(days, 1.5); CityEscortRules.StartAccident(q, Hour, home.StringId, days, MBRandom.RandomInt(minimum, 11)); } else { CityEscortRules.BeginBlockedAccident(q, Hour); }
+            if (home != null) { var distance = CityDistance(MobileParty.MainParty, home); var days = distance / (Math.Max(1f, MobileParty.MainParty.Speed) * 24); var minimum = CityEscortRules.MinimumReportDays(days, 1.5); CityEscortRules.StartAccident(q, Hour, home.StringId, days, MBRandom.RandomInt(minimum, 11)); } else { CityEscortRules.BeginBlockedAccident(q, Hour); }
             t.Returning = true; t.Charter.Command = "wait"; t.Status = "事故待交接";
             UpdateQuest(t, "商队覆灭，请到安全城市报告。\n" + CityEscortText(t));
             Notice("商队覆灭，已进入事故待交接。" + (home == null ? "暂时没有安全接收点，期限暂停。" : "请前往" + home.Name + "，按期交接领取基础费10%。"));
@@ -181,7 +181,7 @@ namespace CityTradeNetwork
                 var item = Item(itemId); if (!IsTradeItem(item)) { continue; }
                 // Units go one at a time so the price is re-quoted for each unit. The count is
                 // capped at both the carried amount and the town's gap.
-                for (var count = Math.Min(Inventory.Count(t.Cargo, itemId), DestinationGap(town, item, t)), index = 0; index < count; index++)
+                for (int count = Math.Min(Inventory.Count(t.Cargo, itemId), DestinationGap(town, item, t)), index = 0; index < count; index++)
                 {
                     var price = Price(town, item, p, false);
                     // Buying stops when the town cannot pay or a cash total would pass

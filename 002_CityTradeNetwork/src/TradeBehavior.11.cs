@@ -94,7 +94,7 @@ namespace CityTradeNetwork
             if (party == MobileParty.MainParty) return StartCharter(depot, "保供采购");
             if (party != MobileParty.MainParty && !CanManage(depot)) throw new InvalidOperationException("委派商队需要本城经营权。");
             if (!CanDispatch(depot, party, out string reason)) throw new InvalidOperationException(reason);
-            return LoadTrip(depot, party, party == MobileParty.MainParty, allowNoNeed: true);
+            return LoadTrip(depot, party, party == MobileParty.MainParty, owned: true);
         }
 
         internal Shipment DashboardRecruit(Depot depot, Hero leader)
@@ -123,7 +123,7 @@ namespace CityTradeNetwork
             if (leader != null && MobileParty.MainParty.MemberRoster.GetTroopCount(leader.CharacterObject) > 0)
                 MobileParty.MainParty.MemberRoster.AddToCounts(leader.CharacterObject, -1);
             IndexWorld();
-            Shipment trip = LoadTrip(depot, created, false, allowNoNeed: true);
+            Shipment trip = LoadTrip(depot, created, false, owned: true);
             trip.NeedsDispatch = true;
             Record(depot, trip, home, null, "建队费用", 0, 0, 10000, 10000, -10000,
                 "招募费 10000；另有 5000 进入商队自有资金");
@@ -339,7 +339,7 @@ namespace CityTradeNetwork
                 Alert("暂时无法出发", reason, null, "关闭");
                 return false;
             }
-            Shipment trip = LoadTrip(depot, party, player, allowNoNeed: true);
+            Shipment trip = LoadTrip(depot, party, player, owned: true);
             OpenTrip(trip);
             return true;
         }
@@ -464,7 +464,7 @@ namespace CityTradeNetwork
                     DepartureRoute(depot)))
                 return false;
             Shipment trip = LoadTrip(depot, party, false,
-                allowNoNeed: depot.IsPurchased || party.Owner == Hero.MainHero);
+                owned: depot.IsPurchased || party.Owner == Hero.MainHero);
             Log.Write("CYCLE RESTART depot=" + depot.Id + " party=" + party.StringId
                 + " trip=" + trip.Id + " needs=" + trip.Purchases.Count);
             return true;

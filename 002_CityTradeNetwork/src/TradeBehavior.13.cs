@@ -56,11 +56,11 @@ namespace CityTradeNetwork
                 // The AI sends a lot only to a town with a gap that pays at least 12% over unit
                 // cost and can afford one unit. Basis 1000 over 10 units needs a price of 112 or
                 // more.
-                var destination=player?null:route.Select(Place).Where(town=>town!=null&&town.IsTown&&DestinationGap(town,item)>0&&Price(town,item,party)>=(double)lot.Basis/Math.Max(1,lot.Quantity)*1.12&&town.Town.Gold>=Price(town,item,party)).OrderByDescending(town=>Price(town,item,party)).FirstOrDefault();
+                var destination=player?null:route.Select(Place).Where(town=>town!=null&&town.IsTown&&DestinationGap(town,item)>0&&Price(town,item,party,false)>=(double)lot.Basis/Math.Max(1,lot.Quantity)*1.12&&town.Town.Gold>=Price(town,item,party,false)).OrderByDescending(town=>Price(town,item,party,false)).FirstOrDefault();
                 // This is capped by the units left in capacity, weight room after planned food,
                 // the destination's gap less cargo already bound for it, and what its gold buys.
                 // Gold 500 at price 120 allows 4.
-                if(!player&&destination==null)continue;int roomForWeight=(int)((party.InventoryCapacity-CargoWeight(party)-food)/Math.Max(.1f,item.Weight));int amount=Math.Min(Math.Min(lot.Quantity,available),Math.Min(capacity,Math.Max(0,roomForWeight)));if(destination!=null)amount=Math.Min(amount,Math.Min(Math.Max(0,DestinationGap(destination,item)-s.Cargo.Where(c=>c.ItemId==item.StringId&&c.DestinationId==destination.StringId).Sum(c=>c.Quantity)),destination.Town.Gold/Price(destination,item,party)));
+                if(!player&&destination==null)continue;int roomForWeight=(int)((party.InventoryCapacity-CargoWeight(party)-food)/Math.Max(.1f,item.Weight));int amount=Math.Min(Math.Min(lot.Quantity,available),Math.Min(capacity,Math.Max(0,roomForWeight)));if(destination!=null)amount=Math.Min(amount,Math.Min(Math.Max(0,DestinationGap(destination,item)-s.Cargo.Where(c=>c.ItemId==item.StringId&&c.DestinationId==destination.StringId).Sum(c=>c.Quantity)),destination.Town.Gold/Price(destination,item,party,false)));
                 // Player loads are limited to the item's total planned deliveries less what is
                 // already aboard.
                 if(player) amount=Math.Min(amount,Math.Max(0,playerPlan.Sum(p=>p.Deliveries.Where(l=>l.ItemId==item.StringId).Sum(l=>l.Target))-Inventory.Count(s.Cargo,item.StringId)));

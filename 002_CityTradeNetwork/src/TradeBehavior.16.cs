@@ -169,7 +169,7 @@ namespace CityTradeNetwork
                             if (t.Task == "提货" && !allocation.Cancelled && target.StringId == t.OriginTownId && t.Cargo.Any())
                             {
                                 var recipient = o.Recipients.First(x => x.TownId == t.OriginTownId);
-                                var destination = GetDepot(target, create: true);
+                                var destination = GetDepot(target, true);
                                 var quantity = Inventory.Units(t.Cargo);
                                 // The cast to long keeps quantity times price from overflowing
                                 // int. Example: 300 units at 50 need at least 15000 reserved. When
@@ -197,7 +197,7 @@ namespace CityTradeNetwork
                                 NationalRules.ReleasePickup(recipient, t, 0, pickup + NationalRules.PickupStockAtHouse(t));
                             }
                             else if (target.StringId == k.TownId) UnloadLogistics(t, p, k.Stock);
-                            else UnloadLogistics(t, p, NationalCityStock(GetDepot(target, create: true), k.KingdomId));
+                            else UnloadLogistics(t, p, NationalCityStock(GetDepot(target, true), k.KingdomId));
                             // A supply trip that returns without a handover moves its whole
                             // dispatched quantity into Lost. HandoverDone makes sure this happens
                             // only once, here or in LoseLogistics.
@@ -342,7 +342,7 @@ namespace CityTradeNetwork
             { garrison.AddToCounts(el.Character, el.Number, false, el.WoundedNumber, el.Xp, true); p.MemberRoster.AddToCounts(el.Character, -el.Number, false, -el.WoundedNumber, -el.Xp, true); }
             // Leftover items go to the house stock in the house town. Elsewhere they go to the
             // kingdom's section of the depot, at zero basis.
-            foreach (var el in p.ItemRoster.ToList()) { var it = el.EquipmentElement.Item; if (it != null && el.Amount > 0) { var list = at.StringId == house.TownId ? house.Stock : NationalCityStock(GetDepot(at, create: true), house.KingdomId); Inventory.Put(list, new Stock { ItemId = it.StringId, Quantity = el.Amount, Source = "运输余资", Basis = 0 }); p.ItemRoster.AddToCounts(it, -el.Amount); } }
+            foreach (var el in p.ItemRoster.ToList()) { var it = el.EquipmentElement.Item; if (it != null && el.Amount > 0) { var list = at.StringId == house.TownId ? house.Stock : NationalCityStock(GetDepot(at, true), house.KingdomId); Inventory.Put(list, new Stock { ItemId = it.StringId, Quantity = el.Amount, Source = "运输余资", Basis = 0 }); p.ItemRoster.AddToCounts(it, -el.Amount); } }
             foreach (var ship in p.Ships.ToList()) ChangeShipOwnerAction.ApplyByTransferring(at.Party, ship);
             t.Closed = true; t.Cash = 0; t.Status = "已返城结算并解散"; p.SetPartyUsedByQuest(false); p.Ai.SetDoNotMakeNewDecisions(false); DestroyPartyAction.ApplyForDisbanding(p, at);
             Log.Write("LOGISTICS COMPLETE " + t.Id + " at=" + at.StringId);

@@ -31,7 +31,7 @@ public sealed partial class TradeBehavior : CampaignBehaviorBase
    // Each recipient depot pays its own share from cash minus player funds, so player money is
    // never spent.
    if(o.Recipients.Any(a=>{var com=GetDepot(Place(a.TownId),true);return (long)a.Quantity*o.UnitPrice>com.Cash-com.PlayerFunds;})){o.Status="等待受益城市公共资金";continue;}
-   NationalRules.Activate(o,buyer,seller,State.Depots);
+   NationalRules.Activate(o,buyer,seller,State.Depots);o.ApprovedAt=Hour;
   }
  }
  private void AutoNationalProposals(){

@@ -200,7 +200,7 @@ namespace CityTradeNetwork
             // seller kingdom.
             if (o.Recipients.Any(a => Place(a.TownId) == null || Place(a.TownId).MapFaction != Nation(o.BuyerId)) || o.Supply.Any(a => Place(a.TownId) == null || Place(a.TownId).MapFaction != Nation(o.SellerId))) throw new InvalidOperationException("参与城市归属已变化。");
             if (!HouseAlive(House(o.BuyerId)) || !HouseAlive(House(o.SellerId)) || House(o.BuyerId).TownId == null || House(o.SellerId).TownId == null) throw new InvalidOperationException("国家商行暂无有效驻地。");
-            NationalRules.Activate(o, House(o.BuyerId), House(o.SellerId), State.Depots);
+            NationalRules.Activate(o, House(o.BuyerId), House(o.SellerId), State.Depots); o.ApprovedAt = Hour;
         }
         private void ProcessNationalDemandRequests()
         {

@@ -106,7 +106,7 @@ namespace CityTradeNetwork
                                      + ReceiptLines("采购", purchases)
                                      + "\n售货收入：" + sales.Sum(e => e.Amount).ToString("N0")
                                      + "；采购支出：" + purchases.Sum(e => e.Amount).ToString("N0")
-                                     + "\n本站补给：" + supplies.Sum(e => e.Count) + "件，费用 "
+                                     + "\n本站补给：" + supplies.Sum(e => e.Quantity) + "件，费用 "
                                      + supplies.Sum(e => e.Amount).ToString("N0")
                                      + " 第纳尔\n商队账户余额：" + trip.Cash.ToString("N0")
                                      + " 第纳尔\n路线进度："
@@ -138,8 +138,8 @@ namespace CityTradeNetwork
                 }
                 _playerStopReceipts[trip.Id] = formalSummary;
                 string body = location.Name + " · " + status
-                              + "\n交货 " + sales.Sum(e => e.Count) + " 件 · 采购 "
-                              + purchases.Sum(e => e.Count) + " 件";
+                              + "\n交货 " + sales.Sum(e => e.Quantity) + " 件 · 采购 "
+                              + purchases.Sum(e => e.Quantity) + " 件";
                 if (trip.Closed)
                 {
                     body += "\n本次到账报酬 " + Math.Max(0, trip.RewardPaid - beforeReward).ToString("N0")
@@ -262,13 +262,13 @@ namespace CityTradeNetwork
         /// </summary>
         private string ReceiptLines(string label, List<LedgerEntry> entries)
         {
-            entries = entries.Where(e => e.Count > 0).ToList();
+            entries = entries.Where(e => e.Quantity > 0).ToList();
             if (entries.Count == 0) return label + "：0 件";
-            var groups = entries.GroupBy(e => e.Name).ToList();
-            string first = string.Join("、", groups.Take(8).Select(g => g.Key + " × " + g.Sum(e => e.Count))
+            var groups = entries.GroupBy(e => ItemName(e.ItemId)).ToList();
+            string first = string.Join("、", groups.Take(8).Select(g => g.Key + " × " + g.Sum(e => e.Quantity))
                 .ToArray());
             if (groups.Count > 8) first += "等 " + groups.Count + " 类";
-            return label + "：" + entries.Sum(e => e.Count) + " 件（" + first + "）";
+            return label + "：" + entries.Sum(e => e.Quantity) + " 件（" + first + "）";
         }
 
         internal string CurrentPlayerStopText(Shipment trip)
@@ -278,10 +278,10 @@ namespace CityTradeNetwork
             PlayerStopPlan plan = trip.PlayerStops.FirstOrDefault(p => !p.Completed);
             if (plan == null) return "下一站：" + PlaceName(NextStop(trip));
             // Totals include only lines with a planned count above zero.
-            return "下一站：" + PlaceName(plan.TownId) + "\n本站交货 " + plan.Deliveries.Where(l => l.PlannedCount > 0).Sum(l => l.PlannedCount)
-                   + "/" + plan.Deliveries.Where(l => l.PlannedCount > 0).Sum(l => l.DoneCount)
-                   + " 件 · 采购 " + plan.Purchases.Where(l => l.PlannedCount > 0).Sum(l => l.PlannedCount)
-                   + "/" + plan.Purchases.Where(l => l.PlannedCount > 0).Sum(l => l.DoneCount) + " 件";
+            return "下一站：" + PlaceName(plan.TownId) + "\n本站交货 " + plan.Deliveries.Where(l => l.Target > 0).Sum(l => l.Target)
+                   + "/" + plan.Deliveries.Where(l => l.Target > 0).Sum(l => l.Done)
+                   + " 件 · 采购 " + plan.Purchases.Where(l => l.Target > 0).Sum(l => l.Target)
+                   + "/" + plan.Purchases.Where(l => l.Target > 0).Sum(l => l.Done) + " 件";
         }
 
         internal void RefreshPlayerTaskMarker(Shipment trip)

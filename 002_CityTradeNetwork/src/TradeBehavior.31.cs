@@ -66,7 +66,7 @@ namespace CityTradeNetwork
                 }
             }
             Choose("商队详情", body, options,
-                   selected => ExecuteTripMenu(trip, (string)selected),
+                   selected => DashboardTripOption(trip, manage, (string)selected),
                    () => { });
         }
         private void TrackRoute(Shipment trip)

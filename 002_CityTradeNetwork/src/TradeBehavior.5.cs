@@ -182,14 +182,10 @@ namespace CityTradeNetwork
     }
     private int IncomingActivityUnits(string town,string item,Shipment except=null)
     {
-        // Cancelled or failed shipments with nothing aboard are ignored, and returning shipments
-        // with a set Qty count only if failed; a null Qty falls back to Reserved.
-        return (int)Math.Min(int.MaxValue,State.Shipments.Where(s=>s.ToTownId==town&&s.ItemId==item&&
-            !(s.Cancelled&&s.LoadedQuantity==0)&&!(s.Failed&&(s.Qty??0)==0)&&
-            (s.Qty==null||!s.Returning||s.Failed)&&!s.Delivered&&s!=except).Sum(s=>{
-                long remaining=Math.Max(0L,(long)(s.Qty??s.Reserved));
-                return (long)Accounting.TransportedAmount(s.Loaded,s.LoadedQuantity,remaining).Amount;
-            }));
+        // Relay cargo lots bound for this town on open outbound shipments; a returning shipment
+        // no longer delivers them.
+        return (int)Math.Min(int.MaxValue,State.Shipments.Where(s=>!s.Closed&&!s.Returning&&s!=except)
+            .SelectMany(s=>s.Cargo).Where(c=>c.DestinationId==town&&c.ItemId==item).Sum(c=>(long)c.Quantity));
     }
     // Outstanding shipments are keyed by the depot ID, national and
     // activity deliveries by the town ID.

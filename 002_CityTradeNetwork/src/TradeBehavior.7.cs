@@ -138,7 +138,7 @@ namespace CityTradeNetwork
                                             {
                                                 trip.NeedsDispatch = false;
                                                 TradeStopResult result; using (_performance.Measure("trip-stop")) result = ProcessStop(trip, location);
-                                                if (!trip.Closed && result == TradeStopResult.Completed) { using (_performance.Measure("trip-move")) LeaveAndMove(trip); }
+                                                if (!trip.Closed && result == TradeStopResult.Continue) { using (_performance.Measure("trip-move")) LeaveAndMove(trip); }
                                                 else if (result == TradeStopResult.Waiting) party.SetMoveModeHold();
                                             }
                                         }
@@ -289,8 +289,8 @@ namespace CityTradeNetwork
                 var plan = PlanPlayerStops(depot, idle, route, OrderNeeds(depot));
                 // With an idle caravan, the shown route becomes the planned stops and can differ
                 // from the filtered route.
-                route = plan.Select(p => p.LocationId).ToList();
-                quantity = "预计货量：交货 " + plan.Sum(p => p.Count) + " 件，采购 " + plan.Sum(p => p.Request) + " 件。";
+                route = plan.Select(p => p.TownId).ToList();
+                quantity = "预计货量：交货 " + plan.Sum(p => p.Deliveries.Sum(l => l.Target)) + " 件，采购 " + plan.Sum(p => p.Purchases.Sum(l => l.Target)) + " 件。";
             }
             return quantity + "\n路线：" + PlaceName(depot.TownId) + (route.Count == 0 ? " → 待确定" : " → " + string.Join(" → ", route.Select(PlaceName).ToArray())) + " → 返回本城。\n" +
                 (CanManage(depot) ? "收益：归本城商栈，无公共委托报酬；新委托不收押金。"

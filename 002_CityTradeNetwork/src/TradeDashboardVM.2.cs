@@ -197,25 +197,26 @@ namespace CityTradeNetwork
             foreach (Shipment s in _b.State.Shipments.Where(s => s.PlayerOwned && (_filter == 0 ? !s.Closed : s.Closed)).OrderBy(s => s.Closed).ThenByDescending(s => s.LastSeen))
             {
                 bool active = s.PlayerOwned && !s.Closed && !_b.DashboardFaulted;
+                var commands = new TripCommands { Trip = s, Owner = this };
                 // For city tasks with RewardVersion 3 or higher, processed stops are the served
                 // town stops plus the origin; otherwise the raw Visited list is used. Hours since
                 // last contact are floored at 0.
-                string detail = "状态：" + s.Status + "\n路线：" + _b.PlaceName(_depot.TownId) + " → " + RouteText(s.Route) + " → " + _b.PlaceName(_depot.TownId) + "\n已处理站点：" + RouteText(s.CityTask && s.RewardVersion >= 3 ? s.Route.Where(place => _b.Place(place)?.Town != null && (s.HasServed(place) || place == _b.Place(s.OriginTownId)?.StringId)).ToList() : s.Visited) + "\n最近消息：" + _b.PlaceName(s.LastSeenAt) + "（" + Math.Max(0, (int)((TradeBehavior.Hour - s.LastSeen))) + " 小时前）";
-                if (s.PlayerOwned) detail += "\n随队货物 " + s.Cargo.Where(c => c != null && c.Amount > 0).Sum(c => c.Amount) + " 件";
+                string detail = "状态：" + s.Status + "\n路线：" + _b.PlaceName(_depot.TownId) + " → " + RouteText(s.Route) + " → " + _b.PlaceName(_depot.TownId) + "\n已处理站点：" + RouteText(s.CityTask && s.RewardVersion >= 3 ? s.Route.Where(place => _b.Place(place)?.Town != null && (commands.Served(place) || place == _b.Place(_depot.TownId)?.StringId)).ToList() : s.Visited) + "\n最近消息：" + _b.PlaceName(s.LastSeenAt) + "（" + Math.Max(0, (int)((TradeBehavior.Hour - s.LastSeen))) + " 小时前）";
+                if (s.PlayerOwned) detail += "\n随队货物 " + s.Cargo.Where(c => c != null && c.Quantity > 0).Sum(c => c.Quantity) + " 件";
                 if (s.CityTask || s.Charter != null)
                     if (s.PlayerOwned) detail += "\n" + _b.CurrentPlayerStopText(s) + "\n" + _b.TaskContractText(s);
                 // Row actions are null for inactive or closed shipments, so those buttons have
                 // nothing to run.
-                Add(s.Id, _b.PlaceName(_depot.TownId) + "商队 · " + s.Status, s.Closed ? "订单已关闭" : "已完成 " + (s.CityTask && s.RewardVersion >= 3 ? TaskRewards.ServedCount(s) : s.Visited.Count) + "/" + s.Route.Count + " 站 · 下一站 " + _b.PlaceName(_b.NextStop(s)), s.PlayerOwned ? Number(s.Cash) + " 第纳尔" : "公开信息", detail, s.PlayerLed ? "执行交易" : (s.Paused ? "继续" : "暂停"), active ? Act(() => { _b.ToggleTrip(s); }) : null, "召回", active ? Act(() => { _b.RecallTrip(s); }) : null, s.Charter != null ? "标记商队与下一站" : "标记下一站", !s.Closed ? Act(() => { _selectedKey = s.Id; _showTaskDetails = false; RunTracked(() => _b.MarkTrip(s, "忙碌"), "已标记商队与下一站 · 贸易屏幕已关闭，请到地图上前往该据点完成后续操作。"); }) : null);
+                Add(s.Id, _b.PlaceName(_depot.TownId) + "商队 · " + s.Status, s.Closed ? "订单已关闭" : "已完成 " + (s.CityTask && s.RewardVersion >= 3 ? TaskRewards.ServedCount(s) : s.Visited.Count) + "/" + s.Route.Count + " 站 · 下一站 " + _b.PlaceName(_b.NextStop(s)), s.PlayerOwned ? Number(s.Cash) + " 第纳尔" : "公开信息", detail, s.PlayerLed ? "执行交易" : (s.Paused ? "继续" : "暂停"), active ? Act(commands.ToggleTrade) : null, "召回", active ? Act(commands.Recall) : null, s.Charter != null ? "标记商队与下一站" : "标记下一站", !s.Closed ? Act(() => { _selectedKey = s.Id; _showTaskDetails = false; RunTracked(commands.Track, "已标记商队与下一站 · 贸易屏幕已关闭，请到地图上前往该据点完成后续操作。"); }) : null);
             }
-            foreach (LogisticsTrip t in _b.State.Logistics.Where(t => _filter == 0 ? !t.Closed : t.Closed).OrderBy(t => t.Closed).ThenByDescending(t => t.UpdatedAt))
+            foreach (LogisticsTrip t in _b.State.Logistics.Where(t => _filter == 0 ? !t.Closed : t.Closed).OrderBy(t => t.Closed).ThenByDescending(t => t.LastProgress))
             {
                 // Linked order, house and party may each be missing. The code below treats a null
                 // house as an unknown destination and a null party as "待核对" or "已结束".
-                NationalOrder o = _b.State.NationalOrders.FirstOrDefault(x => x.Id == t.NationalOrderId); NationalHouse h = _b.House(t.KingdomId); MobileParty party = MobileParty.All.FirstOrDefault(p => p.StringId == t.PartyId); string head = _b.PlaceName(_depot.TownId) + "临时商队"; string detail = "任务：" + t.Task + "；" + t.Status + "\n路线：" + _b.PlaceName(t.OriginTownId) + " → " + _b.PlaceName(h == null ? null : h.TownId) + " → " + _b.PlaceName(t.OriginTownId) + "\n当前目标：" + _b.PlaceName(t.TargetTownId) + "；实际货物 " + Inventory.Units(t.Cargo) + " 件。\n本队独立供货或提货，返城结算后解散，不改变日常商路。";
+                NationalOrder o = _b.State.NationalOrders.FirstOrDefault(x => x.Id == t.OrderId); NationalHouse h = _b.House(t.KingdomId); MobileParty party = MobileParty.All.FirstOrDefault(p => p.StringId == t.PartyId); string head = _b.PlaceName(_depot.TownId) + "临时商队"; string detail = "任务：" + t.Task + "；" + t.Status + "\n路线：" + _b.PlaceName(t.OriginTownId) + " → " + _b.PlaceName(h == null ? null : h.TownId) + " → " + _b.PlaceName(t.OriginTownId) + "\n当前目标：" + _b.PlaceName(t.TargetTownId) + "；实际货物 " + Inventory.Units(t.Cargo) + " 件。\n本队独立供货或提货，返城结算后解散，不改变日常商路。";
                 if (o != null) detail += "\n商品：" + _b.ItemName(o.ItemId);
                 // Marking is offered only while the trip is open and its target town resolves.
-                Add(t.Id, head + " · " + t.Task, t.Status, party == null ? (t.Closed ? "已结束" : "待核对") : party.MemberRoster.TotalManCount + "人", detail, "标记目的地", !t.Closed && _b.Place(t.TargetTownId) != null ? Act(() => { _b.OpenPostMissionMarkers(t.PartyId, t.TargetTownId, t.Task); _flash = "已更新目的地；下一站签收请返回对应城镇的「商路与商队」。"; }) : null);
+                Add(t.Id, head + " · " + t.Task, t.Status, party == null ? (t.Closed ? "已结束" : "待核对") : party.MemberRoster.TotalManCount + "人", detail, "标记目的地", !t.Closed && _b.Place(t.TargetTownId) != null ? Act(() => { new LogisticsCommands { Trip = t, Owner = this }.MarkTarget(); _flash = "已更新目的地；下一站签收请返回对应城镇的「商路与商队」。"; }) : null);
             }
         }
 

@@ -17,11 +17,12 @@ namespace CityTradeNetwork
         MixedCityData CollectMixedCity(Settlement city)
         {
             var result = new MixedCityData { Id = city.StringId, Name = city.Name.ToString() };
+            var cells = new CityAllocations { Owner = this, City = city };
             // Only on-sale orders awaiting pickup are listed, earliest deadline first. Orders with
             // Deadline <= 0 have no deadline and therefore sort ahead of dated ones.
-            foreach (var order in _b.State.NationalOrders.Where(o => o.Progress == OrderProgress.OnSale && o.Settlement == OrderSettlement.AwaitPickup).OrderBy(o => o.Deadline))
+            foreach (var order in _b.State.NationalOrders.Where(ActiveLogistics).OrderBy(OrderDeadline))
             {
-                var allocation = order.Supply.FirstOrDefault(a => a.CityId == city.StringId && a.Role == "供货");
+                var allocation = order.Supply.FirstOrDefault(cells.IsOpenForCity);
                 if (allocation == null) continue;
                 var item = _b.Item(order.ItemId); if (item == null) continue;
                 int remain = MixedLoadRules.SupplyRemaining(allocation);
@@ -39,9 +40,9 @@ namespace CityTradeNetwork
                 // city under separate selection keys.
                 result.Supply.Add(new MixedLineData { Key = "s:" + order.Id + ":" + city.StringId, OrderId = order.Id, ItemId = order.ItemId, ItemName = _b.ItemName(order.ItemId), Source = MixedSource(order), Ready = loadable, UnitWeight = item.Weight, State = state, StateColor = color });
             }
-            foreach (var order in _b.State.NationalOrders.Where(o => o.Kind == "贸易" && o.Settlement == OrderSettlement.AtBase).OrderBy(o => o.Deadline))
+            foreach (var order in _b.State.NationalOrders.Where(o => o.Kind == "贸易" && ActivePickup(o)).OrderBy(PickupDeadline))
             {
-                var allocation = order.Recipients.FirstOrDefault(a => a.CityId == city.StringId && a.Role == "收货");
+                var allocation = order.Recipients.FirstOrDefault(cells.IsOpenAllocation);
                 if (allocation == null) continue;
                 var item = _b.Item(order.ItemId); if (item == null) continue;
                 // The open quantity is what is neither delivered, dispatched, lost nor disposed,
@@ -224,8 +225,8 @@ namespace CityTradeNetwork
             if (TaleWorlds.CampaignSystem.Clan.PlayerClan == null || TaleWorlds.CampaignSystem.Clan.PlayerClan.Kingdom != k) { _close(); return; }
             Title = (k == null ? "国家" : k.Name.ToString()) + " · 贸易与物流"; HeaderKicker = "国家商行 · 八阶段账簿";
             ReputationText = _b.CityReputationLine(_b.Place(_national.TownId));
-            Subtitle = "驻地 " + _b.PlaceName(_national.TownId) + " · " + _national.Status; PrimaryLabel = "国库"; PrimaryValue = Number(_national.Cash); SecondaryText = "商行余货 " + Inventory.Units(_national.Stock) + " 件"; TertiaryText = "在途 "+_b.State.Logistics.Count(x=>!x.Closed && x.Task!="国家运输")+" 队 · 托管货款 "+Number(_b.State.NationalOrders.Where(o=>o.BuyerId==_national.KingdomId&&o.Progress==OrderProgress.OnSale).Sum(o=>o.PaymentTrust.Cash));
-            Balance = "可用国库 "+Number(_national.Cash); Stock="商行余货 "+Inventory.Units(_national.Stock); Transit="国家/临时队 "+_b.State.Logistics.Count(x=>!x.Closed && x.Task!="国家运输"); Profit="托管货款 "+Number(_b.State.NationalOrders.Where(o=>o.Kind=="贸易"&&o.Progress==OrderProgress.OnSale).Sum(o=>o.PaymentTrust.Cash));
+            Subtitle = "驻地 " + _b.PlaceName(_national.TownId) + " · " + _national.Status; PrimaryLabel = "国库"; PrimaryValue = Number(_national.Cash); SecondaryText = "商行余货 " + Inventory.Units(_national.Stock) + " 件"; TertiaryText = "在途 "+_b.State.Logistics.Count(x=>!x.Closed && x.Task!="国家运输")+" 队 · 托管货款 "+Number(_b.State.NationalOrders.Where(NationalOrderBuyer).Sum(NationalOrderEscrow));
+            Balance = "可用国库 "+Number(_national.Cash); Stock="商行余货 "+Inventory.Units(_national.Stock); Transit="国家/临时队 "+_b.State.Logistics.Count(x=>!x.Closed && x.Task!="国家运输"); Profit="托管货款 "+Number(_b.State.NationalOrders.Where(o=>o.Kind=="贸易"&&NationalWarehouseBuyer(o)).Sum(NationalWarehouseEscrow));
             // A pending flash message takes priority over the default hint.
             Feedback=_flash.Length>0?_flash:NationalManage?"选择订单或运输任务查看进度。":"本国订单和物流公开；仅可申报本家族城市需求。";
             AccessText=NationalManage?"国家领袖：可批准批次、配置供货、迁址及派遣。":"本国领主：可查看全国订单和物流；有城市可申报自家城市需求。经营操作由领袖执行。";
@@ -243,8 +244,8 @@ namespace CityTradeNetwork
                 // The transport mode cycles through its three options in a fixed order.
                 Tool("运输："+_national.Transport,()=>{var o=_national.Transport=="自有队"?"保险队":_national.Transport=="保险队"?"护送合同":"自有队";_b.SetNationalTransport(_national,o);_flash=o=="护送合同"?"已采用护送合同；订单只托管名义保险费，实际运费在真实转移后计价。\n承运队重装、损失或延误时由国库支付买方两侧护送补助，不能另立费用标准。":"后续有合同的新运输批次切换方式；已有合同不受影响。";},true);
             }
-            Tool("导出诊断",()=>{string file=_b.ExportDiagnostics("国家商行贸易诊断");_flash=file==null?"写入失败；请检查游戏目录权限。":"诊断已导出："+file;},true);
-            Tool("国家护送合同", () => { var apply = NationalManage && _national.TownId != _depot.TownId; if (!apply) _b.SetNationalTransport(_national, "护送合同"); else ConfirmCost("应用国家护送合同", "国家预承担买方两侧护送补助三倍并托管顾问费；实际运费仍在真实转移后按1%/天保留。\n批复不自动转账，缺款会保留订单等待补足。商行继续负责任务。", () => { _b.ApplyNationalEscort(_national); _flash = "国家护送已应用到后续新运输批次；运费托管和承运队结算规则不变。"; }); }, true, null);
+            Tool("导出诊断",ExecuteNationalExport,true);
+            Tool("国家护送合同", () => { var apply = NationalManage && _national.TownId != _depot.TownId; if (!apply) _b.SetNationalTransport(_national, "护送合同"); else ConfirmCost("应用国家护送合同", "国家预承担买方两侧护送补助三倍并托管顾问费；实际运费仍在真实转移后按1%/天保留。\n批复不自动转账，缺款会保留订单等待补足。商行继续负责任务。", () => { _b.SetNationalTransport(_national, "护送合同"); _flash = "国家护送已应用到后续新运输批次；运费托管和承运队结算规则不变。"; }); }, true, null);
             if (ActiveTab=="贸易与纳贡") {
                 Tool("查看执行订单", () => { ActiveTab="贸易与纳贡"; _nationalView=null; _page=0; Search="执行"; }, true);
                 Tool("查看城市需求", () => { ActiveTab="贸易与纳贡"; _nationalView="demands"; _page=0; Search="需求"; }, true);

@@ -220,7 +220,7 @@ namespace CityTradeNetwork
             r.AppendLine("销售收入  " + Number(list.Where(e => e.Kind == "销售").Sum(e => e.Amount)) + " 第纳尔");
             r.AppendLine("采购支出  " + Number(list.Where(e => e.Kind == "采购").Sum(e => e.Cost)) + " 第纳尔");
             r.AppendLine("运营支出  " + Number(list.Where(e => e.Kind == "运营经费").Sum(e => e.Cost)) + " 第纳尔");
-            long loss = list.Where(e => MarketStateRules.FundingLossKind(e.Kind)).Sum(e => e.Cost);
+            long loss = list.Where(StoredLoss).Sum(StoredLossCost);
             // The loss line is printed only when losses are positive.
             if (loss > 0) r.AppendLine("资金与货物损失  " + Number(loss) + " 第纳尔");
             r.AppendLine("已实现损益  " + Number(Accounting.Realized(list)) + " 第纳尔");

@@ -65,6 +65,11 @@ namespace CityTradeNetwork
         /// the state at click time.
         /// </summary>
         private Action Act(Action action, bool write = false, string message = null) { return delegate { Run(action, write, message); }; }
+        /// <summary>
+        /// Runs a map-marking action inside Run; once it succeeds the dashboard closes and the
+        /// message shows on the map, where the marker is.
+        /// </summary>
+        private void RunTracked(Action action, string message) { action(); _b.Notice(message); _close(); }
         private string OperationState()
         {
             if (_national != null)

@@ -119,11 +119,11 @@ namespace CityTradeNetwork
             Tool("上一季度",()=>{_quarter=Math.Max(1,_quarter-1);},true);
             Tool("下一季度",()=>{_quarter=Math.Min(TradeBehavior.Quarter,_quarter+1);},_quarter<TradeBehavior.Quarter);
             Tool("当前季度",()=>{_quarter=TradeBehavior.Quarter;},true);
-            Tool("导出筛选 CSV",Export,true);
+            Tool("导出筛选 CSV",ExecuteExport,true);
             // Entries with the same kind, item, location and day become one row. Units, amount,
             // cost and P&L are summed, and the row key comes from the first entry's Sequence.
-            foreach(var g in all.Where(QuarterReportEntry).GroupBy(e=>new{e.Kind,e.ItemId,e.LocationId,e.Day})){
-                var first=g.First(); long sold=g.Sum(e=>e.Units), amount=g.Sum(e=>e.Amount), cost=g.Sum(e=>e.CostBasis), pnl=g.Sum(e=>e.RealizedPnL);
+            foreach(var g in all.Where(QuarterReportEntry).GroupBy(e=>new{e.Kind,e.ItemId,e.LocationId,Day=(int)(e.Hour/24)})){
+                var first=g.First(); long sold=g.Sum(LedgerQuantity), amount=g.Sum(LedgerAmount), cost=g.Sum(LedgerCost), pnl=g.Sum(LedgerProfit);
                 string name=first.Kind+(string.IsNullOrEmpty(first.ItemId)?"":" · "+_b.ItemName(first.ItemId)+" ×"+sold);
                 Add("entry:"+first.Sequence,name,"第 "+g.Key.Day+" 日 · "+_b.PlaceName(first.LocationId),Number(amount)+" 第纳尔",
                     name+"\n金额 "+Number(amount)+" 第纳尔 · 成本 "+Number(cost)+" · 损益 "+Number(pnl)+"\n同日同城同类交易已合并。",

@@ -1,0 +1,32 @@
+using System;
+using System.IO;
+using System.Linq;
+using CityTradeNetwork.Example;
+using TaleWorlds.CampaignSystem;
+using TaleWorlds.Library;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace CityTradeNetwork.Tests
+{
+    /// <summary>Starts each test on a new campaign through the host example, with its own documents folder.</summary>
+    public abstract class Game : IDisposable
+    {
+        protected static readonly Host Host;
+        protected static readonly string Home = Path.Combine(Path.GetTempPath(), "ctn-tests-" + Environment.ProcessId);
+
+        static Game()
+        {
+            Environment.SetEnvironmentVariable("HOME", Home);
+            Host = new Host();
+        }
+
+        protected Game() { Host.Start(); }
+        public void Dispose() { Host.Stop(); }
+
+        protected static TradeBehavior Trade { get { return TradeBehavior.Instance; } }
+        protected static string Run(string line) { return Host.Run(line); }
+        protected static string LastMessage { get { return InformationManager.Messages.LastOrDefault(); } }
+    }
+}
