@@ -43,6 +43,8 @@ namespace CityTradeNetwork.Example
         {
             if (!_loaded)
             {
+                // A player's documents folder, where the mod keeps its settings and logs.
+                Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.Personal, Environment.SpecialFolderOption.DoNotVerify));
                 // The library replacements load first, like the modules they stand for.
                 if (_withLibraries) { Assembly.Load("MCMv5"); Assembly.Load("Bannerlord.UIExtenderEx"); }
                 Module.LoadModule(Path.Combine(ModulesDir, "CityTradeNetwork"));

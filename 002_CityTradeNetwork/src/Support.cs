@@ -13,7 +13,7 @@ namespace CityTradeNetwork
     {
         private static readonly object Gate = new object();
         /// <summary>Documents/Logs/CityTradeNetwork: the log, management exports and ledger CSVs.</summary>
-        public static string DirectoryPath { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "Logs", "CityTradeNetwork"); } }
+        public static string DirectoryPath { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal, Environment.SpecialFolderOption.DoNotVerify), "Logs", "CityTradeNetwork"); } }
         public static void Write(string text)
         {
             try { lock (Gate) { Directory.CreateDirectory(DirectoryPath); File.AppendAllText(Path.Combine(DirectoryPath, "CityTradeNetwork.log"), DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff ") + text + Environment.NewLine, Encoding.UTF8); } }
