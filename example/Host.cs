@@ -36,7 +36,8 @@ namespace CityTradeNetwork.Example
         private readonly bool _withLibraries;
         private int _messagesShown;
 
-        public Host(bool withLibraries = true) { _withLibraries = withLibraries; }
+        /// <summary>The game's platform always has a documents folder, where the mod keeps its settings and logs.</summary>
+        public Host(bool withLibraries = true) { _withLibraries = withLibraries; Environment.GetFolderPath(Environment.SpecialFolder.Personal, Environment.SpecialFolderOption.Create); }
 
         /// <summary>Loads the libraries and the module (once per process), then starts a new campaign.</summary>
         public string Start(string saveFile = null)

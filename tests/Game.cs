@@ -23,7 +23,8 @@ namespace CityTradeNetwork.Tests
         }
 
         protected Game() { Host.Start(); }
-        public void Dispose() { Host.Stop(); }
+        /// <summary>Settings are kept for the whole process, so each test leaves the defaults behind.</summary>
+        public void Dispose() { ModConfiguration.Store.TrySave(new Settings(), out _); Host.Stop(); }
 
         protected static TradeBehavior Trade { get { return TradeBehavior.Instance; } }
         protected static string Run(string line) { return Host.Run(line); }

@@ -49,7 +49,7 @@ namespace CityTradeNetwork
 
         public string Display(Settings settings)
         {
-            if (!Toggle) return (Read(settings) / (double)_scale).ToString("0.##") + Unit;
+            if (!Toggle) return (Unit == "%" ? Read(settings) : Read(settings) / (double)_scale).ToString("0.##") + Unit;
             return Read(settings) == 0 ? "关闭" : "开启";
         }
     }

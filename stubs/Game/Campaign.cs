@@ -227,11 +227,11 @@ namespace TaleWorlds.CampaignSystem
 
     public abstract class QuestBase : MBObjectBase
     {
-        public Hero QuestGiver { get; }
-        public CampaignTime QuestDueTime { get; }
+        public Hero QuestGiver { get; private set; }
+        public CampaignTime QuestDueTime { get; private set; }
         public bool IsOngoing { get; private set; }
-        public readonly List<JournalLog> JournalEntries = new List<JournalLog>();
-        private readonly List<object> _tracked = new List<object>();
+        public List<JournalLog> JournalEntries { get; private set; } = new List<JournalLog>();
+        private List<object> _tracked = new List<object>();
         protected QuestBase(string questId, Hero questGiver, CampaignTime duration, int rewardGold) { StringId = questId; QuestGiver = questGiver; QuestDueTime = duration; }
         public abstract TextObject Title { get; }
         public abstract bool IsRemainingTimeHidden { get; }
@@ -242,6 +242,9 @@ namespace TaleWorlds.CampaignSystem
         public void StartQuest() { IsOngoing = true; Campaign.Current.QuestManager.Quests.Add(this); SetDialogs(); RegisterEvents(); }
         /// <summary>After a load the campaign calls this for every ongoing quest.</summary>
         public void InitializeOnLoad() { IsOngoing = true; InitializeQuestOnGameLoad(); SetDialogs(); RegisterEvents(); }
+        /// <summary>A quest read from a save is made without its constructor; this gives it its saved base state.</summary>
+        internal void Restore(string id, Hero giver, CampaignTime due, List<JournalLog> journal, List<object> tracked) { StringId = id; QuestGiver = giver; QuestDueTime = due; IsOngoing = true; JournalEntries = journal; _tracked = tracked; }
+        internal IReadOnlyList<object> TrackedObjects { get { return _tracked; } }
         public JournalLog AddLog(TextObject text, bool hideInformation = false) { var log = new JournalLog(CampaignTime.Now, text); JournalEntries.Add(log); return log; }
         public void RemoveLog(JournalLog log) { JournalEntries.Remove(log); }
         public bool IsTracked(object target) { return _tracked.Contains(target); }

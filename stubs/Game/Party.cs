@@ -173,8 +173,8 @@ namespace TaleWorlds.CampaignSystem.Party.PartyComponents
 {
     public sealed class CaravanPartyComponent : PartyComponent
     {
-        public Settlement HomeSettlement { get; private set; }
-        private static int _next;
+        public Settlement HomeSettlement { get; internal set; }
+        internal static int _next;
 
         /// <summary>A caravan at the settlement, manned from the template's stacks, led by the leader if one is given.</summary>
         public static MobileParty CreateCaravanParty(Hero caravanOwner, Settlement spawnSettlement, PartyTemplateObject caravanTemplate, bool isInitialSpawn = false, Hero caravanLeader = null, ItemRoster caravanItems = null, bool isElite = false)
