@@ -14,14 +14,12 @@ namespace CityTradeNetwork.Tests
     /// <summary>Module start, save and load, the settings menus and the game-screen buttons.</summary>
     public class IntegrationTests : Game
     {
-        private static string SelectedTab(string screen) { return Regex.Match(screen, @"Label = (\S+)\s+Enabled = True\s+Selected = True").Groups[1].Value; }
-
         private static string Save(string name) { string file = Path.Combine(Home, name + ".json"); Run("save " + file); return file; }
 
-        /// <summary>Buys the starting town's depot from the dashboard, then takes its own caravan out as a charter.</summary>
-        private static void LeadCharter()
+        /// <summary>Buys the starting town's depot from the dashboard, takes the steps on its caravans tab and closes it.</summary>
+        private static void WithOwnDepot(params string[] steps)
         {
-            foreach (string step in new[] { "choose ctn_open", "click Tabs.0.Execute", "click Tools.0.Execute", "click Tools.0.Execute", "click Tabs.1.Execute", "click Tools.3.Execute", "accept", "click ExecuteClose" }) Run(step);
+            foreach (string step in new[] { "choose ctn_open", "click Tabs.0.Execute", "click Tools.0.Execute", "click Tools.0.Execute", "click Tabs.1.Execute" }.Concat(steps).Append("click ExecuteClose")) Run(step);
         }
 
         [Fact]
@@ -35,7 +33,7 @@ namespace CityTradeNetwork.Tests
         [Fact]
         public void SavedCharterWithItsQuestComesBackWhole()
         {
-            LeadCharter();
+            WithOwnDepot("click Tools.3.Execute", "accept");
             Run("wait 3");
             Shipment trip = Trade.State.Shipments.Single();
             string parties = Run("parties"), where = Run("where"), file = Save("charter");
@@ -93,7 +91,7 @@ namespace CityTradeNetwork.Tests
             Assert.Contains("请输入 0 到 100 之间的整数", Run("type 101"));
             Assert.Equal(0.5, Trade.Config.ExportFraction, 3);
             Run("accept"); Run("decline"); Run("decline");
-            foreach (string step in new[] { "choose ctn_open", "click Tabs.0.Execute", "click Tools.0.Execute", "click Tools.0.Execute", "click Tabs.1.Execute", "click Tools.0.Execute", "click Rows.1.ExecutePrimary", "accept", "click ExecuteClose" }) Run(step);
+            WithOwnDepot("click Tools.0.Execute", "click Rows.1.ExecutePrimary", "accept");
             Shipment caravan = Trade.State.Shipments.Single(s => s.PlayerOwned && !s.PlayerLed);
             Run("choose ctn_settings"); Run("pick 28");
             string export = Regex.Match(Run("pick 0"), @"\S+management-\S+\.json").Value;
@@ -122,7 +120,7 @@ namespace CityTradeNetwork.Tests
             Run("workshop town_dawn");
             foreach (var button in new[] { ("ExecuteCityTrade", "商路与商队"), ("ExecuteCityStock", "库存与订单"), ("ExecuteCityLedger", "季度账本") })
             {
-                Assert.Equal(button.Item2, SelectedTab(Run("click " + button.Item1)));
+                Assert.Equal(button.Item2, Regex.Match(Run("click " + button.Item1), @"Label = (\S+)\s+Enabled = True\s+Selected = True").Groups[1].Value);
                 Run("click ExecuteClose");
             }
             Run("close");
