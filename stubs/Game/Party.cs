@@ -318,7 +318,8 @@ namespace TaleWorlds.CampaignSystem.MapEvents
     }
 
     /// <summary>A field battle. It is fought out on the first hourly tick after it starts: the stronger side wins,
-    /// the losing parties are destroyed (the player's party only loses its men) and the winners lose a share of theirs.</summary>
+    /// the losing parties are destroyed (the player's party only loses its men) and the winners lose a share of theirs.
+    /// The player's encounter with the battle ends with it.</summary>
     public sealed class MapEvent
     {
         public MapEventSide AttackerSide { get; }
@@ -374,6 +375,7 @@ namespace TaleWorlds.CampaignSystem.MapEvents
             IsFinalized = true; Active.Remove(this);
             CampaignEvents.MapEventEnded.Invoke(this);
             foreach (MapEventParty p in AttackerSide.Parties.Concat(DefenderSide.Parties)) { p.Party.MapEvent = null; p.Party.Side = BattleSideEnum.None; }
+            if (Encounters.PlayerEncounter.EncounteredBattle == this) Encounters.PlayerEncounter.Finish();
         }
 
         private static void Casualties(PartyBase party, double share)
