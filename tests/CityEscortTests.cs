@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using TaleWorlds.CampaignSystem;
 using TaleWorlds.CampaignSystem.Party;
+using TaleWorlds.Library;
 using TaleWorlds.ObjectSystem;
 using Xunit;
 
@@ -166,6 +167,8 @@ namespace CityTradeNetwork.Tests
             Run("talk " + Trip.PartyId); Run("say ctn_charter_resume"); Run("wait 3");
             Assert.Contains("ctn_defend_charter", Run("attack " + Trip.PartyId + " 30"));
             Run("choose ctn_defend_charter");
+            // The same offer may also have popped up as an inquiry; the queued menu choice goes ahead once it is dismissed.
+            if (InformationManager.IsAnyInquiryActive()) Run("decline");
             Assert.Equal(Convoy.Party.MapEvent, MobileParty.MainParty.Party.MapEvent);
             Run("wait 1");
             Assert.Null(MobileParty.MainParty.Party.MapEvent);
