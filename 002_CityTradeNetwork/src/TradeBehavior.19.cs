@@ -23,7 +23,7 @@ namespace CityTradeNetwork
     {
         internal static int ApplyMountedTraining(TroopRoster roster, CharacterObject target)
         {
-            var escorts = roster.GetTroopRoster().Where(r => !r.Character.IsHero && r.Character.IsMounted && r.Character.Tier >= 3 && r.Character.Tier <= 4).ToList();
+            var escorts = roster.GetTroopRoster().Where(r => !r.Character.IsHero && r.Character != target).ToList();
             long totalXp = roster.GetTroopRoster().Where(r => r.Character == target).Sum(r => (long)r.Xp) + escorts.Sum(r => (long)r.Xp);
             // The combined experience is checked before any roster change, so an overflow throws
             // and leaves the roster untouched.

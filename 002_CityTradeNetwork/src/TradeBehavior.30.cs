@@ -67,7 +67,7 @@ namespace CityTradeNetwork
         private InquiryElement Row(object id, string title, string hint = "", bool enabled = true) { return new InquiryElement(id, title, null, enabled, hint); }
         public void Alert(string title, string text, Action back = null, string confirmText = "关闭") { InformationManager.ShowInquiry(new InquiryData(title, text, true, false, confirmText, "", back, null), true); }
         private void Confirm(string title, string text, Action action) { InformationManager.ShowInquiry(new InquiryData(title, text, true, true, "确认", "取消", () => Safe(title, action), null), true); }
-        public void OpenTown(Settlement town) { if (town == null || !town.IsTown) return; OpenDepot(GetDepot(town, true)); }
+        public void OpenTown(Settlement town, bool legacy = false) { if (town == null || !town.IsTown) return; OpenDepot(GetDepot(town, true), legacy); }
         public bool CanManage(Depot depot) { var town = depot == null ? null : Place(depot.TownId); return depot != null && depot.IsPurchased && town != null && town.OwnerClan == Clan.PlayerClan && IsAllowed(town, MobileParty.MainParty, town); }
 
         /// <summary>
@@ -95,10 +95,10 @@ namespace CityTradeNetwork
             // balance and no fault pause.
             return !_faulted && depot != null && depot.IsPurchased && depot.PlayerFunds > 0 && town != null && Settlement.CurrentSettlement == town && IsAllowed(town, MobileParty.MainParty, town);
         }
-        public void OpenDepot(Depot depot)
+        public void OpenDepot(Depot depot, bool legacy = false)
         {
             // When the dashboard screen opens, none of the inquiry menus below are shown.
-            if (TradeDashboardScreen.Open(this, depot, "商队")) return;
+            if (!legacy && TradeDashboardScreen.Open(this, depot, "商队")) return;
             // Unified depots skip the purchase step even when not purchased.
             if (!depot.IsPurchased && !depot.Unified)
             {

@@ -95,7 +95,7 @@ namespace CityTradeNetwork
                 bool legacy = _legacyRequested;
                 Settlement town = _legacyRequested ? Model.SelectedTown : null;
                 Dispose();
-                if (legacy && town != null) _behavior.OpenTown(town);
+                if (legacy && town != null) _behavior.OpenTown(town, true);
                 return;
             }
             // The first tick only attaches the layer and returns.

@@ -194,7 +194,7 @@ namespace CityTradeNetwork
             if (_tripView == "assign" || _tripView == "native") { BuildAvailableParties(); return; }
             // _filter 0 lists open shipments and any other value lists closed ones. Open shipments
             // come first, then the most recently seen.
-            foreach (Shipment s in _b.State.Shipments.Where(s => s.PlayerOwned && (_filter == 0 ? !s.Closed : s.Closed)).OrderBy(s => s.Closed).ThenByDescending(s => s.LastSeen))
+            foreach (Shipment s in _b.State.Shipments.Where(s => s.DepotId == _depot.Id && s.PlayerOwned && (_filter == 0 ? !s.Closed : s.Closed)).OrderBy(s => s.Closed).ThenByDescending(s => s.LastSeen))
             {
                 bool active = s.PlayerOwned && !s.Closed && !_b.DashboardFaulted;
                 var commands = new TripCommands { Trip = s, Owner = this };

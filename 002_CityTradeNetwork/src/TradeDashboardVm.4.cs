@@ -127,8 +127,8 @@ namespace CityTradeNetwork
                 string name=first.Kind+(string.IsNullOrEmpty(first.ItemId)?"":" · "+_b.ItemName(first.ItemId)+" ×"+sold);
                 Add("entry:"+first.Sequence,name,"第 "+g.Key.Day+" 日 · "+_b.PlaceName(first.LocationId),Number(amount)+" 第纳尔",
                     name+"\n金额 "+Number(amount)+" 第纳尔 · 成本 "+Number(cost)+" · 损益 "+Number(pnl)+"\n同日同城同类交易已合并。",
-                    "筛此商品",string.IsNullOrEmpty(first.ItemId)?null:Act(delegate{_selectedKey=first.ItemId;},false),
-                    "筛此城市",Act(delegate{_selectedKey=first.LocationId;_page=0;},false));
+                    "筛此商品",string.IsNullOrEmpty(first.ItemId)?null:Act(new LedgerSearch{Entry=first,Owner=this}.SearchItem,false),
+                    "筛此城市",Act(new LedgerSearch{Entry=first,Owner=this}.SearchPlace,false));
             }
         }
         private void BuildWorld()

@@ -185,7 +185,7 @@ namespace TaleWorlds.CampaignSystem
             MainHero = Get<Hero>(player["hero"]); PlayerClan = MainHero.Clan;
             Settlement start = Get<Settlement>(player["settlement"]);
             var main = new MobileParty("player_party", MainHero.Name) { Owner = MainHero, ActualClan = PlayerClan, Position = start.Position };
-            MobileParty.MainParty = main; main.ChangePartyLeader(MainHero);
+            MobileParty.MainParty = main; main.MemberRoster.AddToCounts(MainHero.CharacterObject, 1, true); main.ChangePartyLeader(MainHero);
             foreach (JToken t in player["troops"] ?? new JArray()) main.MemberRoster.AddToCounts(Get<CharacterObject>(t[0]), (int)t[1]);
             foreach (JToken c in player["companions"] ?? new JArray()) { Hero companion = Get<Hero>(c); main.MemberRoster.AddToCounts(companion.CharacterObject, 1); companion.PartyBelongedTo = main; }
             foreach (var m in (JObject)player["items"] ?? new JObject()) main.ItemRoster.AddToCounts(Get<ItemObject>(m.Key), (int)m.Value);

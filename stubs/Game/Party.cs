@@ -127,11 +127,8 @@ namespace TaleWorlds.CampaignSystem.Party
             return FoodChange >= 0 ? int.MaxValue : (int)(food / -FoodChange);
         }
 
-        public void ChangePartyLeader(Hero newLeader)
-        {
-            LeaderHero = newLeader;
-            if (newLeader != null) { newLeader.PartyBelongedTo = this; if (MemberRoster.GetTroopCount(newLeader.CharacterObject) == 0) MemberRoster.AddToCounts(newLeader.CharacterObject, 1, true); }
-        }
+        /// <summary>Makes the hero the leader; putting the hero into the member roster is the caller's part.</summary>
+        public void ChangePartyLeader(Hero newLeader) { LeaderHero = newLeader; if (newLeader != null) newLeader.PartyBelongedTo = this; }
         public void RemovePartyLeader() { if (LeaderHero != null && LeaderHero.PartyBelongedTo == this) LeaderHero.PartyBelongedTo = null; LeaderHero = null; }
         public void SetPartyUsedByQuest(bool isActivelyUsed) { IsUsedByQuest = isActivelyUsed; }
         public void SetMoveModeHold() { DefaultBehavior = AiBehavior.Hold; TargetSettlement = null; TargetParty = null; }
@@ -183,7 +180,7 @@ namespace TaleWorlds.CampaignSystem.Party.PartyComponents
             var party = new MobileParty("caravan_" + (++_next) + "_" + spawnSettlement.StringId, new TextObject(spawnSettlement.Name + "商队"), component)
             { Owner = caravanOwner, HomeSettlement = spawnSettlement, ActualClan = caravanOwner?.Clan, Position = spawnSettlement.Position };
             foreach (PartyTemplateStack stack in caravanTemplate.Stacks) party.MemberRoster.AddToCounts(stack.Character, stack.MinValue);
-            if (caravanLeader != null) party.ChangePartyLeader(caravanLeader);
+            if (caravanLeader != null) { party.MemberRoster.AddToCounts(caravanLeader.CharacterObject, 1, true); party.ChangePartyLeader(caravanLeader); }
             if (caravanItems != null) foreach (ItemRosterElement e in caravanItems) party.ItemRoster.AddToCounts(e.EquipmentElement, e.Amount);
             EnterSettlementAction.ApplyForParty(party, spawnSettlement);
             return party;
@@ -259,6 +256,9 @@ namespace TaleWorlds.CampaignSystem.Roster
             TroopRosterElement e = _data[index];
             e.Number = Math.Max(0, e.Number + countChange); e.WoundedNumber = Math.Max(0, Math.Min(e.Number, e.WoundedNumber + woundedCountChange)); e.Xp = Math.Max(0, e.Xp + xpChange);
             _data[index] = e; VersionNo++;
+            // A hero belongs to the party whose member roster holds them.
+            Hero hero = e.Character.HeroObject; MobileParty owner = OwnerParty?.MobileParty;
+            if (hero != null && owner != null) { if (e.Number > 0) hero.PartyBelongedTo = owner; else if (hero.PartyBelongedTo == owner) hero.PartyBelongedTo = null; }
             if (e.Number == 0 && removeDepleted) { _data.RemoveAt(index); return false; }
             return true;
         }
