@@ -128,9 +128,6 @@ namespace CityTradeNetwork.Tests
         {
             Buy(); Recruit();
             Run("click Tabs.3.Execute");
-            Assert.Contains("交易汇总\n建队费用：10,000 第纳尔", Run("click Tools.0.Execute"));
-            Assert.Contains("0 条", Run("click Tools.1.Execute"));
-            Assert.Contains("Name = 建队费用", Run("click Tools.3.Execute"));
             // The row's filter buttons put the item or the place into the search.
             Assert.Contains("Search = 谷物", Run("click Rows.1.ExecutePrimary"));
             Assert.Contains("Search = 晨曦城", Run("click Rows.0.ExecuteSecondary"));
@@ -138,6 +135,14 @@ namespace CityTradeNetwork.Tests
             File.Delete(csv);
             Run("click Tools.4.Execute");
             Assert.Contains("建队费用", File.ReadAllText(csv));
+            // After the caravan's first purchases the report counts what they and its wages cost.
+            Run("click ExecuteClose"); Run("days 5"); Run("choose ctn_open"); Run("click Tabs.3.Execute");
+            string report = Run("click Tools.0.Execute");
+            Assert.Contains("交易汇总\n建队费用：10,000 第纳尔", report);
+            Assert.DoesNotContain("采购支出  0 第纳尔", report);
+            Assert.DoesNotContain("运营支出  0 第纳尔", report);
+            Assert.Contains("ContextText = 1083 年 冬季 · 已实现损益 0 第纳尔", Run("click Tools.1.Execute"));
+            Assert.Contains("ContextText = 1084 年 春季", Run("click Tools.3.Execute"));
         }
 
         [Fact]

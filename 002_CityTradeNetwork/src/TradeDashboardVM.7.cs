@@ -215,11 +215,11 @@ namespace CityTradeNetwork
             ReportTitle = _b.PlaceName(_depot.TownId) + " · " + QuarterName(_quarter) + "贸易报告";
             StringBuilder r = new StringBuilder();
             r.AppendLine("本季摘要");
-            // Sales are summed from Amount while purchases and operating costs are summed from
+            // Sales and purchases are summed from Amount while operating costs are summed from
             // Cost.
             r.AppendLine("销售收入  " + Number(list.Where(e => e.Kind == "销售").Sum(e => e.Amount)) + " 第纳尔");
-            r.AppendLine("采购支出  " + Number(list.Where(e => e.Kind == "采购").Sum(e => e.Cost)) + " 第纳尔");
-            r.AppendLine("运营支出  " + Number(list.Where(e => e.Kind == "运营经费").Sum(e => e.Cost)) + " 第纳尔");
+            r.AppendLine("采购支出  " + Number(list.Where(e => e.Kind == "采购").Sum(e => e.Amount)) + " 第纳尔");
+            r.AppendLine("运营支出  " + Number(list.Where(e => e.Kind == "运输开支").Sum(e => e.Cost)) + " 第纳尔");
             long loss = list.Where(StoredLoss).Sum(StoredLossCost);
             // The loss line is printed only when losses are positive.
             if (loss > 0) r.AppendLine("资金与货物损失  " + Number(loss) + " 第纳尔");
