@@ -85,15 +85,16 @@ namespace CityTradeNetwork.Tests
         [Fact]
         public void TripControlsMarkAndLeaderHandoff()
         {
-            Buy(); Recruit();
+            Buy(); Recruit(2);
             Assert.Contains("Primary = 继续", Run("click Rows.1.ExecutePrimary"));
             Assert.Contains("恢复运行，等待调度", Run("click Rows.1.ExecutePrimary"));
             Assert.Contains("已标记商队与下一站", Run("click Rows.1.ExecuteThird"));
             Assert.Equal("(map)", Run("screen"));
-            // A companion takes over the caravan and counts once in its roster.
-            Hero chuan = Hero.AllAliveHeroes.First(h => h.StringId == "companion_chuan");
+            // Another companion takes over from 阿川, who rejoins the player; each hero counts once.
+            Hero chuan = Hero.AllAliveHeroes.First(h => h.StringId == "companion_chuan"), mei = Hero.AllAliveHeroes.First(h => h.StringId == "companion_mei");
             Run("choose ctn_open"); Run("click Rows.1.ExecuteSelect"); Run("click DetailTools.1.Execute"); Run("click Rows.2.ExecutePrimary");
-            Assert.Equal(chuan, Caravan.LeaderHero);
+            Assert.Equal(mei, Caravan.LeaderHero);
+            Assert.Equal(MobileParty.MainParty, chuan.PartyBelongedTo);
             Assert.Equal(11, Caravan.MemberRoster.TotalManCount);
             Assert.Equal(26, MobileParty.MainParty.MemberRoster.TotalManCount);
             // Then the player takes the order over, and trades it at its first stop.
