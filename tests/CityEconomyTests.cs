@@ -1,0 +1,124 @@
+using System.IO;
+using System.Linq;
+using TaleWorlds.CampaignSystem.Settlements;
+using TaleWorlds.Core;
+using TaleWorlds.ObjectSystem;
+using Xunit;
+
+namespace CityTradeNetwork.Tests
+{
+    public class CityEconomyTests : Game
+    {
+        private static int Entries(string kind, string depot = null) { return Trade.State.Ledger.Count(e => e.Kind == kind && (depot == null || e.DepotId == depot)); }
+
+        [Fact]
+        public void SessionStartOpensADepotPerTownAndLoadKeepsThem()
+        {
+            Assert.Equal(Settlement.All.Count(s => s.IsTown), Trade.State.Depots.Count);
+            Assert.All(Trade.State.Depots, d => Assert.NotEmpty(d.Route));
+            Run("days 1");
+            long sequence = Trade.State.Sequence;
+            string save = Path.Combine(Path.GetTempPath(), "ctn-economy.sav");
+            Run("save " + save);
+            Run("load " + save);
+            Assert.Equal(5, Trade.State.Depots.Count);
+            Assert.Equal(sequence, Trade.State.Sequence);
+            Assert.Contains("restored=True", Run("log 3"));
+        }
+
+        [Fact]
+        public void FirstDayFundsDepotsFromTreasuriesRecruitsAndDispatches()
+        {
+            int treasury = Settlement.Find("town_harbor").Town.Gold;
+            Run("days 1");
+            Assert.Equal(5, Entries("城市初始运营金"));
+            Assert.Equal(5, Entries("建队费用"));
+            Assert.True(Settlement.Find("town_harbor").Town.Gold < treasury);
+            Assert.Contains(Trade.State.Shipments, s => s.DepotId == "city:town_harbor" && !s.Closed && s.Cash > 0);
+            Assert.Contains("望海港商队", Run("parties"));
+        }
+
+        [Fact]
+        public void WorkshopOutputAboveTheTownsNeedGoesIntoTheDepot()
+        {
+            ItemObject beer = MBObjectManager.Instance.GetObject<ItemObject>("beer");
+            Settlement.Find("town_dawn").ItemRoster.AddToCounts(beer, 100);
+            Run("days 2");
+            Depot depot = Trade.State.FindDepot("city:town_dawn");
+            LedgerEntry intake = Trade.State.Ledger.Single(e => e.Kind == "工坊收货");
+            Assert.Equal(depot.Id, intake.DepotId);
+            Assert.Equal("beer", intake.ItemId);
+        }
+
+        [Fact]
+        public void AiCaravansBuyOnTheirRoutesSellRelayCargoReturnAndLeaveAgainLoaded()
+        {
+            Run("days 6");
+            Shipment trip = Trade.State.Shipments.First(s => s.DepotId == "city:town_rock");
+            Assert.Equal("已结算", trip.Status);
+            var kinds = Trade.State.Ledger.Where(e => e.ShipmentId == trip.Id).Select(e => e.Kind).ToList();
+            Assert.Contains("采购", kinds);
+            Assert.Contains("返城入库", kinds);
+            Assert.Contains("订单结算", kinds);
+            Assert.Contains(Trade.State.Ledger, e => e.Kind == "本地供货" && e.DepotId == trip.DepotId);
+            Assert.Contains(Trade.State.Ledger, e => e.Kind == "销售" && e.DepotId == "city:town_frost" && e.LocationId == "town_pine" && e.ItemId == "silk");
+            Assert.Contains(Trade.State.Ledger, e => e.Kind == "装货" && e.DepotId == "city:town_harbor" && e.Quantity > 0);
+        }
+
+        [Fact]
+        public void SwitchingTheModOffBringsOpenTripsHomeToSettle()
+        {
+            Run("days 1");
+            Settings off = Trade.Config.Copy(); off.Enabled = false;
+            Trade.ApplyConfiguration(off);
+            Run("days 3");
+            Assert.All(Trade.State.Shipments, s => Assert.Equal("已结算", s.Status));
+            Assert.Equal(4, Entries("订单结算"));
+            Assert.Equal(0, Entries("采购"));
+        }
+
+        [Fact]
+        public void DestroyedCaravanWritesOffItsTripCash()
+        {
+            Run("days 2");
+            Shipment trip = Trade.State.FindParty("caravan_3_town_frost");
+            int cash = trip.Cash;
+            Run("attack caravan_3_town_frost 60");
+            Run("wait 2");
+            Assert.True(trip.Closed);
+            Assert.Equal(0, trip.Cash);
+            Assert.Contains(Trade.State.Ledger, e => e.ShipmentId == trip.Id && e.Kind == "资金损失" && e.Amount == cash);
+            Assert.DoesNotContain("caravan_3_town_frost", Trade.State.FindDepot("city:town_frost").Caravans);
+        }
+
+        [Fact]
+        public void DailyConsumptionIsObservedAndSupplemented()
+        {
+            Run("days 1");
+            var harbor = Trade.State.CityConsumption.First(c => c.TownId == "town_harbor");
+            Assert.True(harbor.Budget > 0);
+            Assert.Contains(harbor.Samples, s => s.SupplementBudget > 0 && s.Quantity > 0);
+        }
+
+        [Fact]
+        public void SeasonEndSnapshotsEveryDepot()
+        {
+            int quarter = TradeBehavior.Quarter;
+            Run("days 21");
+            Assert.Equal(quarter + 1, TradeBehavior.Quarter);
+            Assert.Equal(5, Trade.State.Snapshots.Count(s => s.Quarter == quarter));
+            Assert.Equal(quarter + 1, Trade.State.LastSnapshotQuarter);
+        }
+
+        [Fact]
+        public void LedgerBeyondItsLimitArchivesTheOldestQuarterToCsv()
+        {
+            int old = TradeBehavior.Quarter - 1;
+            for (int i = 0; i < Trade.Config.MaxLedgerEntries + 1; i++) Trade.State.Ledger.Add(new LedgerEntry { Sequence = i, Quarter = old, DepotId = "city:town_dawn", Kind = "销售" });
+            Run("days 1");
+            Assert.DoesNotContain(Trade.State.Ledger, e => e.Quarter == old);
+            Assert.Equal(old, Trade.State.PrunedThroughQuarter);
+            Assert.True(File.Exists(Path.Combine(Log.DirectoryPath, "archive-quarter-" + old + ".csv")));
+        }
+    }
+}
