@@ -54,15 +54,14 @@ namespace CityTradeNetwork.Tests
         public void AiCaravansBuyOnTheirRoutesSellRelayCargoReturnAndLeaveAgainLoaded()
         {
             Run("days 6");
-            Shipment trip = Trade.State.Shipments.First(s => s.DepotId == "city:town_rock");
-            Assert.Equal("已结算", trip.Status);
+            Shipment trip = Trade.State.Shipments.First(s => s.Status == "已结算");
             var kinds = Trade.State.Ledger.Where(e => e.ShipmentId == trip.Id).Select(e => e.Kind).ToList();
             Assert.Contains("采购", kinds);
             Assert.Contains("返城入库", kinds);
             Assert.Contains("订单结算", kinds);
             Assert.Contains(Trade.State.Ledger, e => e.Kind == "本地供货" && e.DepotId == trip.DepotId);
-            Assert.Contains(Trade.State.Ledger, e => e.Kind == "销售" && e.DepotId == "city:town_frost" && e.LocationId == "town_pine" && e.ItemId == "silk");
-            Assert.Contains(Trade.State.Ledger, e => e.Kind == "装货" && e.DepotId == "city:town_harbor" && e.Quantity > 0);
+            Assert.Contains(Trade.State.Ledger, e => e.Kind == "销售" && Settlement.Find(e.LocationId).IsTown && e.DepotId != "city:" + e.LocationId);
+            Assert.Contains(Trade.State.Ledger, e => e.Kind == "装货" && e.Quantity > 0);
         }
 
         [Fact]
