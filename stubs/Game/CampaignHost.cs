@@ -83,7 +83,8 @@ namespace TaleWorlds.CampaignSystem
             {
                 ElapsedHours += 1;
                 foreach (MapEvent battle in MapEvent.Active.ToList()) battle.Resolve();
-                foreach (MobileParty party in MobileParty.All.ToList()) party.TickHour();
+                // Escorts move after the parties they escort, so they keep beside them.
+                foreach (MobileParty party in MobileParty.All.OrderBy(p => p.DefaultBehavior == AiBehavior.EscortParty).ToList()) party.TickHour();
                 CampaignEvents.HourlyTickEvent.Invoke();
                 if ((int)ElapsedHours % 24 == 0) DailyTick();
             }

@@ -95,6 +95,14 @@ namespace TaleWorlds.CampaignSystem.Conversation
         public bool IsActive { get { return CurrentToken != null; } }
         public ConversationSentence Add(ConversationSentence sentence) { Sentences.Add(sentence); return sentence; }
 
+        /// <summary>The game's own lord talk: a greeting, then the diplomacy topic whose token other lines join.</summary>
+        public ConversationManager()
+        {
+            Add(new ConversationSentence("lord_start", "start", "hero_main_options", "幸会。", () => Hero.OneToOneConversationHero?.Clan?.Kingdom != null && Hero.OneToOneConversationHero != Hero.MainHero, null, 1, false));
+            Add(new ConversationSentence("lord_talk_speak_diplomacy_1", "hero_main_options", "lord_talk_speak_diplomacy_2", "我想谈谈国事。", null, null, 100, true));
+            Add(new ConversationSentence("main_option_discussions_leave", "hero_main_options", "close_window", "告辞。", null, null, 1, true));
+            Add(new ConversationSentence("lord_talk_speak_diplomacy_leave", "lord_talk_speak_diplomacy_2", "close_window", "没什么了。", null, null, 1, true));
+        }
 
         public List<ConversationSentence> PlayerOptions()
         {

@@ -75,8 +75,8 @@ namespace TaleWorlds.ScreenSystem
         public static void PopScreen()
         {
             ScreenBase top = TopScreen; if (top == null) return;
-            Stack.RemoveAt(Stack.Count - 1); top.FinalizeScreen();
             if (FocusedLayer != null && top.Layers.Contains(FocusedLayer)) FocusedLayer = null;
+            Stack.RemoveAt(Stack.Count - 1); top.FinalizeScreen();
             if (TopScreen != null) TopScreen.IsActive = true;
         }
 
