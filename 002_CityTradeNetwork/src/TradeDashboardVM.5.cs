@@ -242,17 +242,17 @@ namespace CityTradeNetwork
                 Tool("迁移驻地",()=>{_nationalView="move";ActiveTab="贸易与纳贡";_page=0;Search="";_flash="选择新驻地卡片后确认；取消不会改变经营关系。";},true);
                 Tool("新派遣："+(_national.DispatchEnabled?"开":"关"),()=>{_b.SetNationalDispatch(_national,!_national.DispatchEnabled);_flash=_national.DispatchEnabled?"已允许新的派遣；已在途运输不受影响。":"已暂停新派遣；已经出发的合同继续完成。";},true);
                 // The transport mode cycles through its three options in a fixed order.
-                Tool("运输："+_national.Transport,()=>{var o=_national.Transport=="自有队"?"保险队":_national.Transport=="保险队"?"护送合同":"自有队";_b.SetNationalTransport(_national,o);_flash=o=="护送合同"?"已采用护送合同；订单只托管名义保险费，实际运费在真实转移后计价。\n承运队重装、损失或延误时由国库支付买方两侧护送补助，不能另立费用标准。":"后续有合同的新运输批次切换方式；已有合同不受影响。";},true);
+                Tool("运输："+_national.Transport,ExecuteRotateTransport,true);
             }
             Tool("导出诊断",ExecuteNationalExport,true);
-            Tool("国家护送合同", () => { var apply = NationalManage && _national.TownId != _depot.TownId; if (!apply) _b.SetNationalTransport(_national, "护送合同"); else ConfirmCost("应用国家护送合同", "国家预承担买方两侧护送补助三倍并托管顾问费；实际运费仍在真实转移后按1%/天保留。\n批复不自动转账，缺款会保留订单等待补足。商行继续负责任务。", () => { _b.SetNationalTransport(_national, "护送合同"); _flash = "国家护送已应用到后续新运输批次；运费托管和承运队结算规则不变。"; }); }, true, null);
+            Tool("国家护送合同", ExecuteCurrentNationalEscortAction, true, null);
             if (ActiveTab=="贸易与纳贡") {
-                Tool("查看执行订单", () => { ActiveTab="贸易与纳贡"; _nationalView=null; _page=0; Search="执行"; }, true);
-                Tool("查看城市需求", () => { ActiveTab="贸易与纳贡"; _nationalView="demands"; _page=0; Search="需求"; }, true);
+                Tool("查看执行订单", () => { ActiveTab="贸易与纳贡"; _nationalView=null; _page=0; Search=""; }, true);
+                Tool("查看城市需求", () => { ActiveTab="贸易与纳贡"; _nationalView="demands"; _page=0; Search=""; }, true);
                 // The demand tool is enabled only when the player clan holds a town of this
                 // kingdom.
                 bool own = TaleWorlds.CampaignSystem.Clan.PlayerClan != null && TaleWorlds.CampaignSystem.Clan.PlayerClan.Settlements.Any(s => s.IsTown && s.MapFaction == k);
-                Tool("申报本家族城市需求", () => { ActiveTab="贸易与纳贡"; _nationalView="demandcities"; _page=0; _demandTown=null; _nationalItem=null; _partner=null; NationalInput1="多数"; NationalInput2=""; Search="城市 需求"; _flash="按 1申报→2审批→3签约；经营结果见 5、6、7。第一步请先选供应城市。"; }, own, "本家族须持有本国城市；无城领主可查看全国订单与物流。");
+                Tool("申报本家族城市需求", () => { ActiveTab="贸易与纳贡"; _nationalView="demandcities"; _page=0; _demandTown=null; _nationalItem=null; _partner=null; NationalInput1="多数"; NationalInput2=""; Search=""; _flash="按 1申报→2审批→3签约；经营结果见 5、6、7。第一步请先选供应城市。"; }, own, "本家族须持有本国城市；无城领主可查看全国订单与物流。");
                 Tool("实物纳贡说明", () => _flash="实物纳贡：先申报或批复城市间货物需求，再由该批次的供应城市缴付。\n·普通城：只记供应记录，不驱动商行。\n·国家商行城：领袖批准并协商运输后，商行才收货、支付市场附加并按护送合同继续。\n贸易继续发生在供应和需求城市；本页另述做法。", true);
             }
             NationalHint=""; NationalAction="确认"; ContextText="";
