@@ -178,7 +178,7 @@ namespace CityTradeNetwork.Tests
             Assert.Contains("[inquiry] 国家运输队遭袭", Run("attack " + convoy.PartyId + " 30"));
             Run("accept"); Thread.Sleep(150); Run("where");
             Assert.Contains("* 国家运输队援护胜利", Run("wait 1"));
-            Run("talk " + convoy.PartyId);
+            Assert.Contains("这是您护送的国家运输队", Run("talk " + convoy.PartyId));
             Run("say ctn_national_resume");
             for (int i = 0; i < 6 && !convoy.Escort.Closed; i++) { Thread.Sleep(150); Run("wait 12"); }
             Assert.Equal(("success", 11000L, 11000L), (convoy.Escort.Result, convoy.Escort.TotalDue, convoy.Escort.Paid));
@@ -188,7 +188,9 @@ namespace CityTradeNetwork.Tests
         [Fact]
         public void RulerOffersTheContractOnlyToAStrongEnoughParty()
         {
-            Assert.DoesNotContain("ctn_national_escort_ruler", Run("talk north_king"));
+            Run("talk north_king");
+            Assert.DoesNotContain("ctn_national_escort_ruler", Run("say lord_talk_speak_diplomacy_1"));
+            Run("say lord_talk_speak_diplomacy_leave");
             ApprovedGrainImport(); Run("goto town_frost"); Run("wait 1");
             Run("talk north_king");
             Assert.Contains("ctn_national_escort_ruler", Run("say lord_talk_speak_diplomacy_1"));
