@@ -159,7 +159,7 @@ namespace TaleWorlds.CampaignSystem.Party
             {
                 Position = new CampaignVec2(goal, Position.IsOnLand);
                 if (DefaultBehavior == AiBehavior.GoToSettlement) EnterSettlementAction.ApplyForParty(this, TargetSettlement);
-                else if (TargetParty.CurrentSettlement != null) EnterSettlementAction.ApplyForParty(this, TargetParty.CurrentSettlement);
+                else if (TargetParty.CurrentSettlement != null && this != MainParty) EnterSettlementAction.ApplyForParty(this, TargetParty.CurrentSettlement);
             }
             else Position = new CampaignVec2(GetPosition2D + step * (speed / distance), Position.IsOnLand);
         }
