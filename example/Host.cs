@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text;
+using System.Threading;
 using MCM.Abstractions.Base.Global;
 using TaleWorlds.CampaignSystem;
 using TaleWorlds.CampaignSystem.Actions;
@@ -138,7 +139,12 @@ namespace CityTradeNetwork.Example
             return Where() + Inquiry();
         }
 
-        private static void Hour() { Campaign.Current.AdvanceHours(1); Frames(2); }
+        /// <summary>An hour of play. While the player escorts a party, each quarter hour also lets real time pass,
+        /// as the game's frames do, so the mod's real-time escort polls see every quarter.</summary>
+        private static void Hour()
+        {
+            Campaign.Current.AdvanceHours(1, () => { Frames(2); if (MobileParty.MainParty.DefaultBehavior == AiBehavior.EscortParty) { Thread.Sleep(110); Frames(1); } });
+        }
 
         private static string Menu()
         {

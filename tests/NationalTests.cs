@@ -181,7 +181,9 @@ namespace CityTradeNetwork.Tests
             Assert.Contains("这是您护送的国家运输队", Run("talk " + convoy.PartyId));
             Run("say ctn_national_resume");
             for (int i = 0; i < 6 && !convoy.Escort.Closed; i++) { Thread.Sleep(150); Run("wait 12"); }
-            Assert.Equal(("success", 11000L, 11000L), (convoy.Escort.Result, convoy.Escort.TotalDue, convoy.Escort.Paid));
+            // 11,000 of base and victory pay, plus 3 for each unit of escorted distance.
+            Assert.Equal(("success", convoy.Escort.TotalDue), (convoy.Escort.Result, convoy.Escort.Paid));
+            Assert.InRange(convoy.Escort.TotalDue, 11100L, 12000L);
             Assert.Equal(5, Trade.State.CityEscortReputationByKingdom["k_north"]);
         }
 

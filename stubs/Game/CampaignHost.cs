@@ -76,17 +76,20 @@ namespace TaleWorlds.CampaignSystem
 
         public static void End() { ScreenManager.Clear(); Current = null; Game.Current = null; }
 
-        /// <summary>Runs the clock hour by hour: parties move, battles are fought, then the hourly and (at midnight) the daily events fire.</summary>
-        public void AdvanceHours(int hours)
+        /// <summary>Runs the clock in quarter hours: parties move, and after each quarter the host's frame runs;
+        /// on the hour battles are fought, then the hourly and (at midnight) the daily events fire.</summary>
+        public void AdvanceHours(int hours, Action frame = null)
         {
-            for (int i = 0; i < hours; i++)
+            for (int i = 0; i < hours * 4; i++)
             {
-                ElapsedHours += 1;
-                foreach (MapEvent battle in MapEvent.Active.ToList()) battle.Resolve();
+                ElapsedHours += 0.25;
+                bool hour = ElapsedHours % 1 == 0;
+                if (hour) foreach (MapEvent battle in MapEvent.Active.ToList()) battle.Resolve();
                 // Escorts move after the parties they escort, so they keep beside them.
-                foreach (MobileParty party in MobileParty.All.OrderBy(p => p.DefaultBehavior == AiBehavior.EscortParty).ToList()) party.TickHour();
-                CampaignEvents.HourlyTickEvent.Invoke();
-                if ((int)ElapsedHours % 24 == 0) DailyTick();
+                foreach (MobileParty party in MobileParty.All.OrderBy(p => p.DefaultBehavior == AiBehavior.EscortParty).ToList()) party.Tick(0.25f);
+                if (hour) CampaignEvents.HourlyTickEvent.Invoke();
+                if (hour && (int)ElapsedHours % 24 == 0) DailyTick();
+                frame?.Invoke();
             }
         }
 

@@ -137,8 +137,8 @@ namespace TaleWorlds.CampaignSystem.Party
         public void SetMoveEscortParty(MobileParty mobileParty, NavigationType navigationType, bool isTargetingPort)
         { DefaultBehavior = AiBehavior.EscortParty; TargetParty = mobileParty; TargetSettlement = null; DesiredAiNavigationType = navigationType; IsTargetingPort = isTargetingPort; }
 
-        /// <summary>One hour of the party's orders: it moves toward its target by its speed and enters a target settlement on arrival.</summary>
-        internal void TickHour()
+        /// <summary>Part of an hour of the party's orders: it moves toward its target by its speed and enters a target settlement on arrival.</summary>
+        internal void Tick(float hours)
         {
             if (!IsActive || Party.MapEvent != null) return;
             Vec2 goal;
@@ -154,7 +154,7 @@ namespace TaleWorlds.CampaignSystem.Party
             }
             else return;
             if (CurrentSettlement != null) LeaveSettlementAction.ApplyForParty(this);
-            Vec2 step = goal - GetPosition2D; float distance = step.Length, speed = Math.Max(0.5f, Speed);
+            Vec2 step = goal - GetPosition2D; float distance = step.Length, speed = Math.Max(0.5f, Speed) * hours;
             if (distance <= speed)
             {
                 Position = new CampaignVec2(goal, Position.IsOnLand);
