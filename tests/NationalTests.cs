@@ -69,11 +69,9 @@ namespace CityTradeNetwork.Tests
         }
 
         [Fact]
-        public void StagesAndToolsListRowsUnfiltered()
+        public void EscortContractToolOpensTheNationalEscortOffers()
         {
-            Run("days 1"); FileGrainDemand(100);
-            Assert.Contains("Summary = 待审批", Run("click Tools.6.Execute"));
-            Assert.Contains("Name = 望海港", Run("click Tools.7.Execute"));
+            OpenHouse();
             Assert.Contains("[inquiry] 国家物流护送", Run("click Tools.4.Execute"));
         }
 

@@ -247,12 +247,12 @@ namespace CityTradeNetwork
             Tool("导出诊断",ExecuteNationalExport,true);
             Tool("国家护送合同", ExecuteCurrentNationalEscortAction, true, null);
             if (ActiveTab=="贸易与纳贡") {
-                Tool("查看执行订单", () => { ActiveTab="贸易与纳贡"; _nationalView=null; _page=0; Search=""; }, true);
-                Tool("查看城市需求", () => { ActiveTab="贸易与纳贡"; _nationalView="demands"; _page=0; Search=""; }, true);
+                Tool("查看执行订单", () => { ActiveTab="贸易与纳贡"; _nationalView=null; _page=0; Search="执行"; }, true);
+                Tool("查看城市需求", () => { ActiveTab="贸易与纳贡"; _nationalView="demands"; _page=0; Search="需求"; }, true);
                 // The demand tool is enabled only when the player clan holds a town of this
                 // kingdom.
                 bool own = TaleWorlds.CampaignSystem.Clan.PlayerClan != null && TaleWorlds.CampaignSystem.Clan.PlayerClan.Settlements.Any(s => s.IsTown && s.MapFaction == k);
-                Tool("申报本家族城市需求", () => { ActiveTab="贸易与纳贡"; _nationalView="demandcities"; _page=0; _demandTown=null; _nationalItem=null; _partner=null; NationalInput1="多数"; NationalInput2=""; Search=""; _flash="按 1申报→2审批→3签约；经营结果见 5、6、7。第一步请先选供应城市。"; }, own, "本家族须持有本国城市；无城领主可查看全国订单与物流。");
+                Tool("申报本家族城市需求", () => { ActiveTab="贸易与纳贡"; _nationalView="demandcities"; _page=0; _demandTown=null; _nationalItem=null; _partner=null; NationalInput1="多数"; NationalInput2=""; Search="城市 需求"; _flash="按 1申报→2审批→3签约；经营结果见 5、6、7。第一步请先选供应城市。"; }, own, "本家族须持有本国城市；无城领主可查看全国订单与物流。");
                 Tool("实物纳贡说明", () => _flash="实物纳贡：先申报或批复城市间货物需求，再由该批次的供应城市缴付。\n·普通城：只记供应记录，不驱动商行。\n·国家商行城：领袖批准并协商运输后，商行才收货、支付市场附加并按护送合同继续。\n贸易继续发生在供应和需求城市；本页另述做法。", true);
             }
             NationalHint=""; NationalAction="确认"; ContextText="";
