@@ -18,6 +18,7 @@ namespace CityTradeNetwork.Example
                 Console.WriteLine(host.Run(line));
             }
             host.Stop();
+            TaleWorlds.MountAndBlade.Module.Unload();
             return 0;
         }
     }
