@@ -95,6 +95,18 @@ namespace TaleWorlds.CampaignSystem
 
         private void DailyTick()
         {
+            // Villages produce, and their villagers sell what is beyond a few units of each good at the bound town's market.
+            foreach (Settlement village in Settlement.All.Where(s => s.IsVillage && s.Village.VillageType != null && s.Village.VillageState == Village.VillageStates.Normal))
+            {
+                foreach (var production in village.Village.VillageType.Productions) village.ItemRoster.AddToCounts(production.Item1, (int)production.Item2);
+                Town market = village.Village.Bound?.Town; if (market == null) continue;
+                foreach (var e in village.ItemRoster.Where(e => e.Amount > 5))
+                {
+                    int units = Math.Min(e.Amount - 5, market.Gold / market.GetItemPrice(e.EquipmentElement.Item, null, true)), paid = units * market.GetItemPrice(e.EquipmentElement.Item, null, true);
+                    village.ItemRoster.AddToCounts(e.EquipmentElement, -units); market.Settlement.ItemRoster.AddToCounts(e.EquipmentElement, units);
+                    market.ChangeGold(-paid); village.Village.ChangeGold(paid);
+                }
+            }
             foreach (Town town in Town.AllTowns)
             {
                 CampaignEvents.DailyTickTownEvent.Invoke(town);
@@ -102,8 +114,6 @@ namespace TaleWorlds.CampaignSystem
                 town.FoodChange = food; town.FoodStocks = Math.Max(0, town.FoodStocks + food);
                 town.Prosperity = Math.Max(0, town.Prosperity + Models.SettlementProsperityModel.CalculateProsperityChange(town).ResultNumber);
             }
-            foreach (Settlement village in Settlement.All.Where(s => s.IsVillage && s.Village.VillageType != null))
-                foreach (var production in village.Village.VillageType.Productions) village.ItemRoster.AddToCounts(production.Item1, (int)production.Item2);
             foreach (MobileParty party in MobileParty.All.ToList())
             {
                 CampaignEvents.DailyTickPartyEvent.Invoke(party);

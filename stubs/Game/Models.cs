@@ -74,18 +74,17 @@ namespace TaleWorlds.CampaignSystem.GameComponents
 
     public class DefaultSettlementFoodModel : SettlementFoodModel
     {
-        public override int NumberOfProsperityToEatOneFood { get { return 40; } }
+        public override int NumberOfProsperityToEatOneFood { get { return 160; } }
         public override int NumberOfMenOnGarrisonToEatOneFood { get { return 20; } }
-        /// <summary>Bound villages bring food in; the people and the garrison eat it.</summary>
+        /// <summary>The food the people bought at the market today comes in (with what is left in the market, when counted);
+        /// the people and the garrison eat.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override ExplainedNumber CalculateTownFoodStocksChange(Town town, bool includeMarketStocks = true, bool includeDescriptions = false)
         {
-            var result = new ExplainedNumber(0f, includeDescriptions);
-            result.Add(Settlement.All.Where(s => s.IsVillage && s.Village.Bound == town.Settlement && s.Village.VillageState == Village.VillageStates.Normal)
-                .Sum(s => s.Village.VillageType == null ? 0f : s.Village.VillageType.Productions.Where(p => p.Item1.IsFood).Sum(p => p.Item2)));
+            var result = new ExplainedNumber(town.SoldItems.Where(s => s.Category.Properties == ItemCategory.Property.BonusToFoodStores).Sum(s => s.Number), includeDescriptions);
             result.Add(-town.Prosperity / NumberOfProsperityToEatOneFood);
             if (town.GarrisonParty != null) result.Add(-(float)town.GarrisonParty.MemberRoster.TotalManCount / NumberOfMenOnGarrisonToEatOneFood);
-            if (includeMarketStocks) result.Add(Math.Min(10, town.Settlement.ItemRoster.TotalFood / 10));
+            if (includeMarketStocks) result.Add(Math.Min(5, town.Settlement.ItemRoster.TotalFood / 20));
             return result;
         }
     }
@@ -226,7 +225,8 @@ namespace TaleWorlds.CampaignSystem.CampaignBehaviors
         }
     }
 
-    /// <summary>Each day every workshop turns its inputs from the town market into outputs for it; the output's value goes to the owner.</summary>
+    /// <summary>Each day every workshop runs each production up to five times, turning inputs from the town market into outputs
+    /// for it; half the output's value goes to the owner.</summary>
     public class WorkshopsCampaignBehavior : CampaignBehaviorBase
     {
         public override void RegisterEvents() { CampaignEvents.DailyTickTownEvent.AddNonSerializedListener(this, DailyTickTown); }
@@ -237,9 +237,10 @@ namespace TaleWorlds.CampaignSystem.CampaignBehaviors
             var items = MBObjectManager.Instance.GetObjectTypeList<ItemObject>();
             foreach (Workshop workshop in town.Workshops.Where(w => w.WorkshopType != null))
                 foreach (WorkshopType.Production production in workshop.WorkshopType.Productions)
+                    for (int run = 0; run < 5; run++)
                 {
                     var inputs = production.Inputs.Select(i => Tuple.Create(items.Where(x => x.ItemCategory == i.Item1).FirstOrDefault(x => town.Settlement.ItemRoster.GetItemNumber(x) >= i.Item2), i.Item2)).ToList();
-                    if (inputs.Any(i => i.Item1 == null)) continue;
+                    if (inputs.Any(i => i.Item1 == null)) break;
                     foreach (var input in inputs) town.Settlement.ItemRoster.AddToCounts(input.Item1, -input.Item2);
                     foreach (var output in production.Outputs)
                     {
