@@ -44,10 +44,10 @@ namespace CityTradeNetwork.Tests
             ItemObject beer = MBObjectManager.Instance.GetObject<ItemObject>("beer");
             Settlement.Find("town_dawn").ItemRoster.AddToCounts(beer, 100);
             Run("days 2");
-            Depot depot = Trade.State.FindDepot("city:town_dawn");
-            LedgerEntry intake = Trade.State.Ledger.Single(e => e.Kind == "工坊收货");
-            Assert.Equal(depot.Id, intake.DepotId);
-            Assert.Equal("beer", intake.ItemId);
+            // Only the player's brewery has an owner, so all intake is its beer, into the town's depot.
+            var intake = Trade.State.Ledger.Where(e => e.Kind == "工坊收货").ToList();
+            Assert.NotEmpty(intake);
+            Assert.All(intake, e => Assert.Equal(("city:town_dawn", "beer"), (e.DepotId, e.ItemId)));
         }
 
         [Fact]
@@ -68,11 +68,12 @@ namespace CityTradeNetwork.Tests
         public void SwitchingTheModOffBringsOpenTripsHomeToSettle()
         {
             Run("days 1");
+            int open = Trade.State.Shipments.Count(s => !s.Closed);
             Settings off = Trade.Config.Copy(); off.Enabled = false;
             Trade.ApplyConfiguration(off);
             Run("days 3");
             Assert.All(Trade.State.Shipments, s => Assert.Equal("已结算", s.Status));
-            Assert.Equal(4, Entries("订单结算"));
+            Assert.Equal(open, Entries("订单结算"));
             Assert.Equal(0, Entries("采购"));
         }
 

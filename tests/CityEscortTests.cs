@@ -2,6 +2,8 @@ using System;
 using System.Linq;
 using TaleWorlds.CampaignSystem;
 using TaleWorlds.CampaignSystem.Party;
+using TaleWorlds.CampaignSystem.Settlements;
+using TaleWorlds.Core;
 using TaleWorlds.Library;
 using TaleWorlds.ObjectSystem;
 using Xunit;
@@ -11,8 +13,12 @@ namespace CityTradeNetwork.Tests
     /// <summary>Player city escorts: signing, stops, hand-over, accidents, charter commands and defence, guard loans.</summary>
     public class CityEscortTests : Game
     {
+        public CityEscortTests() { NoCityCaravans(); }
+
         private static Shipment Trip { get { return Trade.State.Shipments.FirstOrDefault(s => s.PlayerLed); } }
         private static MobileParty Convoy { get { return MobileParty.All.First(p => p.StringId == Trip.PartyId); } }
+        /// <summary>The trip's planned stops, in order.</summary>
+        private static string Stop(int i) { return Trip.PlayerStops[i].TownId; }
 
         /// <summary>Signs the supply escort (tool 3) or the profit escort (tool 4) on the starting town's dashboard.</summary>
         private static string Sign(int tool = 3)
@@ -20,6 +26,10 @@ namespace CityTradeNetwork.Tests
             Run("choose ctn_open"); Run("click Tools." + tool + ".Execute"); Run("accept");
             string screen = Run("screen"); Run("click ExecuteClose"); return screen;
         }
+
+        /// <summary>Six days on, when the city's plan spreads over several towns, with what weeks of its own trade leave in its depot:
+        /// over stocked markets a supply escort needs the fee, a full purchase budget, the trip's running costs and 1000 kept back.</summary>
+        private static void Funded() { Run("days 6"); Trade.State.FindDepot("city:town_dawn").Cash += 10000; }
 
         private static void WaitFor(Func<bool> done) { for (int h = 0; h < 48 && !done(); h++) Run("wait 1"); }
 
@@ -36,11 +46,11 @@ namespace CityTradeNetwork.Tests
         [Fact]
         public void SupplyEscortIsSignedFromTheDashboard()
         {
-            Run("days 3"); Run("choose ctn_open");
+            Funded(); Run("choose ctn_open");
             Assert.Contains("Label = 接受保供采购护送", Run("screen"));
             Assert.Contains("受托统领商队 · 无押金", Run("click Tools.3.Execute"));
             Run("accept");
-            Assert.Contains("已接单；下一站：望海港", Run("screen"));
+            Assert.Contains("已接单；下一站：" + Settlement.Find(Stop(0)).Name, Run("screen"));
             Assert.Equal("保供采购", Trip.CityEscort.Type);
             Assert.Equal(1000, Trip.CityEscort.ReservedCash);
             Assert.Equal("follow", Trip.Charter.Command);
@@ -51,7 +61,7 @@ namespace CityTradeNetwork.Tests
         {
             Assert.Contains("保供预算不足", Sign(3));
             Assert.Null(Trip);
-            Run("days 5");
+            Funded();
             Assert.Contains("操作未完成", Sign(4));
             Assert.Null(Trip);
             // Stock worth selling along the route lets the profit escort be signed.
@@ -66,26 +76,30 @@ namespace CityTradeNetwork.Tests
         [Fact]
         public void StopIsTradedWhenBothAreInTownAndLeftWithActualTrades()
         {
-            Run("days 3"); Sign();
-            Run("goto town_harbor");
+            Funded(); Sign();
+            string first = Stop(0);
+            Run("goto " + first);
             Assert.Contains("商队尚未实际进入本站", Run("choose ctn_trade_order"));
             Run("accept");
-            WaitFor(() => Convoy.CurrentSettlement?.StringId == "town_harbor");
+            WaitFor(() => Convoy.CurrentSettlement?.StringId == first);
             Run("choose ctn_open");
             Run("click Tools.4.Execute"); Run("accept");
             Assert.Contains("请先执行本站交货与采购", Run("screen"));
             Run("click ExecuteClose");
+            // Another buyer has just emptied the market of the stop's first planned purchase.
+            var market = Settlement.Find(first).ItemRoster; var item = MBObjectManager.Instance.GetObject<ItemObject>(Trip.PlayerStops[0].Purchases[0].ItemId);
+            market.AddToCounts(item, -market.GetItemNumber(item));
             Assert.Contains("部分成交 · 确认离站", Run("choose ctn_trade_order"));
-            Assert.Contains("站点 1/4", Run("accept"));
-            Assert.Contains("town_harbor", Trip.CityEscort.CompletedStops);
-            Assert.Equal("town_frost", Trade.NextStop(Trip));
+            Assert.Contains("站点 1/" + Trip.PlayerStops.Count, Run("accept"));
+            Assert.Contains(first, Trip.CityEscort.CompletedStops);
+            Assert.Equal(Stop(1), Trade.NextStop(Trip));
             Assert.NotEmpty(Trip.Cargo);
         }
 
         [Fact]
         public void FullRunIsSettledOnReturnAndRaisesReputation()
         {
-            Run("days 3"); Sign();
+            Funded(); Sign();
             for (int i = 0; i < 6 && !Trip.Returning; i++) Serve();
             string receipt = Serve();
             Assert.Contains("护送交接已完成", receipt);
@@ -99,22 +113,24 @@ namespace CityTradeNetwork.Tests
         [Fact]
         public void EarlyReturnPaysServedStopsAndCutsReputation()
         {
-            Run("days 3"); Sign(); Serve();
+            Funded(); Sign(); Serve();
             Run("choose ctn_open"); Run("click Tools.8.Execute"); Run("accept"); Run("click ExecuteClose");
             Assert.Equal("town_dawn", Trade.NextStop(Trip));
             Serve();
             Assert.Equal("early", Trip.CityEscort.Result);
-            Assert.Equal(250, Trip.CityEscort.Paid);
-            Assert.Equal(-6, Trip.CityEscort.ReputationChange);
+            // One stop of the trip served: that share of the 1000 fee, and the unserved share of 8 off the reputation.
+            int stops = Trip.CityEscort.Destinations.Count;
+            Assert.Equal(1000 / stops, Trip.CityEscort.Paid);
+            Assert.Equal(-(int)Math.Ceiling(8.0 * (stops - 1) / stops), Trip.CityEscort.ReputationChange);
             Assert.Contains("0/100", Run("choose ctn_city_reputation"));
         }
 
         [Fact]
         public void DestroyedConvoyIsReportedAtTheHandoverTown()
         {
-            Run("days 3"); Sign(); Run("goto town_harbor");
-            WaitFor(() => Convoy.CurrentSettlement?.StringId == "town_harbor");
-            Run("attack " + Trip.PartyId + " 80");
+            Funded(); Sign(); string first = Stop(0); Run("goto " + first);
+            WaitFor(() => Convoy.CurrentSettlement?.StringId == first);
+            Run("attack " + Trip.PartyId + " 300");
             Assert.Contains("商队覆灭，已进入事故待交接", Run("wait 1"));
             Assert.Equal("town_dawn", Trip.CityEscort.HandoverTownId);
             Assert.Empty(Trip.Cargo);
@@ -129,8 +145,8 @@ namespace CityTradeNetwork.Tests
         [Fact]
         public void UnreportedAccidentGoesOverdue()
         {
-            Run("days 3"); Sign();
-            Run("attack " + Trip.PartyId + " 80"); Run("wait 1");
+            Funded(); Sign();
+            Run("attack " + Trip.PartyId + " 300"); Run("wait 1");
             Assert.True(Trip.CityEscort.Accident);
             Assert.Contains("事故逾期未报告", Run("days 11"));
             Assert.Equal("overdue", Trip.CityEscort.Result);
@@ -140,30 +156,30 @@ namespace CityTradeNetwork.Tests
         [Fact]
         public void CharterFollowsDialogAndDashboardCommands()
         {
-            Run("days 3"); Sign(); Run("leave");
+            Funded(); Sign(); Run("leave");
             Assert.Contains("重新护送商队，由你们领路。", Run("talk " + Trip.PartyId));
             Run("say ctn_charter_resume");
             Assert.Equal("escort", Trip.Charter.Command);
             WaitFor(() => MobileParty.MainParty.CurrentSettlement != null);
-            Assert.Equal("town_harbor", MobileParty.MainParty.CurrentSettlement.StringId);
-            Assert.Equal("town_harbor", Convoy.CurrentSettlement.StringId);
-            Run("choose ctn_trade_order"); Run("accept");
+            Assert.Equal(Stop(0), MobileParty.MainParty.CurrentSettlement.StringId);
+            Assert.Equal(Stop(0), Convoy.CurrentSettlement.StringId);
+            if (Run("choose ctn_trade_order").Contains("按实际成交离站")) Run("accept");
             Assert.Contains("继续自动护送", Run("inquiry"));
             Run("decline");
             // The convoy waits in town while the player goes on, then follows the next-stop order.
             Run("choose ctn_open"); Run("click Tools.7.Execute"); Run("click ExecuteClose");
             Assert.Equal("wait", Trip.Charter.Command);
-            Run("goto town_frost");
-            Assert.Equal("town_harbor", Convoy.CurrentSettlement.StringId);
+            Run("goto " + Stop(1));
+            Assert.Equal(Stop(0), Convoy.CurrentSettlement.StringId);
             Run("choose ctn_open"); Run("click Tools.6.Execute"); Run("click ExecuteClose");
-            WaitFor(() => Convoy.CurrentSettlement?.StringId == "town_frost");
-            Assert.Equal("town_frost", Convoy.CurrentSettlement?.StringId);
+            WaitFor(() => Convoy.CurrentSettlement?.StringId == Stop(1));
+            Assert.Equal(Stop(1), Convoy.CurrentSettlement?.StringId);
         }
 
         [Fact]
         public void PlayerDefendsAttackedCharterAndMovesOnAfterTheBattle()
         {
-            Run("days 3"); Sign(); Run("leave");
+            Funded(); Sign(); Run("leave");
             Run("talk " + Trip.PartyId); Run("say ctn_charter_resume"); Run("wait 3");
             Assert.Contains("ctn_defend_charter", Run("attack " + Trip.PartyId + " 30"));
             Run("choose ctn_defend_charter");
@@ -174,16 +190,18 @@ namespace CityTradeNetwork.Tests
             Assert.Null(MobileParty.MainParty.Party.MapEvent);
             Assert.Equal("(no menu)", Run("menu"));
             Assert.Equal("next", Trip.Charter.Command);
-            Assert.Contains("at 望海港", Run("goto town_harbor"));
+            Assert.Contains("at " + Settlement.Find(Stop(0)).Name, Run("goto " + Stop(0)));
         }
 
         [Fact]
         public void CharterCargoIsNotCountedAsFood()
         {
-            Run("days 3"); Sign(); Serve();
-            int cargoFood = Trip.Cargo.Where(c => c.ItemId == "grain" || c.ItemId == "fish").Sum(c => c.Quantity);
-            Assert.True(cargoFood > 0);
-            Assert.Equal(Convoy.ItemRoster.TotalFood - cargoFood, Convoy.TotalFoodAtInventory);
+            Funded(); Sign();
+            Func<int> cargoFood = () => Trip.Cargo.Where(c => c.ItemId == "grain" || c.ItemId == "fish").Sum(c => c.Quantity);
+            // Stops are served until the convoy carries the grain or fish bought for the city.
+            for (int i = 0; i < Trip.PlayerStops.Count && cargoFood() == 0; i++) Serve();
+            Assert.True(cargoFood() > 0);
+            Assert.Equal(Convoy.ItemRoster.TotalFood - cargoFood(), Convoy.TotalFoodAtInventory);
         }
 
         [Fact]

@@ -26,6 +26,9 @@ namespace CityTradeNetwork.Tests
         /// <summary>Settings are kept for the whole process, so each test leaves the defaults behind.</summary>
         public void Dispose() { ModConfiguration.Store.TrySave(new Settings(), out _); Host.Stop(); }
 
+        /// <summary>The cities recruit no caravan of their own: their operating funds stay in their depots, and no city buyers
+        /// compete in the markets the player's tasks trade in.</summary>
+        protected static void NoCityCaravans() { Settings s = Trade.Config.Copy(); s.MaxAiCaravansPerCity = 0; Trade.ApplyConfiguration(s); }
         protected static TradeBehavior Trade { get { return TradeBehavior.Instance; } }
         protected static string Run(string line) { return Host.Run(line); }
         protected static string LastMessage { get { return InformationManager.Messages.LastOrDefault(); } }

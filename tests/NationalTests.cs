@@ -9,6 +9,8 @@ namespace CityTradeNetwork.Tests
     /// <summary>The national trade house: kingdom screen dashboard, demands, settings, logistics, escorts, exceptions.</summary>
     public class NationalTests : Game
     {
+        public NationalTests() { NoCityCaravans(); }
+
         private static NationalOrder Order { get { return Trade.State.NationalOrders.Single(); } }
         private static NationalHouse House(string kingdom) { return Trade.State.Houses.Single(h => h.KingdomId == kingdom); }
 
@@ -119,7 +121,8 @@ namespace CityTradeNetwork.Tests
         [Fact]
         public void ConvoyWaitsForGarrisonAndSupplyForSurplus()
         {
-            Run("days 1"); FileGrainDemand(200); Run("click Rows.0.ExecutePrimary"); CloseHouse();
+            // By the third day the north's towns have eaten the grain their markets started with.
+            Run("days 3"); FileGrainDemand(200); Run("click Rows.0.ExecutePrimary"); CloseHouse();
             Run("wait 1");
             Assert.False(Order.Approved);
             Assert.Contains("没有可供货的乙国城市份额", Order.Status);

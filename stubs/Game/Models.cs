@@ -74,7 +74,7 @@ namespace TaleWorlds.CampaignSystem.GameComponents
 
     public class DefaultSettlementFoodModel : SettlementFoodModel
     {
-        public override int NumberOfProsperityToEatOneFood { get { return 160; } }
+        public override int NumberOfProsperityToEatOneFood { get { return 200; } }
         public override int NumberOfMenOnGarrisonToEatOneFood { get { return 20; } }
         /// <summary>The food the people bought at the market today comes in (with what is left in the market, when counted);
         /// the people and the garrison eat.</summary>
@@ -128,7 +128,8 @@ namespace TaleWorlds.CampaignSystem.GameComponents
 
 namespace TaleWorlds.CampaignSystem.CampaignBehaviors
 {
-    /// <summary>Each day a town's people buy from its market: the units each category's demand asks for, paid into the town's gold.</summary>
+    /// <summary>Each day a town's people buy from its market the units each category's demand asks for, as far as the category's
+    /// budget goes at the market's price (always at least one unit when there is any); what they pay goes into the town's gold.</summary>
     public class ItemConsumptionBehavior : CampaignBehaviorBase
     {
         public override void RegisterEvents() { CampaignEvents.DailyTickTownEvent.AddNonSerializedListener(this, DailyTickTown); }
@@ -150,7 +151,7 @@ namespace TaleWorlds.CampaignSystem.CampaignBehaviors
             foreach (var pair in categoryDemand)
             {
                 float budget = model.CalculateDailySettlementBudgetForItemCategory(town, pair.Value, pair.Key); int sold = 0;
-                while (budget > 0)
+                while (budget > 0 && sold < pair.Value)
                 {
                     ItemObject item = town.Settlement.ItemRoster.Where(e => e.EquipmentElement.Item.ItemCategory == pair.Key).Select(e => e.EquipmentElement.Item).OrderBy(i => i.Value).FirstOrDefault();
                     if (item == null) break;
