@@ -7,6 +7,7 @@ using Newtonsoft.Json.Linq;
 using TaleWorlds.CampaignSystem;
 using TaleWorlds.CampaignSystem.GameComponents;
 using TaleWorlds.CampaignSystem.Party;
+using TaleWorlds.CampaignSystem.Roster;
 using Xunit;
 
 namespace CityTradeNetwork.Tests
@@ -25,6 +26,9 @@ namespace CityTradeNetwork.Tests
         [Fact]
         public void ModuleStartRegistersAdaptersAndPlayerProtection()
         {
+            Assert.True(Trade.SessionReady);
+            Assert.Contains("CityTradeNetwork.v1", Harmony.GetPatchInfo(AccessTools.Method(typeof(TroopRoster), "AddToCounts")).Owners);
+            Assert.Contains("ctn_open", Run("menu"));
             Assert.NotNull(GlobalSettingsRegistry.Find("CityTradeNetwork.Management.v1"));
             Assert.Contains("ExecuteNationalTrade", Run("kingdom"));
             Assert.Contains("CityTradeNetwork.playerProtection", Harmony.GetPatchInfo(AccessTools.Method(typeof(DefaultPartyWageModel), "GetTotalWage")).Owners);
