@@ -83,7 +83,6 @@ namespace TaleWorlds.CampaignSystem.Actions
         public enum ChangeOwnerOfSettlementDetail { Default, BySiege, ByBarter, ByRevolt, ByGift, ByKingDecision, ByLeaveFaction, ByClanDestruction }
 
         public static void ApplyByDefault(Hero hero, Settlement settlement) { Apply(settlement, hero, null, ChangeOwnerOfSettlementDetail.Default); }
-        public static void ApplyBySiege(Hero newOwner, Hero capturerHero, Settlement settlement) { Apply(settlement, newOwner, capturerHero, ChangeOwnerOfSettlementDetail.BySiege); }
 
         private static void Apply(Settlement settlement, Hero newOwner, Hero capturer, ChangeOwnerOfSettlementDetail detail)
         {

@@ -69,10 +69,9 @@ namespace TaleWorlds.CampaignSystem
         private float _factor;
         public float BaseNumber { get; private set; }
         public float ResultNumber { get { return BaseNumber * (1f + _factor); } }
-        public readonly List<string> Lines;
-        public ExplainedNumber(float baseNumber = 0f, bool includeDescriptions = false, TextObject baseText = null) { BaseNumber = baseNumber; _factor = 0f; Lines = new List<string>(); }
-        public void Add(float value, TextObject description = null, TextObject variable = null) { BaseNumber += value; Lines?.Add(description + " " + value); }
-        public void AddFactor(float value, TextObject description = null) { _factor += value; Lines?.Add(description + " x" + value); }
+        public ExplainedNumber(float baseNumber = 0f, bool includeDescriptions = false, TextObject baseText = null) { BaseNumber = baseNumber; _factor = 0f; }
+        public void Add(float value, TextObject description = null, TextObject variable = null) { BaseNumber += value; }
+        public void AddFactor(float value, TextObject description = null) { _factor += value; }
     }
 
     /// <summary>A listener list, raised by the campaign's host loop.</summary>

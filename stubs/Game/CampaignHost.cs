@@ -102,7 +102,7 @@ namespace TaleWorlds.CampaignSystem
                 Town market = village.Village.Bound?.Town; if (market == null) continue;
                 foreach (var e in village.ItemRoster.Where(e => e.Amount > 5))
                 {
-                    int units = Math.Min(e.Amount - 5, market.Gold / market.GetItemPrice(e.EquipmentElement.Item, null, true)), paid = units * market.GetItemPrice(e.EquipmentElement.Item, null, true);
+                    int price = market.GetItemPrice(e.EquipmentElement.Item, null, true), units = Math.Min(e.Amount - 5, market.Gold / price), paid = units * price;
                     village.ItemRoster.AddToCounts(e.EquipmentElement, -units); market.Settlement.ItemRoster.AddToCounts(e.EquipmentElement, units);
                     market.ChangeGold(-paid); village.Village.ChangeGold(paid);
                 }

@@ -47,7 +47,6 @@ namespace TaleWorlds.Library
         public float X { get { return x; } }
         public float Y { get { return y; } }
         public float Length { get { return (float)Math.Sqrt(x * x + y * y); } }
-        public float Distance(Vec2 v) { return (this - v).Length; }
         public static Vec2 operator -(Vec2 a, Vec2 b) { return new Vec2(a.x - b.x, a.y - b.y); }
         public static Vec2 operator +(Vec2 a, Vec2 b) { return new Vec2(a.x + b.x, a.y + b.y); }
         public static Vec2 operator *(Vec2 a, float f) { return new Vec2(a.x * f, a.y * f); }
@@ -198,7 +197,6 @@ namespace TaleWorlds.Core
         public static Random Random = new Random(1);
         /// <summary>A number from min up to, not including, max.</summary>
         public static int RandomInt(int min, int max) { return max <= min ? min : Random.Next(min, max); }
-        public static float RandomFloat { get { return (float)Random.NextDouble(); } }
     }
 
     public class GameState { }

@@ -34,12 +34,5 @@ namespace TaleWorlds.Library
         }
     }
 
-    public class MBBindingList<T> : Collection<T>
-    {
-        public event Action Changed;
-        protected override void InsertItem(int index, T item) { base.InsertItem(index, item); Changed?.Invoke(); }
-        protected override void RemoveItem(int index) { base.RemoveItem(index); Changed?.Invoke(); }
-        protected override void SetItem(int index, T item) { base.SetItem(index, item); Changed?.Invoke(); }
-        protected override void ClearItems() { base.ClearItems(); Changed?.Invoke(); }
-    }
+    public class MBBindingList<T> : Collection<T> { }
 }
