@@ -139,7 +139,11 @@ namespace CityTradeNetwork.Tests
             // After the caravan's first purchases the report counts what they and its wages cost.
             Run("click ExecuteClose"); Run("days 5"); Run("choose ctn_open"); Run("click Tabs.3.Execute");
             string report = Run("click Tools.0.Execute");
-            Assert.Contains("交易汇总\n建队费用：10,000 第纳尔", report);
+            Assert.Contains("\n建队费用：10,000 第纳尔；损益 -10,000", report);
+            // Income counts the depot's local supply to its own town as well as sales elsewhere.
+            var ledger = Trade.State.Ledger.Where(e => e.DepotId == Dawn.Id && e.Quarter == TradeBehavior.Quarter).ToList();
+            Assert.Contains(ledger, e => e.Kind == "本地供货");
+            Assert.Contains("销售收入  " + ledger.Where(e => e.Kind == "销售" || e.Kind == "本地供货" || e.Kind == "本地销售").Sum(e => e.Amount).ToString("N0") + " 第纳尔", report);
             Assert.DoesNotContain("采购支出  0 第纳尔", report);
             Assert.DoesNotContain("运营支出  0 第纳尔", report);
             Assert.Contains("ContextText = 1083 年 冬季 · 已实现损益 0 第纳尔", Run("click Tools.1.Execute"));

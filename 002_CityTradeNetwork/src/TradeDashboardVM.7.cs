@@ -211,15 +211,15 @@ namespace CityTradeNetwork
                 return;
             }
             IEnumerable<LedgerEntry> entries = FilteredLedger();
-            List<LedgerEntry> list = entries.OrderBy(x => x.Hour).ToList();
+            List<LedgerEntry> list = entries.OrderBy(ArrivalOrder).ToList();
             ReportTitle = _b.PlaceName(_depot.TownId) + " · " + QuarterName(_quarter) + "贸易报告";
             StringBuilder r = new StringBuilder();
             r.AppendLine("本季摘要");
-            // Sales and purchases are summed from Amount while operating costs are summed from
-            // Cost.
-            r.AppendLine("销售收入  " + Number(list.Where(e => e.Kind == "销售").Sum(e => e.Amount)) + " 第纳尔");
-            r.AppendLine("采购支出  " + Number(list.Where(e => e.Kind == "采购").Sum(e => e.Amount)) + " 第纳尔");
-            r.AppendLine("运营支出  " + Number(list.Where(e => e.Kind == "运输开支").Sum(e => e.Cost)) + " 第纳尔");
+            // Income (sales and local supply) and purchases (with workshop intake) are summed from
+            // Amount while operating costs are summed from Cost.
+            r.AppendLine("销售收入  " + Number(list.Where(IncomeLine).Sum(IncomeAmount)) + " 第纳尔");
+            r.AppendLine("采购支出  " + Number(list.Where(CurrentSupply).Sum(CurrentSupplyAmount)) + " 第纳尔");
+            r.AppendLine("运营支出  " + Number(list.Where(CurrentLoss).Sum(CurrentLossCost)) + " 第纳尔");
             long loss = list.Where(StoredLoss).Sum(StoredLossCost);
             // The loss line is printed only when losses are positive.
             if (loss > 0) r.AppendLine("资金与货物损失  " + Number(loss) + " 第纳尔");
@@ -228,7 +228,7 @@ namespace CityTradeNetwork
             // The latest snapshot for this depot and quarter is used; live figures are a fallback
             // only for the current quarter, so an earlier quarter without a snapshot gets no asset
             // line.
-            QuarterSnapshot closing = _b.State.Snapshots.LastOrDefault(x => x.DepotId == _depot.Id && x.Quarter == _quarter);
+            QuarterSnapshot closing = _b.State.Snapshots.LastOrDefault(CurrentSnapshot);
             if (closing != null)
                 r.AppendLine("季末资产：资金 " + Number(closing.Cash) + "；库存成本 " + Number(closing.Stock) + "；在途货物 " + Number(closing.TransitStock) + "；在途资金 " + Number(closing.TransitCash) + "。");
             else if (_quarter == TradeBehavior.Quarter)
@@ -236,8 +236,8 @@ namespace CityTradeNetwork
             r.AppendLine();
             r.AppendLine("交易汇总");
             // Rows group by kind and item; kinds without an item print no item name or quantity.
-            foreach (var g in list.Where(QuarterReportEntry).GroupBy(e => new { e.Kind, e.ItemId }))
-                r.AppendLine(g.Key.Kind + (string.IsNullOrEmpty(g.Key.ItemId) ? "" : " · " + _b.ItemName(g.Key.ItemId) + " ×" + g.Sum(x => x.Quantity)) + "：" + Number(g.Sum(x => x.Amount)) + " 第纳尔；损益 " + Number(g.Sum(x => x.Profit)));
+            foreach (var g in list.Where(QuarterReportEntry).GroupBy(KindItem))
+                r.AppendLine(g.Key.Kind + (string.IsNullOrEmpty(g.Key.ItemId) ? "" : " · " + _b.ItemName(g.Key.ItemId) + " ×" + g.Sum(Quantity)) + "：" + Number(g.Sum(Amount)) + " 第纳尔；损益 " + Number(g.Sum(ProfitValue)));
             r.AppendLine();
             r.AppendLine("内部调拨和托管不列入交易清单；完整原始记录可导出 CSV。");
             // Quarters up to PrunedThroughQuarter may have had records moved into archive files.
