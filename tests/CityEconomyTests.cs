@@ -35,6 +35,7 @@ namespace CityTradeNetwork.Tests
             Assert.Equal(5, Entries("建队费用"));
             Assert.True(Settlement.Find("town_harbor").Town.Gold < treasury);
             Assert.Contains(Trade.State.Shipments, s => s.DepotId == "city:town_harbor" && !s.Closed && s.Cash > 0);
+            // The game names a caravan after its owner; the map shows the name the mod gives it.
             Assert.Contains("望海港商队", Run("parties"));
         }
 

@@ -173,6 +173,7 @@ namespace CityTradeNetwork.Tests
             Run("accept");
             Assert.Contains("* 国家护送合同已签署", Run("pick 0"));
             LogisticsTrip convoy = Trade.State.Logistics.Single(t => t.Task == "国家运输");
+            Assert.Contains(convoy.PartyId + " 北境王国运输队", Run("parties"));
             Thread.Sleep(150); Run("wait 3");
             Assert.Null(MobileParty.MainParty.CurrentSettlement);
             Thread.Sleep(150);

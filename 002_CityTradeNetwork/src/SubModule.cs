@@ -1,8 +1,10 @@
 using HarmonyLib;
 using TaleWorlds.CampaignSystem;
 using TaleWorlds.CampaignSystem.CampaignBehaviors;
+using TaleWorlds.CampaignSystem.Party;
 using TaleWorlds.CampaignSystem.Settlements.Workshops;
 using TaleWorlds.Core;
+using TaleWorlds.Localization;
 using TaleWorlds.MountAndBlade;
 
 namespace CityTradeNetwork
@@ -34,7 +36,7 @@ namespace CityTradeNetwork
 
         public override void OnGameEnd(Game game) { TradeDashboardScreen.Shutdown(); }
 
-        protected override void OnSubModuleUnloaded() { OptionalMcm.Unregister(); OptionalWorkshopUi.Unregister(); _harmony?.UnpatchAll(_harmony.Id); }
+        protected override void OnSubModuleUnloaded() { OptionalMcm.Unregister(); OptionalWorkshopUi.Unregister(); _harmony?.UnpatchAll(_harmony.Id); PlayerProtectionCompatibility.Unload(); }
     }
 
     /// <summary>A workshop's daily output reaches the town's depot as the game produces it.</summary>
@@ -42,5 +44,12 @@ namespace CityTradeNetwork
     internal static class WorkshopOutputPatch
     {
         private static void Postfix(EquipmentElement outputItem, Workshop workshop, int count) { for (int i = 0; i < count; i++) PatchSafe.Run("workshop-output", () => TradeBehavior.Instance?.OnWorkshopOutput(outputItem, workshop)); }
+    }
+
+    /// <summary>The map shows the name the mod gives the caravans, charters and convoys it runs.</summary>
+    [HarmonyPatch(typeof(MobileParty), "Name", MethodType.Getter)]
+    internal static class TradePartyNamePatch
+    {
+        private static void Postfix(MobileParty __instance, ref TextObject __result) { TextObject name = null; PatchSafe.Run("party-name", () => name = TradeBehavior.Instance?.TradePartyName(__instance)); if (name != null) __result = name; }
     }
 }

@@ -18,7 +18,7 @@ namespace CityTradeNetwork
         {
             var result = new MixedCityData { Id = city.StringId, Name = city.Name.ToString() };
             var cells = new CityAllocations { Owner = this, City = city };
-            // Only on-sale orders awaiting pickup are listed, earliest deadline first. Orders with
+            // Only this kingdom's open, unrecalled orders as seller are listed, earliest deadline first. Orders with
             // Deadline <= 0 have no deadline and therefore sort ahead of dated ones.
             foreach (var order in _b.State.NationalOrders.Where(ActiveLogistics).OrderBy(OrderDeadline))
             {

@@ -79,7 +79,6 @@ namespace TaleWorlds.CampaignSystem
     {
         protected readonly List<KeyValuePair<object, TAction>> Listeners = new List<KeyValuePair<object, TAction>>();
         public void AddNonSerializedListener(object owner, TAction action) { Listeners.Add(new KeyValuePair<object, TAction>(owner, action)); }
-        public void ClearListeners(object owner) { Listeners.RemoveAll(l => l.Key == owner); }
         protected IEnumerable<TAction> Snapshot() { return Listeners.Select(l => l.Value).ToList(); }
     }
     public sealed class MbEvent : MbEventBase<Action> { public void Invoke() { foreach (var a in Snapshot()) a(); } }
@@ -247,11 +246,9 @@ namespace TaleWorlds.CampaignSystem
         public JournalLog AddLog(TextObject text, bool hideInformation = false) { var log = new JournalLog(CampaignTime.Now, text); JournalEntries.Add(log); return log; }
         public void RemoveLog(JournalLog log) { JournalEntries.Remove(log); }
         public bool IsTracked(object target) { return _tracked.Contains(target); }
-        public void AddTrackedObject(object target) { if (!_tracked.Contains(target)) _tracked.Add(target); }
         public void RemoveTrackedObject(object target) { _tracked.Remove(target); }
         public void CompleteQuestWithSuccess() { IsOngoing = false; }
         public void CompleteQuestWithFail(TextObject text = null) { if (text != null) AddLog(text); IsOngoing = false; }
-        public void CompleteQuestWithCancel(TextObject text = null) { if (text != null) AddLog(text); IsOngoing = false; OnCanceled(); }
     }
 
     public sealed class JournalLog

@@ -113,7 +113,6 @@ namespace TaleWorlds.Library
         public static void ShowInquiry(InquiryData data, bool pauseGameActiveState = false, bool prioritize = false) { Inquiries.Add(data); }
         public static void ShowTextInquiry(TextInquiryData data, bool pauseGameActiveState = false, bool prioritize = false) { Inquiries.Add(data); }
         public static bool IsAnyInquiryActive() { return Inquiries.Count > 0; }
-        public static void HideInquiry() { if (Inquiries.Count > 0) Inquiries.RemoveAt(0); }
     }
 }
 
@@ -180,11 +179,10 @@ namespace TaleWorlds.Core
     {
         public string TitleText, DescriptionText, AffirmativeText, NegativeText;
         public List<InquiryElement> InquiryElements;
-        public bool IsExitShown;
         public int MinSelectableOptionCount, MaxSelectableOptionCount;
         public Action<List<InquiryElement>> AffirmativeAction, NegativeAction;
         public MultiSelectionInquiryData(string titleText, string descriptionText, List<InquiryElement> inquiryElements, bool isExitShown, int minSelectableOptionCount, int maxSelectableOptionCount, string affirmativeText, string negativeText, Action<List<InquiryElement>> affirmativeAction, Action<List<InquiryElement>> negativeAction, string soundEventPath = "", bool isSeachAvailable = false)
-        { TitleText = titleText; DescriptionText = descriptionText; InquiryElements = inquiryElements; IsExitShown = isExitShown; MinSelectableOptionCount = minSelectableOptionCount; MaxSelectableOptionCount = maxSelectableOptionCount; AffirmativeText = affirmativeText; NegativeText = negativeText; AffirmativeAction = affirmativeAction; NegativeAction = negativeAction; }
+        { TitleText = titleText; DescriptionText = descriptionText; InquiryElements = inquiryElements; MinSelectableOptionCount = minSelectableOptionCount; MaxSelectableOptionCount = maxSelectableOptionCount; AffirmativeText = affirmativeText; NegativeText = negativeText; AffirmativeAction = affirmativeAction; NegativeAction = negativeAction; }
     }
 
     public static class MBInformationManager
@@ -203,8 +201,7 @@ namespace TaleWorlds.Core
 
     public static class SoundEvent
     {
-        public static readonly List<string> Played = new List<string>();
-        public static void PlaySound2D(string soundEventPath) { Played.Add(soundEventPath); }
+        public static void PlaySound2D(string soundEventPath) { }
     }
 
     public sealed class GameStateManager

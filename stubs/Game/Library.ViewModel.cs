@@ -15,7 +15,6 @@ namespace TaleWorlds.Library
         public event PropertyChangedEventHandler PropertyChanged;
         public void OnPropertyChanged([CallerMemberName] string propertyName = null) { PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName)); }
         public void OnPropertyChangedWithValue<T>(T value, [CallerMemberName] string propertyName = null) { OnPropertyChanged(propertyName); }
-        public virtual void RefreshValues() { }
         public virtual void OnFinalize() { }
 
         /// <summary>A command bound in a movie: a public method of the view model (extenders may add more).</summary>

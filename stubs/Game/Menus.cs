@@ -14,7 +14,6 @@ namespace TaleWorlds.CampaignSystem.GameMenus
     {
         public GameMenuOption.LeaveType optionLeaveType;
         public bool IsEnabled = true;
-        public string Tooltip;
     }
 
     public sealed class GameMenuOption
@@ -24,12 +23,11 @@ namespace TaleWorlds.CampaignSystem.GameMenus
         public delegate void OnConsequenceDelegate(MenuCallbackArgs args);
         public string Id { get; }
         public string Text { get; }
-        public bool IsLeave { get; }
         public int Index { get; }
         public OnConditionDelegate Condition { get; }
         public OnConsequenceDelegate Consequence { get; }
         public GameMenuOption(string id, string text, OnConditionDelegate condition, OnConsequenceDelegate consequence, bool isLeave, int index)
-        { Id = id; Text = text; Condition = condition; Consequence = consequence; IsLeave = isLeave; Index = index; }
+        { Id = id; Text = text; Condition = condition; Consequence = consequence; Index = index; }
     }
 
     /// <summary>The menus and their options; the host shows the active menu and runs the option it picks.</summary>

@@ -55,7 +55,8 @@ namespace TaleWorlds.CampaignSystem.Party
         public enum NavigationType { None, Default, Naval, All }
         private static readonly List<MobileParty> AllParties = new List<MobileParty>();
 
-        public TextObject Name { get; set; }
+        private TextObject _name;
+        public TextObject Name { [MethodImpl(MethodImplOptions.NoInlining)] get { return _name; } set { _name = value; } }
         public PartyBase Party { get; }
         public TroopRoster MemberRoster { get; }
         public TroopRoster PrisonRoster { get; } = new TroopRoster();
@@ -177,7 +178,7 @@ namespace TaleWorlds.CampaignSystem.Party.PartyComponents
         public static MobileParty CreateCaravanParty(Hero caravanOwner, Settlement spawnSettlement, PartyTemplateObject caravanTemplate, bool isInitialSpawn = false, Hero caravanLeader = null, ItemRoster caravanItems = null, bool isElite = false)
         {
             var component = new CaravanPartyComponent { HomeSettlement = spawnSettlement };
-            var party = new MobileParty("caravan_" + (++_next) + "_" + spawnSettlement.StringId, new TextObject(spawnSettlement.Name + "商队"), component)
+            var party = new MobileParty("caravan_" + (++_next) + "_" + spawnSettlement.StringId, new TextObject(caravanOwner.Name + "的商队"), component)
             { Owner = caravanOwner, HomeSettlement = spawnSettlement, ActualClan = caravanOwner?.Clan, Position = spawnSettlement.Position };
             foreach (PartyTemplateStack stack in caravanTemplate.Stacks) party.MemberRoster.AddToCounts(stack.Character, stack.MinValue);
             if (caravanLeader != null) { party.MemberRoster.AddToCounts(caravanLeader.CharacterObject, 1, true); party.ChangePartyLeader(caravanLeader); }

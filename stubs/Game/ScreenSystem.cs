@@ -25,22 +25,20 @@ namespace TaleWorlds.ScreenSystem
 {
     public sealed class InputRestrictions
     {
-        public bool MouseVisibility { get; private set; }
         public InputUsageMask InputUsageMask { get; private set; }
-        public void SetInputRestrictions(bool isMouseVisible = true, InputUsageMask mask = InputUsageMask.All) { MouseVisibility = isMouseVisible; InputUsageMask = mask; }
-        public void ResetInputRestrictions() { MouseVisibility = false; InputUsageMask = InputUsageMask.Invalid; }
+        public void SetInputRestrictions(bool isMouseVisible = true, InputUsageMask mask = InputUsageMask.All) { InputUsageMask = mask; }
+        public void ResetInputRestrictions() { InputUsageMask = InputUsageMask.Invalid; }
     }
 
     public class ScreenLayer
     {
         public string Name { get; }
-        public int LocalOrder { get; }
         public bool IsFocusLayer { get; set; }
         public bool IsActive { get; internal set; }
         public bool IsFinalized { get; internal set; }
         public InputRestrictions InputRestrictions { get; } = new InputRestrictions();
         public InputContext Input { get; } = new InputContext();
-        public ScreenLayer(string name, int localOrder) { Name = name; LocalOrder = localOrder; }
+        public ScreenLayer(string name, int localOrder) { Name = name; }
     }
 
     public class ScreenBase

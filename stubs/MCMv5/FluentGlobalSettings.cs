@@ -47,19 +47,15 @@ namespace MCM.Abstractions.Base.Global
         public const string SaveTriggered = "SAVE_TRIGGERED";
         private readonly List<SettingsGroup> _groups;
 
-        internal FluentGlobalSettings(string id, string displayName, string folderName, string format, int uiVersion, bool defaultPreset, List<SettingsGroup> groups)
+        internal FluentGlobalSettings(string id, string displayName, List<SettingsGroup> groups)
         {
-            Id = id; DisplayName = displayName; FolderName = folderName; Format = format; UIVersion = uiVersion; HasDefaultPreset = defaultPreset; _groups = groups;
+            Id = id; DisplayName = displayName; _groups = groups;
         }
 
         public event PropertyChangedEventHandler PropertyChanged;
 
         public string Id { get; }
         public string DisplayName { get; }
-        public string FolderName { get; }
-        public string Format { get; }
-        public int UIVersion { get; }
-        public bool HasDefaultPreset { get; }
         public IReadOnlyList<SettingsGroup> Groups { get { return _groups.OrderBy(g => g.Order).ToList(); } }
 
         public SettingsOption Find(string optionId) { return _groups.SelectMany(g => g.Entries).FirstOrDefault(o => o.Id == optionId); }

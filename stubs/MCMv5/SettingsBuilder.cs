@@ -26,19 +26,16 @@ namespace MCM.Abstractions.FluentBuilder
     internal sealed class SettingsBuilder : ISettingsBuilder
     {
         private readonly string _id, _displayName;
-        private string _folderName = "", _format = "json";
-        private int _uiVersion = 1;
-        private bool _defaultPreset = true;
         private PropertyChangedEventHandler _handler;
         // Group callbacks run at build time, in the order they were added; one name makes one group.
         private readonly List<KeyValuePair<string, Action<SettingsGroupBuilder>>> _groups = new List<KeyValuePair<string, Action<SettingsGroupBuilder>>>();
 
         public SettingsBuilder(string id, string displayName) { _id = id; _displayName = displayName; }
 
-        public ISettingsBuilder SetFolderName(string folderName) { _folderName = folderName; return this; }
-        public ISettingsBuilder SetFormat(string format) { _format = format; return this; }
-        public ISettingsBuilder SetUIVersion(int version) { _uiVersion = version; return this; }
-        public ISettingsBuilder WithoutDefaultPreset() { _defaultPreset = false; return this; }
+        public ISettingsBuilder SetFolderName(string folderName) { return this; }
+        public ISettingsBuilder SetFormat(string format) { return this; }
+        public ISettingsBuilder SetUIVersion(int version) { return this; }
+        public ISettingsBuilder WithoutDefaultPreset() { return this; }
         public ISettingsBuilder SetOnPropertyChanged(PropertyChangedEventHandler handler) { _handler = handler; return this; }
         public ISettingsBuilder CreateGroup(string name, Action<SettingsGroupBuilder> build) { _groups.Add(new KeyValuePair<string, Action<SettingsGroupBuilder>>(name, build)); return this; }
 
@@ -51,7 +48,7 @@ namespace MCM.Abstractions.FluentBuilder
                 if (builder == null) builders.Add(builder = new SettingsGroupBuilder(new SettingsGroup(pair.Key, builders.Count)));
                 pair.Value?.Invoke(builder);
             }
-            var settings = new FluentGlobalSettings(_id, _displayName, _folderName, _format, _uiVersion, _defaultPreset, builders.ConvertAll(b => b.Group));
+            var settings = new FluentGlobalSettings(_id, _displayName, builders.ConvertAll(b => b.Group));
             if (_handler != null) settings.PropertyChanged += _handler;
             return settings;
         }

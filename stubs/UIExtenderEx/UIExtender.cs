@@ -37,14 +37,6 @@ namespace Bannerlord.UIExtenderEx
         public string ModuleName { get; }
         public bool IsEnabled { get { return _harmony != null; } }
 
-        // Movie name -> full names of the prefab patch types that enabled extenders apply to it.
-        public static IReadOnlyDictionary<string, IReadOnlyList<string>> GetPrefabPatches()
-        {
-            lock (Sync)
-                return Enabled.SelectMany(e => e._patches).GroupBy(p => p.Key)
-                    .ToDictionary(g => g.Key, g => (IReadOnlyList<string>)g.SelectMany(p => p.Value).Select(t => t.FullName).ToList());
-        }
-
         public void Register(Assembly assembly)
         {
             lock (Sync)
