@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -83,6 +84,7 @@ namespace CityTradeNetwork.Example
                 case "leave": LeaveSettlementAction.ApplyForParty(MobileParty.MainParty); return Where();
                 case "wait": return Wait(int.Parse(a[0]));
                 case "days": return Wait(24 * int.Parse(a[0]));
+                case "idle": return Idle(int.Parse(a[0]));
                 case "menu": return Menu();
                 case "choose": if (!c.GameMenuManager.Choose(a[0])) return "no such option: " + a[0]; Frames(2); return Menu() + Inquiry();
                 case "inquiry": return Inquiry();
@@ -111,7 +113,7 @@ namespace CityTradeNetwork.Example
                 case "load": Start(a[0]); return "loaded " + a[0] + "\n" + Where();
                 case "messages": _messagesShown = 0; return "";
                 case "log": string log = Path.Combine((string)Type.GetType("CityTradeNetwork.Log, CityTradeNetwork").GetProperty("DirectoryPath").GetValue(null), "CityTradeNetwork.log"); return File.Exists(log) ? string.Join("\n", File.ReadAllLines(log).Reverse().Take(a.Length > 0 ? int.Parse(a[0]) : 15).Reverse()) : "no log";
-                default: return "commands: where, goto <settlement>, leave, wait <hours>, days <n>, menu, choose <option>, inquiry, pick <i..>, accept, decline, type <text>, talk <party|hero>, say <line>, screen, click <command|List.i.command>, set <property> <text>, key <key>, kingdom, workshop <town> [i], close, mcm [set <id> <value>|save], attack <party> [men], join [attacker], owner <town> <hero>, eliminate <kingdom>, parties, market <settlement>, add <settlement|main> <item|troop> <n>, save <file>, load <file>, messages, log [n]";
+                default: return "commands: where, goto <settlement>, leave, wait <hours>, days <n>, idle <ms>, menu, choose <option>, inquiry, pick <i..>, accept, decline, type <text>, talk <party|hero>, say <line>, screen, click <command|List.i.command>, set <property> <text>, key <key>, kingdom, workshop <town> [i], close, mcm [set <id> <value>|save], attack <party> [men], join [attacker], owner <town> <hero>, eliminate <kingdom>, parties, market <settlement>, add <settlement|main> <item|troop> <n>, save <file>, load <file>, messages, log [n]";
             }
         }
 
@@ -137,6 +139,14 @@ namespace CityTradeNetwork.Example
             if (ScreenManager.FocusedLayer != null) return "time is stopped while a screen holds the focus (close it first)";
             for (int h = 0; h < hours; h++) Hour();
             return Where() + Inquiry();
+        }
+
+        /// <summary>Real time passes on the paused map, as while a player reads the screen: the game's frames keep running,
+        /// so the mod's real-time polls (escort follow, defence offers, invitations) come due.</summary>
+        private static string Idle(int milliseconds)
+        {
+            for (var clock = Stopwatch.StartNew(); clock.ElapsedMilliseconds < milliseconds; Thread.Sleep(16)) Frames(1);
+            return Where() + "\n" + Menu() + Inquiry();
         }
 
         /// <summary>An hour of play. While the player escorts a party, each quarter hour also lets real time pass,

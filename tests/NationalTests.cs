@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Threading;
 using TaleWorlds.CampaignSystem;
 using TaleWorlds.CampaignSystem.Party;
 using Xunit;
@@ -168,21 +167,25 @@ namespace CityTradeNetwork.Tests
         {
             ApprovedGrainImport(); Run("add main dawn_footman 200");
             Run("goto town_frost"); Run("wait 2");
-            Thread.Sleep(5100);
-            Assert.Contains("[inquiry] 国家护送邀请", Run("wait 1"));
+            // The mod polls on real time, as the game's frames let it pass: the invitation every five seconds, the escort
+            // and battle checks every tenth of a second.
+            Assert.Contains("[inquiry] 国家护送邀请", Run("idle 5100"));
             Run("accept");
             Assert.Contains("* 国家护送合同已签署", Run("pick 0"));
             LogisticsTrip convoy = Trade.State.Logistics.Single(t => t.Task == "国家运输");
             Assert.Contains(convoy.PartyId + " 北境王国运输队", Run("parties"));
-            Thread.Sleep(150); Run("wait 3");
+            Run("idle 200"); Run("wait 3");
+            Assert.Equal(convoy.PartyId, MobileParty.MainParty.TargetParty?.StringId);
             Assert.Null(MobileParty.MainParty.CurrentSettlement);
-            Thread.Sleep(150);
-            Assert.Contains("[inquiry] 国家运输队遭袭", Run("attack " + convoy.PartyId + " 30"));
-            Run("accept"); Thread.Sleep(150); Run("where");
+            Run("attack " + convoy.PartyId + " 30");
+            Assert.Contains("[inquiry] 国家运输队遭袭", Run("idle 200"));
+            Run("accept"); Run("idle 200");
             Assert.Contains("* 国家运输队援护胜利", Run("wait 1"));
             Assert.Contains("这是您护送的国家运输队", Run("talk " + convoy.PartyId));
-            Run("say ctn_national_resume");
-            for (int i = 0; i < 6 && !convoy.Escort.Closed; i++) { Thread.Sleep(150); Run("wait 12"); }
+            Run("say ctn_national_resume"); Run("idle 200");
+            string paid = "";
+            for (int i = 0; i < 6 && !convoy.Escort.Closed; i++) paid += Run("wait 12");
+            Assert.Contains("* 国家护送：完整护送已结算", paid);
             // 11,000 of base and victory pay, plus 3 for each unit of escorted distance.
             Assert.Equal(("success", convoy.Escort.TotalDue), (convoy.Escort.Result, convoy.Escort.Paid));
             Assert.InRange(convoy.Escort.TotalDue, 11100L, 12000L);
