@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using TaleWorlds.CampaignSystem.Party;
 using TaleWorlds.CampaignSystem.Settlements;
 using TaleWorlds.Core;
 using TaleWorlds.ObjectSystem;
@@ -37,6 +38,12 @@ namespace CityTradeNetwork.Tests
             Assert.Contains(Trade.State.Shipments, s => s.DepotId == "city:town_harbor" && !s.Closed && s.Cash > 0);
             // The game names a caravan after its owner; the map shows the name the mod gives it.
             Assert.Contains("望海港商队", Run("parties"));
+            // Out of the player's sight, with both on the open map, a caravan keeps the hour it was last seen.
+            Shipment frost = Trade.State.FindParty("caravan_3_town_frost");
+            double seen = frost.LastSeen;
+            Run("leave"); Run("wait 2");
+            Assert.Null(MobileParty.All.First(p => p.StringId == frost.PartyId).CurrentSettlement);
+            Assert.Equal(seen, frost.LastSeen);
         }
 
         [Fact]
@@ -63,6 +70,9 @@ namespace CityTradeNetwork.Tests
             Assert.Contains(Trade.State.Ledger, e => e.Kind == "本地供货" && e.DepotId == trip.DepotId);
             Assert.Contains(Trade.State.Ledger, e => e.Kind == "销售" && Settlement.Find(e.LocationId).IsTown && e.DepotId != "city:" + e.LocationId);
             Assert.Contains(Trade.State.Ledger, e => e.Kind == "装货" && e.Quantity > 0);
+            // A caravan stopped outside its village stop, a little over a map unit from the gate, trades there.
+            var atGate = new Shipment { Route = { "village_wheat_farm" }, ArrivalLocationId = "village_wheat_farm" };
+            Assert.Equal("village_wheat_farm", TradeCycle.TradingStop(atGate, "town_dawn", null, true, true, 1.2));
         }
 
         [Fact]
@@ -99,6 +109,22 @@ namespace CityTradeNetwork.Tests
             var harbor = Trade.State.CityConsumption.First(c => c.TownId == "town_harbor");
             Assert.True(harbor.Budget > 0);
             Assert.Contains(harbor.Samples, s => s.SupplementBudget > 0 && s.Quantity > 0);
+        }
+
+        [Fact]
+        public void RefillTargetsCountOnlyTheUseSinceTheSupplementStarted()
+        {
+            Settings observe = Trade.Config.Copy(), supplement = Trade.Config.Copy(); observe.CityConsumptionStrength = 0;
+            Trade.ApplyConfiguration(observe);
+            Run("days 3");
+            // While only observed, the town used up 70 velvet a day; then the supplement starts.
+            var dawn = Trade.State.CityConsumption.First(c => c.TownId == "town_dawn");
+            dawn.Samples.Add(new CityConsumptionSample { Day = 2, ItemId = "velvet", Group = dawn.Samples[0].Group, Quantity = 70, TargetValue = 7000, UnitPrice = 100 });
+            Trade.ApplyConfiguration(supplement);
+            Run("days 1");
+            Depot depot = Trade.State.FindDepot("city:town_dawn");
+            Trade.RefreshNeeds(depot);
+            Assert.True(depot.Needs.Single(n => n.ItemId == "velvet").Target < 70);
         }
 
         [Fact]

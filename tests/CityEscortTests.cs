@@ -68,9 +68,14 @@ namespace CityTradeNetwork.Tests
             Depot depot = Trade.State.FindDepot("city:town_dawn");
             Inventory.Put(depot.Stock, new Stock { ItemId = "velvet", Quantity = 40, Basis = 8000, Source = "工坊" });
             Inventory.Put(depot.Stock, new Stock { ItemId = "jewelry", Quantity = 20, Basis = 6000, Source = "工坊" });
+            // 霜堡 has neither gold nor goods left, so it yields no stop on the four-town route.
+            Settlement frost = Settlement.Find("town_frost"); frost.Town.ChangeGold(-frost.Town.Gold);
+            foreach (var e in frost.ItemRoster.ToList()) frost.ItemRoster.AddToCounts(e.EquipmentElement.Item, -e.Amount);
             Assert.Contains("已签约：盈利贸易", Sign(4));
             Assert.Equal("盈利贸易", Trip.CityEscort.Type);
             Assert.NotEmpty(Trip.Cargo);
+            // The later towns still take all the cargo, so the first stop's share is a quarter of it.
+            Assert.All(Trip.PlayerStops[0].Deliveries, l => Assert.Equal((Inventory.Count(Trip.Cargo, l.ItemId) + 3) / 4, l.Target));
         }
 
         [Fact]

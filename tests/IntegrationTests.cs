@@ -77,6 +77,25 @@ namespace CityTradeNetwork.Tests
         }
 
         [Fact]
+        public void SaveWithSeparateTownBooksLoadsMergedWithTheirFleetAndGrants()
+        {
+            // A save from before the city books kept a private book beside the public one, holding a mounted caravan and grants.
+            TradeState old = TradeState.Deserialize(TradeState.Serialize(Trade.State));
+            old.CityModel = 0;
+            old.Depots.Add(new Depot { Id = "private:town_dawn", TownId = "town_dawn", Purchased = true, Fleet = { new MountedCaravan { PartyId = "caravan_1_town_dawn", Upgraded = true } },
+                CapitalGrants = { new CapitalGrant { Day = 0, Amount = 500 } }, ContractFloats = { new CapitalGrant { Day = 0, Amount = 300 } } });
+            string file = Save("books");
+            JObject saved = JObject.Parse(File.ReadAllText(file));
+            saved["behaviours"] = new JObject { ["ctn_state_v1"] = TradeState.Serialize(old) };
+            File.WriteAllText(file, saved.ToString());
+            Run("load " + file);
+            Depot dawn = Trade.State.Depots.Single(d => d.TownId == "town_dawn");
+            Assert.Equal("caravan_1_town_dawn", dawn.Fleet.Single().PartyId);
+            Assert.Contains(dawn.CapitalGrants, g => g.Amount == 500);
+            Assert.Contains(dawn.ContractFloats, g => g.Amount == 300);
+        }
+
+        [Fact]
         public void ManagementMenuEditsAnOptionAndRestoresDefaults()
         {
             Run("choose ctn_settings"); Run("pick 15");

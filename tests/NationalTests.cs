@@ -1,6 +1,10 @@
+using System;
 using System.Linq;
 using TaleWorlds.CampaignSystem;
 using TaleWorlds.CampaignSystem.Party;
+using TaleWorlds.CampaignSystem.Settlements;
+using TaleWorlds.Core;
+using TaleWorlds.ObjectSystem;
 using Xunit;
 
 namespace CityTradeNetwork.Tests
@@ -16,6 +20,7 @@ namespace CityTradeNetwork.Tests
         /// <summary>Opens the house from the kingdom screen's button.</summary>
         private static string OpenHouse() { Run("kingdom"); return Run("click ExecuteNationalTrade"); }
         private static void CloseHouse() { Run("click ExecuteClose"); Run("close"); }
+        private static void WaitFor(Func<bool> done) { for (int h = 0; h < 96 && !done(); h++) Run("wait 1"); }
 
         /// <summary>Files a grain demand for 晨曦城 from 北境王国 at stage 1 and returns the screen after submitting.</summary>
         private static string FileGrainDemand(int quantity)
@@ -54,6 +59,17 @@ namespace CityTradeNetwork.Tests
             Assert.Equal("已汇总", Trade.State.NationalDemands.Single().Status);
             Assert.True(Order.Approved);
             Assert.Equal(("k_north", "k_dawn", 2000), (Order.SellerId, Order.BuyerId, Order.Escrow));
+        }
+
+        [Fact]
+        public void ComputerLedKingdomJoinsItsCitiesPendingDemandsIntoOneOrder()
+        {
+            Run("days 1");
+            foreach (string town in new[] { "town_frost", "town_pine" })
+                Trade.State.NationalDemands.Add(new NationalDemand { Id = "demand_" + town, KingdomId = "k_north", ClanId = Settlement.Find(town).OwnerClan.StringId, TownId = town, PartnerId = "k_dawn", ItemId = "grain", Quantity = 100, MaxUnitPrice = 20, CreatedHour = TradeBehavior.Hour });
+            Run("wait 1");
+            Assert.Equal(new[] { "town_frost", "town_pine" }, Order.Recipients.Select(a => a.TownId));
+            Assert.All(Trade.State.NationalDemands, d => Assert.Equal(Order.Id, d.OrderId));
         }
 
         [Fact]
@@ -113,6 +129,49 @@ namespace CityTradeNetwork.Tests
             Assert.Equal((200, 200), (Order.Accepted, Order.Recipients.Single().Delivered));
             Assert.Contains(Trade.State.Ledger, e => e.Kind == "国家进口入库" && e.Quantity == 200);
             Assert.Contains(Trade.State.Logistics, t => t.Task == "国家运输" && t.Closed && t.HandoverDone);
+            // The supplying cities, which bought the grain on their markets, are paid the order's price on acceptance.
+            Assert.All(Order.Supply, a => Assert.Equal(a.Collected * Order.UnitPrice, a.SupplyPaid));
+        }
+
+        [Fact]
+        public void ConvoyAndPickupKeepTheirBooksThroughALostLeaderSurplusCargoAndALostParty()
+        {
+            ApprovedGrainImport();
+            WaitFor(() => Trade.State.Logistics.Any(t => t.Task == "国家运输" && t.Loaded));
+            LogisticsTrip convoy = Trade.State.Logistics.Single(t => t.Task == "国家运输");
+            MobileParty party = MobileParty.All.First(p => p.StringId == convoy.PartyId);
+            // The convoy carries 50 more than the order needs, and its leader is gone while a merchant travels with it.
+            Inventory.Put(convoy.Cargo, new Stock { ItemId = "grain", Quantity = 50, Source = "余货" });
+            party.ItemRoster.AddToCounts(MBObjectManager.Instance.GetObject<ItemObject>("grain"), 50);
+            Hero leader = party.LeaderHero, merchant = Hero.AllAliveHeroes.First(h => h.StringId == "merchant_town_frost");
+            party.RemovePartyLeader(); party.MemberRoster.AddToCounts(leader.CharacterObject, -1); party.MemberRoster.AddToCounts(merchant.CharacterObject, 1);
+            Run("wait 1");
+            Assert.Equal(merchant, party.LeaderHero);
+            // The pickup hands its grain over at home, then holds for a stray lot it also carries, and is destroyed there.
+            WaitFor(() => Trade.State.Logistics.Any(t => t.Task == "混装提货" && t.Returning && t.Loaded));
+            LogisticsTrip pickup = Trade.State.Logistics.Single(t => t.Task == "混装提货");
+            Inventory.Put(pickup.Cargo, new Stock { ItemId = "beer", Quantity = 5, Source = "余货" });
+            MobileParty.All.First(p => p.StringId == pickup.PartyId).ItemRoster.AddToCounts(MBObjectManager.Instance.GetObject<ItemObject>("beer"), 5);
+            WaitFor(() => pickup.Status.Contains("混装交付未完成"));
+            Run("attack " + pickup.PartyId + " 300"); Run("wait 2");
+            Assert.True(pickup.Closed);
+            Assert.Equal((200, 0), (Order.Recipients.Single().Delivered, Order.Recipients.Single().Lost));
+            WaitFor(() => convoy.Closed);
+            Assert.Equal(200, Order.Accepted);
+            Assert.Equal(0, Inventory.Units(Order.Imported));
+        }
+
+        [Fact]
+        public void SupplyLoadDestroyedOnTheRoadReleasesItsShareAsLost()
+        {
+            ApprovedGrainImport();
+            Func<LogisticsTrip> onRoad = () => Trade.State.Logistics.FirstOrDefault(t => t.Task == "混装供货" && !t.Closed && !t.Returning && MobileParty.All.First(p => p.StringId == t.PartyId).CurrentSettlement == null);
+            WaitFor(() => onRoad() != null);
+            LogisticsTrip load = onRoad();
+            Run("attack " + load.PartyId + " 300"); Run("wait 1");
+            CityAllocation share = Order.Supply.Single(a => a.TownId == load.OriginTownId);
+            Assert.True(load.Closed);
+            Assert.Equal((0, load.Manifest.Single().Reserved), (share.Dispatched, share.Lost));
         }
 
         [Fact]

@@ -58,6 +58,9 @@ namespace CityTradeNetwork
                         foreach (var stock in d.Stock) Inventory.Put(keep.Stock, stock);
                         keep.Caravans = keep.Caravans.Concat(d.Caravans).Distinct().ToList();
                         keep.Consignments.AddRange(d.Consignments);
+                        keep.Fleet.AddRange(d.Fleet.Where(f => keep.Fleet.All(k => k.PartyId != f.PartyId)));
+                        keep.CapitalGrants.AddRange(d.CapitalGrants);
+                        keep.ContractFloats.AddRange(d.ContractFloats);
                         keep.TotalTrips = checked(keep.TotalTrips + d.TotalTrips);
                         // Route and operating settings come from a purchased private book. If
                         // several qualify, the last one in the group wins.

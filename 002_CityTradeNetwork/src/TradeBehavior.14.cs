@@ -268,9 +268,10 @@ namespace CityTradeNetwork
             if (leader == null && home != null)
                 leader = home.Notables.FirstOrDefault(n => n.IsAlive && !n.IsPrisoner && n.IsMerchant)
                     ?? home.Notables.FirstOrDefault(n => n.IsAlive && !n.IsPrisoner);
-            // A leader who already belongs to a party is not moved.
-            if (leader == null || leader.PartyBelongedTo != null || leader.IsPrisoner) return;
-            p.MemberRoster.AddToCounts(leader.CharacterObject, 1);
+            // A leader who already belongs to another party is not moved; a hero of this party's
+            // own roster only takes the lead.
+            if (leader == null || (leader.PartyBelongedTo != null && leader.PartyBelongedTo != p) || leader.IsPrisoner) return;
+            if (leader.PartyBelongedTo != p) p.MemberRoster.AddToCounts(leader.CharacterObject, 1);
             p.ChangePartyLeader(leader);
             Log.Write("LOGISTICS LEADER repaired trip=" + t.Id + " party=" + p.StringId + " leader=" + leader.StringId);
         }

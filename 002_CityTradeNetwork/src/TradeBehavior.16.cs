@@ -56,10 +56,14 @@ namespace CityTradeNetwork
             if (first && !string.IsNullOrEmpty(o.BatchId))
                 foreach (var related in State.NationalOrders.Where(x => x.BatchId == o.BatchId && x.Id != o.Id).ToList()) RecallNationalOrder(related);
             NationalRules.Recall(o, House(o.BuyerId));
-            foreach (var s in o.Gathered.ToList()) Inventory.Put(House(o.SellerId).Stock, s);
+            // If the seller house is missing, gathered stock stays on the order, as its
+            // procurement cash does.
+            var seller = House(o.SellerId);
+            if (seller != null) foreach (var s in o.Gathered.ToList()) Inventory.Put(seller.Stock, s);
             // Gathered is cleared only after its stock has gone back to the seller, so nothing is
             // returned twice.
-            o.Gathered.Clear(); ReleaseNationalReservations(o);
+            if (seller != null) o.Gathered.Clear();
+            ReleaseNationalReservations(o);
         }
 
         void TickNationalLogistics()
@@ -242,7 +246,7 @@ namespace CityTradeNetwork
                             // 120 with 80 still open accepts 80, and 40 stay aboard for the
                             // return.
                             int accepted = Math.Min(Inventory.Units(t.Cargo), o.Quantity - o.Accepted);
-                            if (accepted > 0) { NationalRules.Accept(o, k, accepted); UnloadLogistics(t, p, o.Imported); NationalRules.AllocateReceipt(o, accepted); t.HandoverDone = true; }
+                            if (accepted > 0) { NationalRules.Accept(o, k, accepted); p.ItemRoster.AddToCounts(Item(o.ItemId), -accepted); Inventory.Move(t.Cargo, o.Imported, o.ItemId, accepted); NationalRules.AllocateReceipt(o, accepted); t.HandoverDone = true; }
                         }
                         // After any handover branch the trip turns home, and the stuck counters
                         // restart.
@@ -366,7 +370,7 @@ namespace CityTradeNetwork
                 // Trips that are settled or in custody pay no wages.
                 if (t.EstateSettled || t.AssetCustody) continue;
                 int wage = Math.Max(0, p.TotalWage); var h = House(t.KingdomId);
-                if (p.PartyTradeGold < wage && h.Cash > 0)
+                if (p.PartyTradeGold < wage && h != null && h.Cash > 0)
                 {
                     // The top-up is at least 1000 and at most the house's cash. Example: wage 300
                     // and purse 100 give a grant of 1000.

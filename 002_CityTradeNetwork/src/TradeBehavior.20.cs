@@ -70,6 +70,8 @@ public sealed partial class TradeBehavior : CampaignBehaviorBase
    // The batch id is set once, when the total first reaches 2000. Later calls skip the threshold.
    var id="nb_"+Guid.NewGuid().ToString("N");foreach(var o in orders)o.BatchId=id;
   }
+  // An order that already has a batch ships only with the orders of that batch.
+  else orders=orders.Where(o=>o.BatchId==order.BatchId).ToList();
   return orders;
  }
  private bool EnsureNationalBatchCapacity(NationalHouse house,MobileParty party,Settlement? at,List<NationalCargoAllocation> manifest){

@@ -215,15 +215,13 @@ namespace CityTradeNetwork
                 if (!TreatyValid(d.PartnerId, d.KingdomId)) { d.Status = "贸易关系失效；未扣款"; continue; }
                 // Demands older than 1008 hours expire without any charge.
                 if (Hour - d.CreatedHour > 1008) { d.Status = "需求过期；未扣款"; continue; }
-                // Kingdoms not led by the player approve automatically. Consolidation failures are
-                // swallowed, so the demand stays approved for the next pass.
-                if (Config.Enabled && buyer.Leader != Hero.MainHero)
-                {
-                    try { d.Status = "已批准"; ConsolidateApprovedDemands(house); }
-                    catch (InvalidOperationException) { }
-                }
+                // Kingdoms not led by the player approve automatically; the pass below then
+                // consolidates all of a kingdom's approved demands together.
+                if (Config.Enabled && buyer.Leader != Hero.MainHero) d.Status = "已批准";
             }
-            // This second pass also consolidates demands the player approved manually.
+            // This second pass consolidates the demands approved above and those the player
+            // approved manually. Consolidation failures are swallowed, so the demands stay
+            // approved for the next pass.
             foreach (var h in State.Houses.Where(h => h != null && HouseAlive(h)))
             {
                 try { ConsolidateApprovedDemands(h); }

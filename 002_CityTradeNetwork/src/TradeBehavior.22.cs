@@ -189,7 +189,7 @@ namespace CityTradeNetwork
             if (house == null || !c.Closed) return; bool ours = c.Player || (h != null && h.Clan != null && h.Clan.Kingdom == Nation(c.KingdomId));
             // Negative gold is treated as zero; only the increase Pay produces is given to the
             // hero.
-            if (h != null && h.IsAlive) { if (ours) { int before = h.Gold, gold = Math.Max(0, before); NationalEscortRules.Pay(c, ref house.Cash, ref gold); if (gold > before) h.ChangeHeroGold(gold - before); } }
+            if (h != null && h.IsAlive) { if (ours) { int before = Math.Max(0, h.Gold), gold = before; NationalEscortRules.Pay(c, ref house.Cash, ref gold); if (gold > before) h.ChangeHeroGold(gold - before); } }
             // ReputationApplied keeps reputation from being applied twice across repeated
             // settlements. The stored total is clamped to 0–100.
             if (c.Player && !c.ReputationApplied) { AddCityReputation(c.KingdomId, c.ReputationChange); State.NationalEscortReputation = Math.Max(0, Math.Min(100, State.NationalEscortReputation + c.ReputationChange)); c.ReputationApplied = true; }

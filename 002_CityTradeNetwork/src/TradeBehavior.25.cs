@@ -206,7 +206,8 @@ public sealed partial class TradeBehavior : CampaignBehaviorBase
                 double cost = (double)loaded.Where(l => l.ItemId == pair.Key).Sum(l => l.Basis) /
                     Math.Max(1, loaded.Where(l => l.ItemId == pair.Key).Sum(l => l.Quantity));
                 if (price < cost * Math.Max(Config.MinSellCostRatio, 1.141304347826087)) continue;
-                int stopsLeft = Math.Max(1, route.Count - result.Count), target = Math.Min(pair.Value,
+                // Stops left are this town and the distinct towns after it on the route.
+                int stopsLeft = Math.Max(1, route.Where(x => Place(x) != null && Place(x).IsTown).Distinct().SkipWhile(x => x != id).Count()), target = Math.Min(pair.Value,
                     (int)Math.Min(int.MaxValue, gold / price));
                 // Remaining units are spread over the stops still left, rounding up. Ten units
                 // with 3 stops left gives up to 4 units here.

@@ -135,9 +135,9 @@ namespace CityTradeNetwork
                     }
                     if (choice != "owned") return;
                     if (_faulted) { Alert("异常暂停", "商栈操作已暂停，请先导出诊断。", OpenManagementStatus, "关闭"); return; }
-                    // Lists only managed depots in the settlement the player is currently in.
+                    // Lists every managed depot, wherever the player is.
                     Choose("我管理的商栈", "异地可查看资料；资金和货物存取需要亲自到当地。",
-                        State.Depots.Where(delegate(Depot d) { return CanManage(d) && Place(d.TownId) == Settlement.CurrentSettlement; })
+                        State.Depots.Where(delegate(Depot d) { return CanManage(d); })
                         .Select(delegate(Depot d) { return Row(d, PlaceName(d.TownId) + " · 城市商栈"); }),
                         delegate(object value2) { OpenDepot((Depot)value2); }, OpenManagementStatus);
                 }, OpenModSettings, true);

@@ -153,7 +153,7 @@ namespace CityTradeNetwork
             {trip.ResupplyGoal=0;_adequateSupply.Put(snapshot,true,Hour);return false;}
             // A target that is no longer allowed is dropped and a new search follows.
             if(target!=null&&!IsAllowed(target,p,depotTown))
-            {trip.ResupplyTargetId=null;trip.ResupplyArrivalId=null;trip.ResupplyGoal=0;target=null;}
+            {trip.ResupplyTargetId=null;trip.ResupplyArrivalId=null;trip.ResupplyGoal=0;target=null;trip.ResupplyLastAttempt=Hour-1;}
             if(target==null)
             {
                 // Searches run at most once per hour; in between the party holds only when it has

@@ -143,8 +143,8 @@ namespace CityTradeNetwork
                     CityAllocation alloc=order.Supply.FirstOrDefault(a=>a.TownId==cityId); if(alloc==null || alloc.Cancelled) continue;
                     int remaining=Math.Max(0,alloc.Quantity-alloc.Collected-alloc.Dispatched-alloc.Lost); if(remaining<=0) continue;
                     // Excess is depot stock above the summed need targets. When nothing is spare,
-                    // the goods are bought on the market at market price; otherwise spare depot
-                    // stock is used at the order's unit price.
+                    // the goods come from the market, estimated here at market price; otherwise
+                    // spare depot stock is used at the order's unit price.
                     int excess=Math.Max(0,Inventory.Count(depot.Stock,order.ItemId)-depot.Needs.Where(n=>n.ItemId==order.ItemId).Sum(n=>n.Target));
                     bool market=excess==0; int price=market?Price(town,item,null,true):order.UnitPrice; if(price<=0) continue;
                     // Each item and source pool is computed once and then drawn down across

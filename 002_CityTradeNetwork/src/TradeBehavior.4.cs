@@ -94,6 +94,9 @@ namespace CityTradeNetwork
                         price = market ? Price(city, item, null, true) : order.UnitPrice;
                         int reserve = Math.Max(depot.Reserve, depot.Needs.Where(n => n.ItemId == order.ItemId).Sum(n => n.Target));
                         if (market) targetNeed = price > order.UnitPrice ? 0 : Math.Max(0, city.ItemRoster.GetItemNumber(item) - reserve);
+                        // A market line is escrowed at the order's unit price, the amount the
+                        // acceptance settlement pays the city for each unit.
+                        if (market) price = order.UnitPrice;
                         // Depot stock and market stock of the same item are tracked under separate
                         // keys.
                         string key = order.ItemId + "|" + (market ? "m" : "d");
@@ -174,10 +177,12 @@ namespace CityTradeNetwork
                     {
                         if (line.FromMarket)
                         {
+                            // The checked sums come first, so an overflow leaves this line unchanged.
+                            int escrow = checked(order.SupplyEscrow + line.Payment), due = checked(allocation.SupplyDue + line.Payment);
                             city.ItemRoster.AddToCounts(item, -line.Quantity);
                             order.ProcurementCash -= line.Payment;
-                            order.SupplyEscrow = checked(order.SupplyEscrow + line.Payment);
-                            allocation.SupplyDue = checked(allocation.SupplyDue + line.Payment);
+                            order.SupplyEscrow = escrow;
+                            allocation.SupplyDue = due;
                             line.Sold = new Stock { ItemId = order.ItemId, Quantity = line.Quantity, Basis = line.Payment, Source = order.Id };
                         }
                         else line.Sold = NationalRules.TakeSupplyForDelivery(order, depot, allocation, line.Quantity);
@@ -185,8 +190,8 @@ namespace CityTradeNetwork
                         Inventory.Put(trip.Cargo, line.Sold);
                         party.ItemRoster.AddToCounts(item, line.Quantity);
                         allocation.Dispatched += line.Quantity;
-                        Record(depot, null, city, order.ItemId, line.FromMarket ? "国家市场采购（混装，验收后付款）" : "国家采购（混装，验收后付款）", line.Quantity, line.Price, line.Payment, line.Sold.Basis, line.FromMarket ? 0 : line.Payment - line.Sold.Basis, "同城混装 " + trip.Id + "，订单 " + order.Id);
                         dispatched.Add(line);
+                        Record(depot, null, city, order.ItemId, line.FromMarket ? "国家市场采购（混装，验收后付款）" : "国家采购（混装，验收后付款）", line.Quantity, line.Price, line.Payment, line.Sold.Basis, line.FromMarket ? 0 : line.Payment - line.Sold.Basis, "同城混装 " + trip.Id + "，订单 " + order.Id);
                     }
                     else { allocation.Ready -= line.Quantity; allocation.Dispatched += line.Quantity; staged.Add(line); }
                     // BuildMixedLogistics added one manifest entry per committed line, so First
@@ -214,7 +219,8 @@ namespace CityTradeNetwork
                     line.Allocation.SupplyDue = Math.Max(0, line.Allocation.SupplyDue - line.Payment);
                     var item = Item(line.Order.ItemId);
                     if (item != null) party.ItemRoster.AddToCounts(item, -line.Quantity);
-                    if (line.Sold != null) Inventory.Put(GetDepot(city, true).Stock, line.Sold);
+                    // Market goods go back to the market roster only; depot goods to the depot.
+                    if (line.Sold != null && !line.FromMarket) Inventory.Put(GetDepot(city, true).Stock, line.Sold);
                     if (line.FromMarket && item != null) city.ItemRoster.AddToCounts(item, line.Quantity);
                 }
                 trip.Cargo.Clear(); ReturnMixedParty(house, city, party);

@@ -116,7 +116,8 @@ namespace CityTradeNetwork
         {
             NationalOrder order=State.NationalOrders.FirstOrDefault(o=>o.Id==entry.OrderId);
             CityAllocation city=order?.Supply.FirstOrDefault(a=>a.TownId==t.OriginTownId);
-            if (city!=null)
+            // Entries already handed over at the house were released there.
+            if (city!=null&&!entry.Released)
             {
                 city.Dispatched=Math.Max(0,city.Dispatched-entry.Reserved);
                 NationalRules.RefundSupplyEscrow(order,city);
@@ -132,7 +133,8 @@ namespace CityTradeNetwork
         foreach (NationalCargoAllocation entry in t.Manifest??new List<NationalCargoAllocation>())
         {
             NationalOrder order=State.NationalOrders.FirstOrDefault(o=>o.Id==entry.OrderId);
-            if (order==null) continue;
+            // Entries already handed over or released were settled then and are not lost again.
+            if (order==null||entry.Released) continue;
             // Supply trips lose the whole reservation and refund escrow; pickup trips lose only
             // what was loaded and return unloaded reservations to Ready.
             if (t.Task=="混装供货")

@@ -95,7 +95,7 @@ namespace CityTradeNetwork
                         ReconcileCargo(trip, party);
                         // Last-seen data changes only when the player could observe the party, so
                         // it keeps the last position the player knew.
-                        if (party.IsVisible || trip.PlayerOwned || party.CurrentSettlement == Settlement.CurrentSettlement)
+                        if (party.IsVisible || trip.PlayerOwned || (party.CurrentSettlement != null && party.CurrentSettlement == Settlement.CurrentSettlement))
                         { trip.LastSeen = Hour; trip.LastSeenAt = party.CurrentSettlement != null ? party.CurrentSettlement.StringId : trip.LastSeenAt; }
                         var start = State.FindDepot(trip.DepotId); TradeCycle.NormalizeProgress(trip, start.TownId);
                         // Charter trips are driven only by TickCharter and skip the AI trading
@@ -242,7 +242,8 @@ namespace CityTradeNetwork
             if (trip != null && trip.CityEscort != null) trip.CityEscort.ConvoyDestroyed = true;
             if (trip != null) Safe("PartyDestroyed", delegate { LoseTrip(trip, "商队被消灭或解散"); });
             var logistics = State.Logistics.FirstOrDefault(delegate (LogisticsTrip t) { return !t.Closed && t.PartyId == party.StringId; });
-            if (logistics != null) Safe("LogisticsDestroyed", delegate { LoseLogistics(logistics, "运输队被消灭或解散"); });
+            // Mixed loads settle their manifest entries, as the hourly tick does for a vanished party.
+            if (logistics != null) Safe("LogisticsDestroyed", delegate { if (IsMixedTask(logistics.Task)) LoseMixedLogistics(logistics, "运输队被消灭或解散"); else LoseLogistics(logistics, "运输队被消灭或解散"); });
         }
         public void Notice(string text) { if (Config.PlayerNotifications) InformationManager.DisplayMessage(new InformationMessage(text)); }
         public LedgerEntry Record(Depot depot, Shipment trip, Settlement at, string item, string kind, int quantity, int unitPrice, long amount, long cost, long profit, string note)

@@ -166,7 +166,8 @@ namespace CityTradeNetwork {
             // Hold the convoy on the map while the player is more than 10 units behind.
             if (convoy.CurrentSettlement == null && (player.GetPosition2D - convoy.GetPosition2D).Length > 10f) {
                 // The convoy waits, and the player is given an escort order to catch up.
-                convoy.SetMoveModeHold(); EscortIfNeeded(player, convoy, MobileParty.NavigationType.Default);
+                convoy.SetMoveModeHold(); EscortIfNeeded(player, convoy, convoy.IsCurrentlyAtSea ?
+                    MobileParty.NavigationType.All : MobileParty.NavigationType.Default);
                 _escortFollowingIssued = true;
                 trip.Status = "商队等待玩家跟上"; return;
             }

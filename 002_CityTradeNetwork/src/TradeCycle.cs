@@ -13,7 +13,7 @@ namespace CityTradeNetwork
         // be a little more than one map unit from its town node, so strict distance equality drops
         // arrivals and breaks departure from the gate network. Keep the tolerance generous enough
         // to recognise the real node, but still require the caravan to physically be near it.
-        public const double VillageGateTolerance = 0.25;
+        public const double VillageGateTolerance = 1.5;
         // Treat a nearby village as the trading stop only when the caravan itself has arrived and
         // no settlement has captured it. Merely touching a village latches onto the village only
         // while its travel destination is the village itself; continuing elsewhere must not trade
@@ -23,7 +23,7 @@ namespace CityTradeNetwork
             // A settlement the caravan is inside always wins; the village-gate check only applies
             // outside any settlement.
             if (!string.IsNullOrEmpty(currentSettlementId)) return currentSettlementId;
-            // The negated comparisons also reject NaN; a distance of 0.25 passes and 0.26 is
+            // The negated comparisons also reject NaN; a distance of 1.5 passes and 1.51 is
             // refused.
             if (trip.Closed || trip.PlayerLed || trip.Paused || trip.Returning || !arrivalIsVillage || !sameNavigationLayer || !(gateDistance >= 0) || !(gateDistance <= VillageGateTolerance) || string.IsNullOrEmpty(trip.ArrivalLocationId)) return null;
             if (NextStop(trip, homeId) != trip.ArrivalLocationId) return null; // arrived village but is NOT our intended stop

@@ -214,7 +214,7 @@ namespace CityTradeNetwork
             string active = ActiveTab == "城市供货与提货" ? "4" : ActiveTab == "国家运输队" ? "5" : ActiveTab == "国库账本" ? "7" : _nationalView == "demandcities" ? "1" : _nationalView == "demands" ? "2" : _nationalView == null ? "3" : "8";
             Action<string,string,string,string> Stage = (key,label,tab,view) => NationalStages.Add(new TradeDashboardButtonVM(label,Act(()=>{ActiveTab=tab;_nationalView=view;_page=0;_selectedKey=null;_weightTown=null;_logisticsOrderId=null;Search="";_flash="已定位到阶段 "+key+"："+label;}),true,active==key));
             Stage("1","1 申报","贸易与纳贡","demandcities"); Stage("2","2 审批","贸易与纳贡","demands"); Stage("3","3 签约","贸易与纳贡",null); Stage("4","4 集货","城市供货与提货",null);
-            Stage("5","5 跨境","国家运输队",null); Stage("6","6 提货","城市供货与提货",null); Stage("7","7 付款","城市供货与提货",null); Stage("8","8 完成","贸易与纳贡",null);
+            Stage("5","5 跨境","国家运输队",null); Stage("6","6 提货","城市供货与提货",null); Stage("7","7 付款","国库账本",null); Stage("8","8 完成","贸易与纳贡",null);
         }
 
         void RefreshNational()
