@@ -59,10 +59,13 @@ namespace CityTradeNetwork
             // If the seller house is missing, gathered stock stays on the order, as its
             // procurement cash does.
             var seller = House(o.SellerId);
-            if (seller != null) foreach (var s in o.Gathered.ToList()) Inventory.Put(seller.Stock, s);
-            // Gathered is cleared only after its stock has gone back to the seller, so nothing is
-            // returned twice.
-            if (seller != null) o.Gathered.Clear();
+            if (seller != null)
+            {
+                foreach (var s in o.Gathered.ToList()) Inventory.Put(seller.Stock, s);
+                // Gathered is cleared only after its stock has gone back to the seller, so nothing
+                // is returned twice.
+                o.Gathered.Clear();
+            }
             ReleaseNationalReservations(o);
         }
 

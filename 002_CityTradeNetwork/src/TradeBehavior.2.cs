@@ -86,10 +86,10 @@ namespace CityTradeNetwork
    var result=new List<CityConsumptionRow>();var state=State.CityConsumption.FirstOrDefault(s=>s.TownId==depot.TownId);var town=Place(depot.TownId);if(town==null)return result;if(state==null)
    {AddUnobservedProductRows(depot,result);return result;}
    // Samples, like the observed days, count from the start of consumption.
-   int day=(int)Math.Floor(Hour/24);var samples=state.Samples.Where(s=>s.Day>=day-6&&s.Day<=day&&s.Day>=(int)Math.Floor(Math.Max(0,State.ConsumptionStartedHour)/24)).ToList();
+   int day=(int)Math.Floor(Hour/24),start=(int)Math.Floor(Math.Max(0,State.ConsumptionStartedHour)/24);var samples=state.Samples.Where(s=>s.Day>=day-6&&s.Day<=day&&s.Day>=start).ToList();
    // Observed days are counted from the start of consumption and clamped to 1..7. Starting on day
    // 3 and viewing on day 5 gives 3.
-   int observedDays=Math.Max(1,Math.Min(7,day-(int)Math.Floor(Math.Max(0,State.ConsumptionStartedHour)/24)+1));
+   int observedDays=Math.Max(1,Math.Min(7,day-start+1));
    // Expected units are the target value divided by the recorded unit price, falling back to the
    // item's value. For non-food goods this is raised to the depot's own daily output.
    foreach(var g in samples.GroupBy(s=>s.ItemId)){var item=Item(g.Key);if(!IsTradeItem(item))continue;double expected=g.Sum(s=>s.TargetValue/Math.Max(1,s.UnitPrice>0?s.UnitPrice:item.Value))/observedDays;int group=ConsumptionGroup(g.Key);if(!item.IsFood)expected=Math.Max(expected,ProductDaily(depot,item));result.Add(new CityConsumptionRow{ItemId=g.Key,Group=g.First().Group,Mode=state.Mode,ExpectedDaily=expected,ObservedDaily=(double)g.Sum(s=>s.Quantity)/observedDays,SupplementBudget=g.Sum(s=>s.SupplementBudget)/observedDays,Target=CityConsumptionRules.RefillTarget(expected,ConsumptionGroup(g.Key)),InTransit=CityIncomingUnits(depot,g.Key),Available=town.ItemRoster.GetItemNumber(item)+Inventory.Count(depot.Stock,g.Key)});}
@@ -101,8 +101,8 @@ namespace CityTradeNetwork
    // Baseline needs come from the depot's production even when no samples exist. Existing needs
    // keep the larger target.
    var town=Place(depot.TownId);if(town!=null&&town.Town!=null)foreach(string id in SafeConsumptionIds()){var item=Item(id);if(!IsTradeItem(item)||item.IsFood||!item.IsTradeGood)continue;int group=ConsumptionGroup(id);int target=CityConsumptionRules.RefillTarget(ProductDaily(depot,item),group);Need existing;if(needs.TryGetValue(id,out existing))existing.Target=Math.Max(existing.Target,target);else if(target>0)needs[id]=new Need{ItemId=id,Target=target,Purpose="生活消费补货"};}
-   var state=State.CityConsumption.FirstOrDefault(s=>s.TownId==depot.TownId);if(state==null)return;int day=(int)Math.Floor(Hour/24);int observedDays=Math.Max(1,Math.Min(7,day-(int)Math.Floor(Math.Max(0,State.ConsumptionStartedHour)/24)+1));
-   var samples=state.Samples.Where(s=>s.Day>=day-6&&s.Day<=day&&s.Day>=(int)Math.Floor(Math.Max(0,State.ConsumptionStartedHour)/24));
+   var state=State.CityConsumption.FirstOrDefault(s=>s.TownId==depot.TownId);if(state==null)return;int day=(int)Math.Floor(Hour/24),start=(int)Math.Floor(Math.Max(0,State.ConsumptionStartedHour)/24);int observedDays=Math.Max(1,Math.Min(7,day-start+1));
+   var samples=state.Samples.Where(s=>s.Day>=day-6&&s.Day<=day&&s.Day>=start);
    // Only goods that were actually consumed in the window, since consumption started, raise
    // refill targets.
    foreach(var g in samples.GroupBy(s=>s.ItemId)){var item=Item(g.Key);if(!IsTradeItem(item)||item.IsFood||g.Sum(s=>s.Quantity)<=0)continue;double expected=g.Sum(s=>s.TargetValue/Math.Max(1,s.UnitPrice>0?s.UnitPrice:item.Value))/observedDays;int target=CityConsumptionRules.RefillTarget(Math.Max(expected,ProductDaily(depot,item)),ConsumptionGroup(item.StringId));Need existing;if(needs.TryGetValue(item.StringId,out existing))existing.Target=Math.Max(existing.Target,target);else if(target>0)needs[item.StringId]=new Need{ItemId=item.StringId,Target=target,Purpose="生活消费补货"};}

@@ -194,7 +194,8 @@ public sealed partial class TradeBehavior : CampaignBehaviorBase
         needs = needs.Where(n => IsTradeItemId(n.ItemId)).ToList();
         var goal = needs.ToDictionary(n => n.ItemId, n => n.Target);
         var remaining = loaded.GroupBy(l => l.ItemId).ToDictionary(g => g.Key, g => g.Sum(l => l.Quantity));
-        foreach (string id in route.Where(id => Place(id) != null && Place(id).IsTown).Distinct())
+        var towns = route.Where(id => Place(id) != null && Place(id).IsTown).Distinct().ToList();
+        foreach (string id in towns)
         {
             Settlement town = Place(id); var stop = new PlayerStopPlan { TownId = id };
             long gold = town.Town.Gold;
@@ -207,7 +208,7 @@ public sealed partial class TradeBehavior : CampaignBehaviorBase
                     Math.Max(1, loaded.Where(l => l.ItemId == pair.Key).Sum(l => l.Quantity));
                 if (price < cost * Math.Max(Config.MinSellCostRatio, 1.141304347826087)) continue;
                 // Stops left are this town and the distinct towns after it on the route.
-                int stopsLeft = Math.Max(1, route.Where(x => Place(x) != null && Place(x).IsTown).Distinct().SkipWhile(x => x != id).Count()), target = Math.Min(pair.Value,
+                int stopsLeft = towns.Count - towns.IndexOf(id), target = Math.Min(pair.Value,
                     (int)Math.Min(int.MaxValue, gold / price));
                 // Remaining units are spread over the stops still left, rounding up. Ten units
                 // with 3 stops left gives up to 4 units here.
