@@ -121,7 +121,7 @@ namespace CityTradeNetwork
             // payment is capped so heroGold cannot overflow. Repeat calls pay any remainder.
             if (c == null || !c.Closed || c.Paid == c.TotalDue) return 0; if (cityCash < 0 || heroGold < 0) throw new InvalidOperationException("城市护送付款账户无效。");
             long available = c.ReservedCash + c.CommissionReserved + cityCash;
-            int pay = (int)Math.Min((long)Math.Min(c.TotalDue - c.Paid, available), int.MaxValue - heroGold);
+            int pay = (int)Math.Min(Math.Min(c.TotalDue - c.Paid, available), int.MaxValue - heroGold);
             long fee = Math.Min(c.ReservedCash, pay); c.ReservedCash -= fee; long comm = Math.Min(c.CommissionReserved, pay - fee); c.CommissionReserved -= comm;
             cityCash -= (int)(pay - fee - comm); heroGold += pay; c.Paid += pay; return pay;
         }

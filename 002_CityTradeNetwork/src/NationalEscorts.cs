@@ -55,7 +55,7 @@ namespace CityTradeNetwork {
   /// with 300 people, seeing 250 gives lost 50, seeing 280 keeps lost 50, and seeing 260 then gives
   /// lost 70.
   /// </summary>
-  public static void ObservePeople(NationalEscortContract c,int totalPeople){if(c==null||c.Closed)return;totalPeople=Math.Max(0,totalPeople);int departed=Math.Max(0,c.ObservedPeople-totalPeople);c.LostPeople=(int)Math.Min((long)c.OriginalPeople,(long)c.LostPeople+departed);c.ObservedPeople=totalPeople;}
+  public static void ObservePeople(NationalEscortContract c,int totalPeople){if(c==null||c.Closed)return;totalPeople=Math.Max(0,totalPeople);int departed=Math.Max(0,c.ObservedPeople-totalPeople);c.LostPeople=(int)Math.Min(c.OriginalPeople,(long)c.LostPeople+departed);c.ObservedPeople=totalPeople;}
   /// <summary>
   /// Each segment id counts once. A step that would pass 1e9 is rejected and the distance is left
   /// unchanged.

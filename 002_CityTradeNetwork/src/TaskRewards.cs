@@ -191,7 +191,7 @@ namespace CityTradeNetwork
         /// 100, target 50, market 20, commitments 10 exports 60.
         /// </summary>
         public static int Exportable(int stock, int market, int localTarget, int commitments)
-        { return (int)Math.Max(0, Math.Min((long)stock,
+        { return (int)Math.Max(0, Math.Min(stock,
             stock - Math.Max(0, (long)localTarget - Math.Max(0, market)) - Math.Max(0, commitments))); }
         /// <summary>
         /// Math is done in long to avoid overflow. Example: target 100, market 20, stock 30,

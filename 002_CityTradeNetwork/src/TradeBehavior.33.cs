@@ -188,7 +188,7 @@ namespace CityTradeNetwork
                 if (e.EquipmentElement.ItemModifier == null) reserved.TryGetValue(item.StringId, out capacity);
                 // Protected amount is at most the stack amount and never negative. Any reservation
                 // left over carries on to later stacks of the same item.
-                int protect = (int)Math.Min((long)Math.Max(0, e.Amount), Math.Max(0L, capacity));
+                int protect = (int)Math.Min(Math.Max(0, e.Amount), Math.Max(0L, capacity));
                 available += Math.Max(0, e.Amount - protect);
                 if (protect > 0) reserved[item.StringId] = capacity - protect;
             }

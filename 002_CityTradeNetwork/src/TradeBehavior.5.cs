@@ -205,7 +205,7 @@ namespace CityTradeNetwork
         Need need=depot.Needs.FirstOrDefault(n=>n.ItemId==item.StringId&&n.Purpose!="玩家储备");
         if(need==null)return 0;
         long incoming=(long)IncomingNationalUnits(town.StringId,item.StringId)+
-            (long)Accounting.Outstanding(State.Shipments.Where(s=>s!=except),depot.Id,item.StringId)+
+            Accounting.Outstanding(State.Shipments.Where(s=>s!=except),depot.Id,item.StringId)+
             IncomingActivityUnits(town.StringId,item.StringId,except);
         return TradeActivityRules.Gap(need.Target,town.ItemRoster.GetItemNumber(item),
             Inventory.Count(depot.Stock,item.StringId),(int)Math.Min(int.MaxValue,incoming));
@@ -230,7 +230,7 @@ namespace CityTradeNetwork
             // requires a price of at least 112.
             if(towns.Any(s=>DestinationGap(s,item)>0&&
                 s.Town.Gold>=Price(s,item,party,false)&&
-                Price(s,item,party,false)>=(double)lot.Basis/(double)Math.Max(1,lot.Quantity)*1.12))return true;
+                Price(s,item,party,false)>=(double)lot.Basis/Math.Max(1,lot.Quantity)*1.12))return true;
         }
         // Budget is the lower of depot cash and the dispatch budget, minus the reserve planned for
         // reaching the first town.

@@ -75,7 +75,7 @@ namespace CityTradeNetwork
         /// <summary>
         /// This gives a running quarter index that only grows. Year 1084, season 2 gives 4338.
         /// </summary>
-        public static int Quarter { get { return (int)CampaignTime.Now.GetYear * 4 + (int)CampaignTime.Now.GetSeasonOfYear; } }
+        public static int Quarter { get { return CampaignTime.Now.GetYear * 4 + (int)CampaignTime.Now.GetSeasonOfYear; } }
         private void BuyRelayCargo(Shipment trip, Settlement at)
         {
             // Relay buying only applies to version 1 outbound caravans. Player-led and returning

@@ -250,7 +250,7 @@ namespace CityTradeNetwork
         {
             // Each entry takes the next State.Sequence value, so sequence numbers keep increasing
             // across saves. Without a trip, the location falls back to the depot town.
-            var e = new LedgerEntry { Sequence = ++State.Sequence, Quarter = Quarter, Year = CampaignTime.Now.GetYear, Season = (int)CampaignTime.Now.GetSeasonOfYear, Hour = Hour, DepotId = depot.Id, ShipmentId = trip == null ? (string)null : trip.Id, Leader = trip == null ? "商栈" : trip.LeaderName, LocationId = at == null ? depot.TownId : at.StringId, ItemId = item, Kind = kind, Quantity = quantity, UnitPrice = unitPrice, Amount = amount, Cost = cost, Profit = profit, Note = note };
+            var e = new LedgerEntry { Sequence = ++State.Sequence, Quarter = Quarter, Year = CampaignTime.Now.GetYear, Season = (int)CampaignTime.Now.GetSeasonOfYear, Hour = Hour, DepotId = depot.Id, ShipmentId = trip == null ? null : trip.Id, Leader = trip == null ? "商栈" : trip.LeaderName, LocationId = at == null ? depot.TownId : at.StringId, ItemId = item, Kind = kind, Quantity = quantity, UnitPrice = unitPrice, Amount = amount, Cost = cost, Profit = profit, Note = note };
             State.Ledger.Add(e); return e;
         }
         private void PruneLedger()

@@ -52,7 +52,7 @@ namespace CityTradeNetwork
         public static int Food(double daily,int days)
         {
             if(double.IsNaN(daily)||double.IsInfinity(daily)||days<0)throw new System.InvalidOperationException("补给估算无效。");
-            return (int)System.Math.Min((double)int.MaxValue,System.Math.Ceiling(System.Math.Max(0,daily)*days));
+            return (int)System.Math.Min(int.MaxValue,System.Math.Ceiling(System.Math.Max(0,daily)*days));
         }
         public static int Reserve(int wages,int days,int wanted,int available,int price)
         {return (int)System.Math.Min(int.MaxValue,(long)System.Math.Max(0,wages)*System.Math.Max(1,days)+(long)System.Math.Max(0,wanted-available)*System.Math.Max(1,price));}
@@ -92,7 +92,7 @@ namespace CityTradeNetwork
             long room=System.Math.Max(0,target*2L-week);
             // Keeps the treasury at or above the floor and public cash within int range. A
             // treasury below the floor gives 0.
-            long limit=System.Math.Min(treasury-floor,(long)(int.MaxValue-publicCash));
+            long limit=System.Math.Min(treasury-floor,int.MaxValue-publicCash);
             return(int)System.Math.Max(0,System.Math.Min(shortfall,System.Math.Min(room,limit)));
         }
         public static int Grant(int cash,long assets,int treasury,int floor,int target,int day,int seed,long ordinaryProfit,
@@ -110,7 +110,7 @@ namespace CityTradeNetwork
             return(int)System.Math.Max(0,System.Math.Min(
                 System.Math.Min(budget-today,budget*3-recent),
                 System.Math.Min(System.Math.Max(0,(long)treasury-floor),
-                System.Math.Min((long)(int.MaxValue-cash),(long)target-cash-assets))));
+                System.Math.Min(int.MaxValue-cash,(long)target-cash-assets))));
         }
     }
     public enum TradeStopResult{Continue,Waiting,Closed}
