@@ -33,7 +33,7 @@ namespace CityTradeNetwork
         /// Each payment is clamped below int.MaxValue, and any remainder stays owed for a later
         /// call.
         /// </summary>
-        public static void Refund(CharterContract c, ref int wallet, ref int city) { Validate(c); if(c==null||!c.HandedBack) return; if(wallet<0||city<0) throw new InvalidOperationException("返还账户余额无效。"); int w=Math.Min(c.RefundDue-c.RefundPaid,int.MaxValue-wallet), u=Math.Min(c.LossDue-c.LossPaid,int.MaxValue-city); wallet+=w; city+=u; c.RefundPaid+=w; c.LossPaid+=u; }
+        public static void Refund(CharterContract c, ref int wallet, ref int city) { Validate(c); if(c==null||!c.HandedBack) return; if(wallet<0||city<0) throw new InvalidOperationException("返还账户余额无效。"); int walletAdd=Math.Min(c.RefundDue-c.RefundPaid,int.MaxValue-wallet), cityAdd=Math.Min(c.LossDue-c.LossPaid,int.MaxValue-city); wallet+=walletAdd; city+=cityAdd; c.RefundPaid+=walletAdd; c.LossPaid+=cityAdd; }
         public static void Validate(CharterContract c) { if(c==null) return; if(c.Version<1||c.Version>2||c.InitialPeople<1||c.InitialPeople>60||c.Deposit!=(c.Version==2?0:1000)||c.ObservedPeople<0||c.LostPeople<0||c.LostPeople>c.InitialPeople||c.WagesPaid<0||c.WageArrears<0||c.RefundDue<0||c.LossDue<0||c.RefundPaid<0||c.RefundPaid>c.RefundDue||c.LossPaid<0||c.LossPaid>c.LossDue||(c.Command!="follow"&&c.Command!="next"&&c.Command!="wait"&&c.Command!="return"&&c.Command!="escort")||(c.HandedBack?((long)c.RefundDue+c.LossDue!=c.Deposit||c.LossDue!=(long)c.Deposit*c.LostPeople/c.InitialPeople):(c.RefundDue!=0||c.LossDue!=0))) throw new InvalidOperationException("受托商队押金账目无效。"); }
     }
 }

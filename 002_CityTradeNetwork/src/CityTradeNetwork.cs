@@ -18,8 +18,8 @@ namespace CityTradeNetwork
             if (state.CityModel >= 1) return;
             // The migration works on a serialized deep copy, so a checked overflow or a failed
             // Validate throws before the live state is touched.
-            var state2 = TradeState.Deserialize(TradeState.Serialize(state));
-            var groups = state2.Depots.GroupBy(d => d.TownId).ToList();
+            var copy = TradeState.Deserialize(TradeState.Serialize(state));
+            var groups = copy.Depots.GroupBy(d => d.TownId).ToList();
             foreach (var group in groups)
             {
                 var old = group.ToList();
@@ -41,7 +41,7 @@ namespace CityTradeNetwork
                         foreach (var s in d.Stock)
                             s.PlayerShare = d.IsPublic ? 0 : 1;
                     }
-                    foreach (var s in state2.Shipments.Where(s => s.DepotId == d.Id))
+                    foreach (var s in copy.Shipments.Where(s => s.DepotId == d.Id))
                     {
                         s.DepotId = id;
                         if (!d.Unified)
@@ -51,8 +51,8 @@ namespace CityTradeNetwork
                                 st.PlayerShare = d.IsPublic ? 0 : 1;
                         }
                     }
-                    foreach (var e in state2.Ledger.Where(e => e.DepotId == d.Id)) e.DepotId = id;
-                    foreach (var q in state2.Snapshots.Where(q => q.DepotId == d.Id)) q.DepotId = id;
+                    foreach (var e in copy.Ledger.Where(e => e.DepotId == d.Id)) e.DepotId = id;
+                    foreach (var q in copy.Snapshots.Where(q => q.DepotId == d.Id)) q.DepotId = id;
                     if (!ReferenceEquals(d, keep))
                     {
                         foreach (var stock in d.Stock) Inventory.Put(keep.Stock, stock);
@@ -82,7 +82,7 @@ namespace CityTradeNetwork
                         }
                         // Removing is possible mid-loop because the loop walks copies made by
                         // ToList, not the Depots list itself.
-                        state2.Depots.Remove(d);
+                        copy.Depots.Remove(d);
                     }
                 }
                 // The id is changed only after the loop because shipments, ledger entries and
@@ -96,7 +96,7 @@ namespace CityTradeNetwork
             }
             // Merged depots now share one DepotId, so their snapshots are combined per quarter by
             // summing amounts and keeping the latest hour.
-            state2.Snapshots = state2.Snapshots.GroupBy(s => new { s.DepotId, s.Quarter }).Select(g => new QuarterSnapshot
+            copy.Snapshots = copy.Snapshots.GroupBy(s => new { s.DepotId, s.Quarter }).Select(g => new QuarterSnapshot
             {
                 DepotId = g.Key.DepotId,
                 Quarter = g.Key.Quarter,
@@ -106,14 +106,14 @@ namespace CityTradeNetwork
                 TransitStock = g.Sum(s => s.TransitStock),
                 TransitCash = g.Sum(s => s.TransitCash)
             }).ToList();
-            state2.CityModel = 1;
-            state2.Validate();
+            copy.CityModel = 1;
+            copy.Validate();
             // Only these four collections and the model flag are copied back; CityModel is set
             // last.
-            state.Depots = state2.Depots;
-            state.Shipments = state2.Shipments;
-            state.Ledger = state2.Ledger;
-            state.Snapshots = state2.Snapshots;
+            state.Depots = copy.Depots;
+            state.Shipments = copy.Shipments;
+            state.Ledger = copy.Ledger;
+            state.Snapshots = copy.Snapshots;
             state.CityModel = 1;
         }
         public static int Spend(ref int cash, ref int personal, int amount)

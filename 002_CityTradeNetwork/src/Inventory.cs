@@ -15,10 +15,10 @@ namespace CityTradeNetwork{public static class Inventory{
  /// </summary>
  public static Stock Take(List<Stock> stocks,string id,int quantity){if(quantity<=0||Count(stocks,id)<quantity)throw new InvalidOperationException("库存不足");
   var result=new Stock{ItemId=id,Source="合并货物"};foreach(var stock in stocks.Where(s=>s.ItemId==id).ToList()){var amount=Math.Min(quantity-result.Quantity,stock.Quantity);if(amount<=0)break;
-   var part=stock.Take(amount);bool value=result.Basis+part.Basis>0;double total=value?result.Basis+part.Basis:result.Quantity+part.Quantity;
+   var part=stock.Take(amount);bool byBasis=result.Basis+part.Basis>0;double total=byBasis?result.Basis+part.Basis:result.Quantity+part.Quantity;
    // Share is weighted by basis, or by quantity when the combined basis is zero. Basis 100 at
    // share 1 plus basis 300 at share 0 gives 0.25.
-   result.PlayerShare=total==0?0:(result.PlayerShare*(value?result.Basis:result.Quantity)+part.PlayerShare*(value?part.Basis:part.Quantity))/total;
+   result.PlayerShare=total==0?0:(result.PlayerShare*(byBasis?result.Basis:result.Quantity)+part.PlayerShare*(byBasis?part.Basis:part.Quantity))/total;
    // Emptied lots are removed so no zero-quantity lot is left.
    result.Quantity+=amount;result.Basis+=part.Basis;if(stock.Quantity==0)stocks.Remove(stock);}return result;}
  public static void Move(List<Stock> from,List<Stock> to,string item,int quantity)=>Put(to,Take(from,item,quantity));

@@ -36,11 +36,11 @@ internal static class PlayerEscortWages
         trade.ObserveTaskGuards();
         // The wage is computed from a cloned roster, so the party's real roster is never changed.
         // Guard removal affects only what the player is charged.
-        var shadow = real.CloneRosterData(); int excluded = 0;
+        var wageRoster = real.CloneRosterData(); int excluded = 0;
         foreach (var task in guards)
-            for (int i = 0; i < shadow.Count; i++)
+            for (int i = 0; i < wageRoster.Count; i++)
             {
-                var element = shadow.GetElementCopyAtIndex(i);
+                var element = wageRoster.GetElementCopyAtIndex(i);
                 if (element.Character == null || element.Character.StringId != task.TroopId) continue;
                 int k = PlayerCargoRules.ExemptGuards(task, element.Number);
                 // Each task exempts from the first stack whose troop id matches, then stops. A
@@ -48,11 +48,11 @@ internal static class PlayerEscortWages
                 if (k <= 0) break;
                 // Wounded drop by at most the wounded count, so they never go negative. For
                 // example, 10 troops with 4 wounded and k = 6 leaves 4 troops with 0 wounded.
-                shadow.AddToCounts(element.Character, -k, false, -Math.Min(k, element.WoundedNumber), 0, true, -1);
+                wageRoster.AddToCounts(element.Character, -k, false, -Math.Min(k, element.WoundedNumber), 0, true, -1);
                 excluded += k; break;
             }
         PlayerProtectionCompatibility.WageViews++; PlayerProtectionCompatibility.LastExcludedGuards = excluded;
-        return shadow;
+        return wageRoster;
     }
 }
 

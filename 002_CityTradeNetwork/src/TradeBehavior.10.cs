@@ -26,20 +26,20 @@ namespace CityTradeNetwork
         {
             // Headcount is observed before closing so the final losses count. Close returning
             // false leaves everything untouched.
-            var q = t.CityEscort; if (q == null || q.Closed) { return; }
-            var p = Party(t); if (p != null) { CityEscortRules.ObservePeople(q, p.MemberRoster.TotalManCount); }
-            if (!CityEscortRules.Close(q, result, Hour, Hero.MainHero.IsPrisoner)) { return; }
+            var escort = t.CityEscort; if (escort == null || escort.Closed) { return; }
+            var p = Party(t); if (p != null) { CityEscortRules.ObservePeople(escort, p.MemberRoster.TotalManCount); }
+            if (!CityEscortRules.Close(escort, result, Hour, Hero.MainHero.IsPrisoner)) { return; }
             StopCharterEscort(t); t.Closed = true;
-            t.Status = q.Result == "reported" ? "事故已交接" : q.Result == "captured" ? "被俘，委托终止" : q.Result == "overdue" ? "事故逾期未报告" : "护送已交接";
+            t.Status = escort.Result == "reported" ? "事故已交接" : escort.Result == "captured" ? "被俘，委托终止" : escort.Result == "overdue" ? "事故逾期未报告" : "护送已交接";
             // A vanished convoy finishes the charter with zero people.
             FinishCharter(t, p == null ? 0 : p.MemberRoster.TotalManCount);
             RetryCityEscortClaim(t);
-            FinishQuest(t, q.Result == "success" || q.Result == "reported");
-            Notice(t.Status + "：应付 " + q.TotalDue + "，已付 " + q.Paid + " 第纳尔；信誉 " + (q.ReputationChange >= 0 ? "+" : "") + q.ReputationChange + "。");
+            FinishQuest(t, escort.Result == "success" || escort.Result == "reported");
+            Notice(t.Status + "：应付 " + escort.TotalDue + "，已付 " + escort.Paid + " 第纳尔；信誉 " + (escort.ReputationChange >= 0 ? "+" : "") + escort.ReputationChange + "。");
         }
         private Settlement CityReceiver(Shipment t, bool accident)
         {
-            var d = State.FindDepot(t.DepotId); var p = accident ? null : Party(t); var home = Place(d.TownId); var q = t.CityEscort;
+            var d = State.FindDepot(t.DepotId); var p = accident ? null : Party(t); var home = Place(d.TownId); var escort = t.CityEscort;
             // A town is feasible only if it is safe, the player can reach it, and the convoy can
             // reach it when it exists. For accidents, the minimum report time must also fit in 10
             // days. Days are distance / (speed * 24) with speed at least 1, so 240 at speed 5
@@ -51,31 +51,31 @@ namespace CityTradeNetwork
             // Accidents try the home town first; escorts try it only after nearby towns.
             if (accident && feasible(home)) { return home; }
             // Only towns within 120 distance are considered, nearest first.
-            var town2 = Settlement.All.Where(s => s.IsTown && s != home && feasible(s)).Select(s => new { Town = s, Distance = CityDistance(MobileParty.MainParty, s) }).Where(s => s.Distance <= 120).OrderBy(s => s.Distance).FirstOrDefault();
-            if (town2 != null) { return town2.Town; }
+            var nearest = Settlement.All.Where(s => s.IsTown && s != home && feasible(s)).Select(s => new { Town = s, Distance = CityDistance(MobileParty.MainParty, s) }).Where(s => s.Distance <= 120).OrderBy(s => s.Distance).FirstOrDefault();
+            if (nearest != null) { return nearest.Town; }
             if (feasible(home)) { return home; }
             // Accidents fall back to the listed handoff towns. Escorts get null, and the caller
             // holds the convoy.
-            return accident ? q.AccidentHandoffs.Select(Place).Where(feasible).OrderBy(s => CityDistance(MobileParty.MainParty, s)).FirstOrDefault() : null;
+            return accident ? escort.AccidentHandoffs.Select(Place).Where(feasible).OrderBy(s => CityDistance(MobileParty.MainParty, s)).FirstOrDefault() : null;
         }
 
         private void BeginCityAccident(Shipment t, string reason)
         {
             // This guard keeps losses from being recorded twice.
-            var q = t.CityEscort; if (q == null || q.Closed || q.Accident) { return; }
-            q.ConvoyDestroyed = true; StopCharterEscort(t);
+            var escort = t.CityEscort; if (escort == null || escort.Closed || escort.Accident) { return; }
+            escort.ConvoyDestroyed = true; StopCharterEscort(t);
             var d = State.FindDepot(t.DepotId);
             foreach (var c in t.Cargo) { Record(d, t, null, c.ItemId, "货物损失", c.Quantity, 0, 0, c.Basis, -c.Basis, reason); }
             t.Cargo.Clear();
             if (t.Cash > 0) { Record(d, t, null, null, "资金损失", 0, 0, t.Cash, t.Cash, -t.Cash, reason); }
             t.Cash = 0; t.PlayerFunds = 0; d.Caravans.Remove(t.PartyId);
-            var home = CityReceiver(t, true);
+            var receiver = CityReceiver(t, true);
             // Feasibility keeps the minimum at or below 10, so this random range is never empty.
             // With no receiver, the accident starts blocked and its deadline is paused.
-            if (home != null) { var distance = CityDistance(MobileParty.MainParty, home); var days = distance / (Math.Max(1f, MobileParty.MainParty.Speed) * 24); var minimum = CityEscortRules.MinimumReportDays(days, 1.5); CityEscortRules.StartAccident(q, Hour, home.StringId, days, MBRandom.RandomInt(minimum, 11)); } else { CityEscortRules.BeginBlockedAccident(q, Hour); }
+            if (receiver != null) { var distance = CityDistance(MobileParty.MainParty, receiver); var days = distance / (Math.Max(1f, MobileParty.MainParty.Speed) * 24); var minimum = CityEscortRules.MinimumReportDays(days, 1.5); CityEscortRules.StartAccident(escort, Hour, receiver.StringId, days, MBRandom.RandomInt(minimum, 11)); } else { CityEscortRules.BeginBlockedAccident(escort, Hour); }
             t.Returning = true; t.Charter.Command = "wait"; t.Status = "事故待交接";
             UpdateQuest(t, "商队覆灭，请到安全城市报告。\n" + CityEscortText(t));
-            Notice("商队覆灭，已进入事故待交接。" + (home == null ? "暂时没有安全接收点，期限暂停。" : "请前往" + home.Name + "，按期交接领取基础费10%。"));
+            Notice("商队覆灭，已进入事故待交接。" + (receiver == null ? "暂时没有安全接收点，期限暂停。" : "请前往" + receiver.Name + "，按期交接领取基础费10%。"));
         }
         private bool MaintainCityEscort(Shipment t)
         {
@@ -84,15 +84,15 @@ namespace CityTradeNetwork
 
         private bool MaintainCityEscortCore(Shipment t)
         {
-            var q = t.CityEscort; if (q == null) { return false; }
-            if (q.Closed) { RetryCityEscortClaim(t); return true; }
+            var escort = t.CityEscort; if (escort == null) { return false; }
+            if (escort.Closed) { RetryCityEscortClaim(t); return true; }
             var p = Party(t); var main = MobileParty.MainParty;
             // Captivity is checked before the battle guard, so it closes the escort even
             // mid-fight. A missing convoy is first written off as an accident. A surviving one is
             // reconciled and handed to a recovery shipment.
             if (Hero.MainHero.IsPrisoner)
             {
-                if (p == null && !q.Accident) { BeginCityAccident(t, "商队在玩家被俘时覆灭"); }
+                if (p == null && !escort.Accident) { BeginCityAccident(t, "商队在玩家被俘时覆灭"); }
                 CloseCityEscort(t, "captured");
                 if (p != null) { ReconcileCargo(t, p); ReconcileCash(t, p); RecoverCityConvoy(t, p); }
                 return true;
@@ -100,44 +100,44 @@ namespace CityTradeNetwork
             // Nothing changes while the player or the convoy is in a battle, so the outcome
             // decides first.
             if (main == null || main.Party.MapEvent != null || p != null && p.Party.MapEvent != null) { return true; }
-            if (p == null && !q.Accident) { BeginCityAccident(t, "商队被消灭或解散"); }
+            if (p == null && !escort.Accident) { BeginCityAccident(t, "商队被消灭或解散"); }
             // An empty but existing convoy holds in place rather than being treated as destroyed.
-            if (p != null && p.MemberRoster.TotalManCount == 0 && !q.Accident) { StopCharterEscort(t); p.SetMoveModeHold(); t.Status = "商队无人，等待战斗结果或部队解散"; return true; }
-            if (q.Accident)
+            if (p != null && p.MemberRoster.TotalManCount == 0 && !escort.Accident) { StopCharterEscort(t); p.SetMoveModeHold(); t.Status = "商队无人，等待战斗结果或部队解散"; return true; }
+            if (escort.Accident)
             {
-                var handoff = Place(q.HandoverTownId);
-                if (q.DeadlineBlocked || !CitySafe(handoff, null, State.FindDepot(t.DepotId)))
+                var handoff = Place(escort.HandoverTownId);
+                if (escort.DeadlineBlocked || !CitySafe(handoff, null, State.FindDepot(t.DepotId)))
                 {
-                    CityEscortRules.BlockDeadline(q, Hour); handoff = CityReceiver(t, true);
+                    CityEscortRules.BlockDeadline(escort, Hour); handoff = CityReceiver(t, true);
                     if (handoff != null)
                     {
                         // With no handover town yet, the accident began blocked and is activated
                         // now. Otherwise the deadline resumes and is pushed to at least the
                         // minimum days from now. It is never shortened.
-                        var created = string.IsNullOrEmpty(q.HandoverTownId); var distance = CityDistance(main, handoff) / (Math.Max(1f, main.Speed) * 24); var minimum = CityEscortRules.MinimumReportDays(distance, 1.5);
-                        if (created) { CityEscortRules.ActivateAccident(q, Hour, handoff.StringId, distance, MBRandom.RandomInt(minimum, 11)); }
-                        else { q.HandoverTownId = handoff.StringId; CityEscortRules.ResumeDeadline(q, Hour); q.ReportDeadlineHour = Math.Max(q.ReportDeadlineHour, Hour + minimum * 24); }
+                        var created = string.IsNullOrEmpty(escort.HandoverTownId); var travelDays = CityDistance(main, handoff) / (Math.Max(1f, main.Speed) * 24); var minimum = CityEscortRules.MinimumReportDays(travelDays, 1.5);
+                        if (created) { CityEscortRules.ActivateAccident(escort, Hour, handoff.StringId, travelDays, MBRandom.RandomInt(minimum, 11)); }
+                        else { escort.HandoverTownId = handoff.StringId; CityEscortRules.ResumeDeadline(escort, Hour); escort.ReportDeadlineHour = Math.Max(escort.ReportDeadlineHour, Hour + minimum * 24); }
                         UpdateQuest(t, "事故交接点改为" + handoff.Name + "。\n" + CityEscortText(t));
                     }
                 }
-                if (CityEscortRules.IsOverdue(q, Hour)) { CloseCityEscort(t, "overdue"); }
+                if (CityEscortRules.IsOverdue(escort, Hour)) { CloseCityEscort(t, "overdue"); }
                 else
                 {
                     // When the target is not blocked but unreachable, only the town changes; the
                     // deadline stays.
-                    if (!q.DeadlineBlocked && !CityReachable(handoff, main)) { var retarget = CityReceiver(t, true); if (retarget != null) { q.HandoverTownId = retarget.StringId; } }
-                    t.Status = q.DeadlineBlocked ? "事故交接受阻，期限暂停" : "事故待交接：" + PlaceName(q.HandoverTownId);
+                    if (!escort.DeadlineBlocked && !CityReachable(handoff, main)) { var retarget = CityReceiver(t, true); if (retarget != null) { escort.HandoverTownId = retarget.StringId; } }
+                    t.Status = escort.DeadlineBlocked ? "事故交接受阻，期限暂停" : "事故待交接：" + PlaceName(escort.HandoverTownId);
                 }
                 return true;
             }
-            CityEscortRules.ObservePeople(q, p.MemberRoster.TotalManCount);
+            CityEscortRules.ObservePeople(escort, p.MemberRoster.TotalManCount);
             var target = Place(NextStop(t)); var d = State.FindDepot(t.DepotId);
             if (!CitySafe(target, p, d) || !CityReachable(target, p))
             {
                 // A forced return is settled as full completion once handed over.
-                q.ForcedReturn = true; t.Returning = true; t.QuestCancelled = false; StopCharterEscort(t); t.Charter.Command = "return";
-                var home = CityReceiver(t, false); q.HandoverTownId = home == null ? null : home.StringId; t.Status = home == null ? "交接点受阻，等待安全城市" : "客观受阻改派：" + home.Name;
-                if (home == null) { p.SetMoveModeHold(); return true; }
+                escort.ForcedReturn = true; t.Returning = true; t.QuestCancelled = false; StopCharterEscort(t); t.Charter.Command = "return";
+                var receiver = CityReceiver(t, false); escort.HandoverTownId = receiver == null ? null : receiver.StringId; t.Status = receiver == null ? "交接点受阻，等待安全城市" : "客观受阻改派：" + receiver.Name;
+                if (receiver == null) { p.SetMoveModeHold(); return true; }
                 UpdateQuest(t, t.Status + "；实际交接后按完整履约结算。");
             }
             else if (!CityReachable(target, main))
@@ -223,13 +223,13 @@ namespace CityTradeNetwork
         }
         internal string CityEscortText(Shipment t)
         {
-            var q = t.CityEscort; if (q == null) { return ""; }
-            var text = q.Type + " · " + q.Tier + "级 · 保障费 " + q.BaseFee.ToString("N0") + " · 销售提成 " + q.CommissionPercent + "%\n"
-                + "站点 " + q.CompletedStops.Count + "/" + q.Destinations.Count + " · 商队损失 " + q.LostPeople + "/" + q.OriginalPeople + " · 实际销售 " + q.Sales.ToString("N0");
-            if (q.Accident && !q.Closed) { text += "\n事故交接：" + PlaceName(q.HandoverTownId) + (q.DeadlineBlocked ? " · 暂无安全接收点，期限暂停" : " · 剩余" + Math.Max(0, (q.ReportDeadlineHour - Hour) / 24).ToString("F1") + "日 · 按期可领" + q.BaseFee / 10); }
-            else if (!q.Closed) { text += "\n事故代办城市：" + string.Join("、", q.AccidentHandoffs.Select(PlaceName).ToArray()); }
-            if (q.ForcedReturn && !q.Accident) { text += "\n客观受阻改派，实际交接后按完整履约结算。"; }
-            if (q.Closed) { text += "\n结算：保障费 " + q.BaseDue + " ＋提成 " + q.CommissionDue + " · 已付 " + q.Paid + "/" + q.TotalDue + " · 信誉" + (q.ReputationChange >= 0 ? "+" : "") + q.ReputationChange; }
+            var escort = t.CityEscort; if (escort == null) { return ""; }
+            var text = escort.Type + " · " + escort.Tier + "级 · 保障费 " + escort.BaseFee.ToString("N0") + " · 销售提成 " + escort.CommissionPercent + "%\n"
+                + "站点 " + escort.CompletedStops.Count + "/" + escort.Destinations.Count + " · 商队损失 " + escort.LostPeople + "/" + escort.OriginalPeople + " · 实际销售 " + escort.Sales.ToString("N0");
+            if (escort.Accident && !escort.Closed) { text += "\n事故交接：" + PlaceName(escort.HandoverTownId) + (escort.DeadlineBlocked ? " · 暂无安全接收点，期限暂停" : " · 剩余" + Math.Max(0, (escort.ReportDeadlineHour - Hour) / 24).ToString("F1") + "日 · 按期可领" + escort.BaseFee / 10); }
+            else if (!escort.Closed) { text += "\n事故代办城市：" + string.Join("、", escort.AccidentHandoffs.Select(PlaceName).ToArray()); }
+            if (escort.ForcedReturn && !escort.Accident) { text += "\n客观受阻改派，实际交接后按完整履约结算。"; }
+            if (escort.Closed) { text += "\n结算：保障费 " + escort.BaseDue + " ＋提成 " + escort.CommissionDue + " · 已付 " + escort.Paid + "/" + escort.TotalDue + " · 信誉" + (escort.ReputationChange >= 0 ? "+" : "") + escort.ReputationChange; }
             return text;
         }
         internal bool ProtectCityCaravanSize(MobileParty party)
@@ -237,7 +237,7 @@ namespace CityTradeNetwork
             if (party == null || party == MobileParty.MainParty || !party.IsActive) { return false; }
             // This reads as (known party and not purely player-led, or chartered) or listed as a
             // depot caravan.
-            var q = State.FindParty(party.StringId); return q != null && (!q.PlayerLed || q.Charter != null) || State.Depots.Any(d => d.Caravans.Contains(party.StringId));
+            var trip = State.FindParty(party.StringId); return trip != null && (!trip.PlayerLed || trip.Charter != null) || State.Depots.Any(d => d.Caravans.Contains(party.StringId));
         }
         private void EnsureCityReputation()
         {

@@ -95,7 +95,7 @@ namespace CityTradeNetwork
                 Settlement place = Place(depot.TownId);
                 if (place == null || place.Town == null) return;
                 Dictionary<string, Need> needs = new Dictionary<string, Need>();
-                int inputs = Math.Max(0, Config.InputTarget);
+                int inputTarget = Math.Max(0, Config.InputTarget);
                 var foodModel = Campaign.Current.Models.SettlementFoodModel;
                 // The model divisors are floored at 20 and 10. Example: prosperity 5000 at 50 per
                 // food gives 100, and 200 garrison men at 20 per food gives 10, so population is
@@ -114,8 +114,8 @@ namespace CityTradeNetwork
                         if (item == null) continue;
                         // Targets add up across workshops and productions. Example: InputTarget 10
                         // and two workshops each using 2 units gives 40.
-                        if (!needs.TryGetValue(item.StringId, out Need old)) needs[item.StringId] = new Need { ItemId = item.StringId, Target = inputs * Math.Max(1, input.Item2), Purpose = "工坊原料" };
-                        else old.Target += inputs * Math.Max(1, input.Item2);
+                        if (!needs.TryGetValue(item.StringId, out Need old)) needs[item.StringId] = new Need { ItemId = item.StringId, Target = inputTarget * Math.Max(1, input.Item2), Purpose = "工坊原料" };
+                        else old.Target += inputTarget * Math.Max(1, input.Item2);
                     }
                 }
                 if (depot.IsPublic)
@@ -249,9 +249,9 @@ namespace CityTradeNetwork
                 ItemObject item = Item(n.ItemId);
                 if (!IsTradeItem(item)) continue;
                 // Player reserves ignore market stock and incoming national shipments.
-                int council = n.Purpose == "玩家储备" ? 0 : IncomingNationalUnits(depot.TownId, n.ItemId);
+                int incomingNational = n.Purpose == "玩家储备" ? 0 : IncomingNationalUnits(depot.TownId, n.ItemId);
                 int orderNeed = Accounting.RemainingNeed(n.Target, n.Purpose == "玩家储备" ? 0 : town.ItemRoster.GetItemNumber(item), Inventory.Count(depot.Stock, n.ItemId),
-                    (int)Math.Min(int.MaxValue, (long)Accounting.Outstanding(State.Shipments, depot.Id, n.ItemId) + council + IncomingActivityUnits(depot.TownId, n.ItemId, null)));
+                    (int)Math.Min(int.MaxValue, (long)Accounting.Outstanding(State.Shipments, depot.Id, n.ItemId) + incomingNational + IncomingActivityUnits(depot.TownId, n.ItemId, null)));
                 if (orderNeed > 0) ordered.Add(new Need { ItemId = n.ItemId, Target = orderNeed, Purpose = n.Purpose });
             }
             // OrderBy is stable, so needs keep their original order within each priority group.

@@ -42,7 +42,7 @@ namespace CityTradeNetwork
             // A new charter takes the seed (200) plus Config.AiOperatingGold from the town
             // treasury, which must stay above the floor. With 1000 operating gold the town pays
             // 1200: the owner hero gets 200 and depot cash gets 1000.
-            if(newCharter){var work=Place(depot.TownId);const int seed=200;int initial=Config.AiOperatingGold;if(work.Town.Gold<(long)CityModel.TreasuryFloor(Config.MinCityTreasury,work.Town.Gold)+initial+seed||(long)depot.Cash+initial>int.MaxValue||(long)party.Owner.Gold+seed>int.MaxValue)throw new InvalidOperationException("城市组队资金或收款容量不足。");work.Town.ChangeGold(-initial-seed);party.Owner.ChangeHeroGold(seed);depot.Cash+=initial;Record(depot,s,work,null,"受托商队组建",party.MemberRoster.TotalManCount,0,seed,seed,-seed,"实际守军调配，留50守城；城市另拨运营金"+initial);}
+            if(newCharter){var home=Place(depot.TownId);const int seed=200;int initial=Config.AiOperatingGold;if(home.Town.Gold<(long)CityModel.TreasuryFloor(Config.MinCityTreasury,home.Town.Gold)+initial+seed||(long)depot.Cash+initial>int.MaxValue||(long)party.Owner.Gold+seed>int.MaxValue)throw new InvalidOperationException("城市组队资金或收款容量不足。");home.Town.ChangeGold(-initial-seed);party.Owner.ChangeHeroGold(seed);depot.Cash+=initial;Record(depot,s,home,null,"受托商队组建",party.MemberRoster.TotalManCount,0,seed,seed,-seed,"实际守军调配，留50守城；城市另拨运营金"+initial);}
             if(newManaged) StartCityEscort(s,depot,party,offer);
             // Managed escorts draw the quoted total straight from depot cash. Other trips split
             // the draw through CityModel.Spend. PrivateCash is taken before funding, so

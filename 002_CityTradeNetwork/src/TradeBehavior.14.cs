@@ -202,9 +202,9 @@ namespace CityTradeNetwork
             }
             trip.Cargo.Clear(); if (!trip.PlayerLed || trip.Charter != null) party.PartyTradeGold-=trip.Cash;
             // Read before the transfer, which takes trip.Cash by reference.
-            int nation=trip.Cash,personal=trip.PlayerFunds;
+            int tripCash=trip.Cash,personal=trip.PlayerFunds;
             if (trip.Charter != null) ReturnCharterCash(trip);
-            else { Accounting.TransferCash(ref trip.Cash, ref depot.Cash, nation); depot.PlayerFunds=checked(depot.PlayerFunds+personal); trip.PlayerFunds=0; }
+            else { Accounting.TransferCash(ref trip.Cash, ref depot.Cash, tripCash); depot.PlayerFunds=checked(depot.PlayerFunds+personal); trip.PlayerFunds=0; }
             trip.Closed=true; trip.Status="已结算";
             depot.TotalTrips++;
             if (trip.Charter != null) { StopCharterEscort(trip); FinishCharter(trip, party.MemberRoster.TotalManCount); PayClosedCharterDebt(trip); party.Ai.SetDoNotMakeNewDecisions(true); party.SetPartyUsedByQuest(true); party.SetMoveModeHold(); if(!depot.Caravans.Contains(party.StringId)) depot.Caravans.Add(party.StringId); }

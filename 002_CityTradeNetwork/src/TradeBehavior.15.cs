@@ -77,11 +77,11 @@ public sealed partial class TradeBehavior : CampaignBehaviorBase
     void BuyLogisticsFood(MobileParty p, Settlement at, IDictionary<string, int> reservedFood = null)
     {
         if (at == null || at.SettlementComponent == null) return;
-        int activeOwn = State.Logistics.Where(t => !t.Closed && t.PartyId == p.StringId).Sum(t => t.Cargo.Where(l => Item(l.ItemId) != null && Item(l.ItemId).IsFood).Sum(l => l.Quantity));
+        int cargoFood = State.Logistics.Where(t => !t.Closed && t.PartyId == p.StringId).Sum(t => t.Cargo.Where(l => Item(l.ItemId) != null && Item(l.ItemId).IsFood).Sum(l => l.Quantity));
         int ownFood = p.ItemRoster.Where(r => r.EquipmentElement.Item != null && r.EquipmentElement.Item.IsFood).Sum(r => r.Amount);
         // Food this party carries as cargo for its open trips does not count as rations. Example:
         // 50 men with 30 food aboard, 20 of it cargo, gives 10 rations and 40 missing.
-        int missing = Math.Max(0, p.MemberRoster.TotalManCount - Math.Max(0, ownFood - activeOwn));
+        int missing = Math.Max(0, p.MemberRoster.TotalManCount - Math.Max(0, ownFood - cargoFood));
         foreach (ItemRosterElement r in at.ItemRoster.Where(r => r.EquipmentElement.Item != null && r.EquipmentElement.Item.IsFood).ToList())
         {
             ItemObject item = r.EquipmentElement.Item;
@@ -159,20 +159,20 @@ public sealed partial class TradeBehavior : CampaignBehaviorBase
         ItemObject item = Item(o.ItemId); if (!IsTradeItem(item)) return;
         // Materialize missing supply from the live market/merchant preview, but
         // only above every visible depot need plus city reserve.
-        int protectedStock = Math.Max(0, Inventory.Count(d.Stock, o.ItemId) - d.Needs.Where(n => n.ItemId == o.ItemId).Sum(n => n.Target));
+        int surplus = Math.Max(0, Inventory.Count(d.Stock, o.ItemId) - d.Needs.Where(n => n.ItemId == o.ItemId).Sum(n => n.Target));
         // Depot stock above the depot's own needs is used first, at the order price; only when
         // there is none does the order buy from the town market at the live price.
-        bool matBuy = protectedStock == 0; int unit = matBuy ? Price(town, item, null, true) : o.UnitPrice;
+        bool marketBuy = surplus == 0; int unit = marketBuy ? Price(town, item, null, true) : o.UnitPrice;
         int depotReserve = Math.Max(d.Reserve, d.Needs.Where(n => n.ItemId == o.ItemId).Sum(n => n.Target));
         // The market buy happens only when the live price does not exceed the order price, and
         // only from market stock above the larger of the depot reserve and its needs.
-        if (matBuy) protectedStock = unit > o.UnitPrice ? 0 : Math.Max(0, town.ItemRoster.GetItemNumber(item) - depotReserve);
-        int qty = Math.Min(Math.Max(0, a.Quantity - a.Collected - a.Dispatched - a.Lost), Math.Min(protectedStock, o.ProcurementCash / Math.Max(1, unit)));
+        if (marketBuy) surplus = unit > o.UnitPrice ? 0 : Math.Max(0, town.ItemRoster.GetItemNumber(item) - depotReserve);
+        int qty = Math.Min(Math.Max(0, a.Quantity - a.Collected - a.Dispatched - a.Lost), Math.Min(surplus, o.ProcurementCash / Math.Max(1, unit)));
         if (qty <= 0) { o.Status = "国内集货：等待城市安全盈余或采购预算"; return; }
         // Keeps the town's gold plus this payment within the Int32 range.
-        if (matBuy) qty = Math.Min(qty, (int.MaxValue - town.Town.Gold) / Math.Max(1, unit));
+        if (marketBuy) qty = Math.Min(qty, (int.MaxValue - town.Town.Gold) / Math.Max(1, unit));
         if (qty <= 0) { o.Status = "国内集货：市场收款已达上限"; return; }
-        try { if (!matBuy) NationalRules.CheckSupplyPayment(o, d, qty); }
+        try { if (!marketBuy) NationalRules.CheckSupplyPayment(o, d, qty); }
         catch (OverflowException) { o.Status = "国内集货：城市收款余额达到上限，保留库存"; return; }
         MobileParty p = null; LogisticsTrip t = null;
         if (town != houseTown)
@@ -184,7 +184,7 @@ public sealed partial class TradeBehavior : CampaignBehaviorBase
             p = CreateLogisticsParty(seller, town, false, null, out reason, reservedFood); if (p == null) { o.Status = "国内集货：" + reason; return; }
             t = NewLogistics(o, seller, town, houseTown, "供货", p); qty = Math.Min(qty, LogisticsCapacity(p, o.ItemId));
             if (qty == 0) { FinishLogistics(t, p, town); o.Status = "临时队运力不足"; return; }
-            if (matBuy)
+            if (marketBuy)
             {
                 // Food bought for the escort may have reduced the market stock of this item, so
                 // the quantity is capped again.
@@ -193,10 +193,10 @@ public sealed partial class TradeBehavior : CampaignBehaviorBase
             }
         }
         int pay = checked(qty * unit); Stock lot;
-        if (matBuy) { town.ItemRoster.AddToCounts(item, -qty); town.Town.ChangeGold(pay); o.ProcurementCash -= pay;
+        if (marketBuy) { town.ItemRoster.AddToCounts(item, -qty); town.Town.ChangeGold(pay); o.ProcurementCash -= pay;
             lot = new Stock { ItemId = o.ItemId, Quantity = qty, Basis = pay }; } else lot = NationalRules.PurchaseSupply(o, d, qty);
         lot.PlayerShare = 0; lot.Source = o.Id;
-        Record(d, null, town, o.ItemId, matBuy ? "国家市场采购（代运）" : "国家采购", qty, unit, pay, lot.Basis, matBuy ? 0 : pay - lot.Basis, "实际交接，货权转国家，订单 " + o.Id);
+        Record(d, null, town, o.ItemId, marketBuy ? "国家市场采购（代运）" : "国家采购", qty, unit, pay, lot.Basis, marketBuy ? 0 : pay - lot.Basis, "实际交接，货权转国家，订单 " + o.Id);
         // In the seller's home city the goods go straight into the gathered stock; elsewhere they
         // travel as cargo and count as dispatched.
         if (p == null) { Inventory.Put(o.Gathered, lot); a.Collected += qty; o.Collected += qty; }

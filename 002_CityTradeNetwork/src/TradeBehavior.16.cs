@@ -210,9 +210,9 @@ namespace CityTradeNetwork
                             // only once, here or in LoseLogistics.
                             if (t.Task == "供货" && !t.HandoverDone)
                             {
-                                var recipient = o.Supply.First(x => x.TownId == t.OriginTownId);
-                                recipient.Dispatched = Math.Max(0, recipient.Dispatched - t.Quantity);
-                                recipient.Lost += t.Quantity;
+                                var supplier = o.Supply.First(x => x.TownId == t.OriginTownId);
+                                supplier.Dispatched = Math.Max(0, supplier.Dispatched - t.Quantity);
+                                supplier.Lost += t.Quantity;
                                 t.HandoverDone = true;
                             }
                             // This ensures the pickup reservation is released exactly once,
@@ -229,10 +229,10 @@ namespace CityTradeNetwork
                             // at 0.
                             var before = Inventory.Units(t.Cargo);
                             UnloadLogistics(t, p, o.Gathered);
-                            var recipient = o.Supply.First(x => x.TownId == t.OriginTownId);
-                            recipient.Collected += before;
-                            recipient.Dispatched = Math.Max(0, recipient.Dispatched - t.Quantity);
-                            recipient.Lost += Math.Max(0, t.Quantity - before);
+                            var supplier = o.Supply.First(x => x.TownId == t.OriginTownId);
+                            supplier.Collected += before;
+                            supplier.Dispatched = Math.Max(0, supplier.Dispatched - t.Quantity);
+                            supplier.Lost += Math.Max(0, t.Quantity - before);
                             o.Collected += before;
                             t.HandoverDone = true;
                         }

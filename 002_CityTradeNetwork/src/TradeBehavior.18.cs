@@ -31,17 +31,17 @@ namespace CityTradeNetwork
             var rows = filtered.Where(TradeLedgerEntryVisible).ToList();
             // Thirty rows per page, newest first. The day is the hour divided by 24 and truncated,
             // so hour 50 shows as day 2.
-            var e2 = rows.Skip(page * 30).Take(30).Select(e => Row(e, "第 " + (int)(e.Hour/24d) + " 日 " + e.Kind + (string.IsNullOrEmpty(e.ItemId)?"":" · "+ItemName(e.ItemId)+" ×"+e.Quantity)+" · "+e.Amount, PlaceName(e.LocationId), true)).ToList();
-            e2.Add(Row("filter", "筛选商品 / 城市 / 交易类型", "", true)); e2.Add(Row("export", "导出当前筛选清单 CSV", "", true));
+            var elements = rows.Skip(page * 30).Take(30).Select(e => Row(e, "第 " + (int)(e.Hour/24d) + " 日 " + e.Kind + (string.IsNullOrEmpty(e.ItemId)?"":" · "+ItemName(e.ItemId)+" ×"+e.Quantity)+" · "+e.Amount, PlaceName(e.LocationId), true)).ToList();
+            elements.Add(Row("filter", "筛选商品 / 城市 / 交易类型", "", true)); elements.Add(Row("export", "导出当前筛选清单 CSV", "", true));
             // Next appears only if rows remain past this page. With 31 rows on page 0, 30 < 31
             // shows next; with 30 rows it does not.
-            if (page>0) e2.Add(Row("prev","上一页","",true)); if ((page+1)*30<rows.Count) e2.Add(Row("next","下一页","",true));
+            if (page>0) elements.Add(Row("prev","上一页","",true)); if ((page+1)*30<rows.Count) elements.Add(Row("next","下一页","",true));
             // Sales, purchases and realized profit use the whole quarter (`all`), not the filter.
             // Stock and in-transit values are current, not quarter-end.
             var body="记录 "+rows.Count+" 笔 · 第 "+(page+1)+" 页\n销售 "+all.Where(e=>e.Kind=="销售"||e.Kind=="本地供货"||e.Kind=="本地销售").Sum(e=>e.Amount)+" · 采购 "+all.Where(e=>e.Kind=="采购"||e.Kind=="工坊收货").Sum(e=>e.Amount)+" · 已实现损益 "+Accounting.Realized(all)+"\n当前库存成本 "+Inventory.Value(depot.Stock)+" · 在途货物 "+State.Shipments.Where(s=>!s.Closed&&s.DepotId==depot.Id).Sum(s=>Inventory.Value(s.Cargo))+"（当前快照）";
             // If a quarter has several snapshots, the last one is used.
             var snap=State.Snapshots.LastOrDefault(s=>s.DepotId==depot.Id&&s.Quarter==quarter); if(snap!=null) body+="\n季末快照：资金 "+snap.Cash+" · 库存 "+snap.Stock+" · 在途货物 "+snap.TransitStock+" · 在途资金 "+snap.TransitCash;
-            Choose("季度交易清单", body, e2, delegate(object value){
+            Choose("季度交易清单", body, elements, delegate(object value){
  // Ownership is checked again because the town can change hands while the menu is open.
  if(!CanViewQuarterLedger(depot)){Alert("季度账本未开放","本城不再属于玩家家族，账本已关闭。",null,"关闭");return;}
  var entry=value as LedgerEntry;

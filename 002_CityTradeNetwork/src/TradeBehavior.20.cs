@@ -30,7 +30,7 @@ public sealed partial class TradeBehavior : CampaignBehaviorBase
    if(buyer.Cash<gross||seller.Cash<gross){o.Status="表决通过，等待双方真实预算";continue;}
    // Each recipient depot pays its own share from cash minus player funds, so player money is
    // never spent.
-   if(o.Recipients.Any(a=>{var com=GetDepot(Place(a.TownId),true);return (long)a.Quantity*o.UnitPrice>com.Cash-com.PlayerFunds;})){o.Status="等待受益城市公共资金";continue;}
+   if(o.Recipients.Any(a=>{var depot=GetDepot(Place(a.TownId),true);return (long)a.Quantity*o.UnitPrice>depot.Cash-depot.PlayerFunds;})){o.Status="等待受益城市公共资金";continue;}
    NationalRules.Activate(o,buyer,seller,State.Depots);o.ApprovedAt=Hour;
   }
  }
@@ -46,12 +46,12 @@ public sealed partial class TradeBehavior : CampaignBehaviorBase
     var s=State.Houses.FirstOrDefault(s=>s.KingdomId!=h.KingdomId&&s.TownId!=null&&TreatyValid(s.KingdomId,h.KingdomId)&&NationalCities(s.KingdomId).Any(d=>SupplyWeight(s,d,need.Key)>0));
     if(s==null)continue;var item=Item(need.Key);if(item==null||!NationalRawMaterials().Any(i=>i==item))continue;
     // For example, cash 50000 and item value 40 give 1250 units. The result is capped at 2000.
-    int unit=Math.Max(1,item.Value),qty=Math.Min(2000,h.Cash/unit);
+    int unitPrice=Math.Max(1,item.Value),qty=Math.Min(2000,h.Cash/unitPrice);
     // Ordinal town order keeps the fill sequence the same on every run.
     foreach(var dep in NationalCities(h.KingdomId).OrderBy(d=>d.TownId,StringComparer.Ordinal)){
      if(qty<=0)break;var t=Place(dep.TownId);int amount=Math.Min(qty,NeedForNational(dep,need.Key));
      if(t?.OwnerClan!=null&&amount>0&&!NationalDemandRules.Duplicate(State.NationalDemands,h.KingdomId,dep.TownId,need.Key)){
-      State.NationalDemands.Add(new NationalDemand{Id="ctn_demand_"+Guid.NewGuid().ToString("N"),KingdomId=h.KingdomId,ClanId=t.OwnerClan.StringId,TownId=dep.TownId,PartnerId=s.KingdomId,ItemId=need.Key,Quantity=amount,MaxUnitPrice=unit,Kind="贸易",Status="已批准",CreatedHour=Hour});qty-=amount;
+      State.NationalDemands.Add(new NationalDemand{Id="ctn_demand_"+Guid.NewGuid().ToString("N"),KingdomId=h.KingdomId,ClanId=t.OwnerClan.StringId,TownId=dep.TownId,PartnerId=s.KingdomId,ItemId=need.Key,Quantity=amount,MaxUnitPrice=unitPrice,Kind="贸易",Status="已批准",CreatedHour=Hour});qty-=amount;
      }
     }
    }
@@ -82,15 +82,15 @@ public sealed partial class TradeBehavior : CampaignBehaviorBase
   double needWeight=manifest.Sum(m=>m.Quantity*Math.Max(0.1,Item(m.ItemId).Weight));
   if(party.InventoryCapacity-CargoWeight(party)>=needWeight)return true;
   foreach(var r in at.ItemRoster.Where(r=>r.EquipmentElement.Item!=null&&r.EquipmentElement.Item.HasHorseComponent&&r.EquipmentElement.Item.HorseComponent.IsPackAnimal&&IsTradeItem(r.EquipmentElement.Item)).ToList()){
-   var horse=r.EquipmentElement.Item;int unit=Math.Max(1,at.Town.GetItemPrice(horse,null,false));
+   var horse=r.EquipmentElement.Item;int unitPrice=Math.Max(1,at.Town.GetItemPrice(horse,null,false));
    // Purchases are capped by stock, 500, the house's cash and the town's gold headroom, so
    // ChangeGold cannot overflow. For example, with town gold at int.MaxValue-1000 and a unit price
    // of 300, at most 3 animals are bought.
-   int purchases=Math.Min(r.Amount,Math.Min(500,Math.Min(house.Cash/unit,(int.MaxValue-at.Town.Gold)/unit)));
+   int purchases=Math.Min(r.Amount,Math.Min(500,Math.Min(house.Cash/unitPrice,(int.MaxValue-at.Town.Gold)/unitPrice)));
    // Buying stops as soon as free capacity covers the manifest, so only the animals needed are
    // bought.
    for(int i=0;i<purchases&&party.InventoryCapacity-CargoWeight(party)<needWeight;i++){
-    house.Cash-=unit;at.Town.ChangeGold(unit);at.ItemRoster.AddToCounts(horse,-1);party.ItemRoster.AddToCounts(horse,1);
+    house.Cash-=unitPrice;at.Town.ChangeGold(unitPrice);at.ItemRoster.AddToCounts(horse,-1);party.ItemRoster.AddToCounts(horse,1);
    }
    if(party.InventoryCapacity-CargoWeight(party)>=needWeight)return true;
   }
@@ -100,8 +100,8 @@ public sealed partial class TradeBehavior : CampaignBehaviorBase
   var allocations=trip.Manifest??new List<NationalCargoAllocation>();if(allocations.Count==0)return false;
   var entries=new List<Tuple<NationalCargoAllocation,NationalOrder,int>>();
   var available=trip.Cargo.GroupBy(s=>s.ItemId).ToDictionary(g=>g.Key,g=>g.Sum(s=>s.Quantity));long totalValue=0;
-  foreach(var manifest in allocations) {
-   var order=State.NationalOrders.First(o=>o.Id==manifest.OrderId);
+  foreach(var allocation in allocations) {
+   var order=State.NationalOrders.First(o=>o.Id==allocation.OrderId);
    if(order.Recalled||!TreatyValid(order.SellerId,order.BuyerId)){
     // One recalled order or broken treaty recalls every order on the manifest and sends the whole
     // trip back.
@@ -110,13 +110,13 @@ public sealed partial class TradeBehavior : CampaignBehaviorBase
    }
    // The amount is the smallest of cargo on hand, the manifest quantity and what the order still
    // lacks.
-   available.TryGetValue(manifest.ItemId,out int onHand);int amount=Math.Min(onHand,Math.Min(manifest.Quantity,order.Quantity-order.Accepted));
+   available.TryGetValue(allocation.ItemId,out int onHand);int amount=Math.Min(onHand,Math.Min(allocation.Quantity,order.Quantity-order.Accepted));
    // The running stock is shared across lines of the same item, so two lines cannot claim the same
    // goods.
-   available[manifest.ItemId]=onHand-amount;
+   available[allocation.ItemId]=onHand-amount;
    // If escrow cannot pay for this line, the trip keeps all its goods and nothing is accepted.
    if(order.Escrow<(long)amount*order.UnitPrice){trip.Status="交接预留不足，保留货物";return true;}
-   totalValue+=(long)amount*order.UnitPrice;entries.Add(Tuple.Create(manifest,order,amount));
+   totalValue+=(long)amount*order.UnitPrice;entries.Add(Tuple.Create(allocation,order,amount));
   }
   if(!entries.Any(x=>x.Item3>0)) {
    foreach(var o in entries.Select(x=>x.Item2).Distinct().ToList())RecallNationalOrder(o);

@@ -245,10 +245,10 @@ namespace CityTradeNetwork
         private LogisticsTrip CurrentNationalEscort() { return State.Logistics.FirstOrDefault(t => t.Escort != null && t.Escort.Player && !t.Escort.Closed); }
         private bool EscortNonHostile(MobileParty p, NationalOrder o)
         {
-            var a = o == null ? null : Nation(o.SellerId); var b = o == null ? null : Nation(o.BuyerId);
+            var sellerKingdom = o == null ? null : Nation(o.SellerId); var buyerKingdom = o == null ? null : Nation(o.BuyerId);
             // This is false for null inputs. Otherwise the party must be at war with neither the
             // seller nor the buyer kingdom.
-            return p != null && p.MapFaction != null && a != null && b != null && !FactionManager.IsAtWarAgainstFaction(p.MapFaction, a) && !FactionManager.IsAtWarAgainstFaction(p.MapFaction, b);
+            return p != null && p.MapFaction != null && sellerKingdom != null && buyerKingdom != null && !FactionManager.IsAtWarAgainstFaction(p.MapFaction, sellerKingdom) && !FactionManager.IsAtWarAgainstFaction(p.MapFaction, buyerKingdom);
         }
     }
 }

@@ -216,11 +216,11 @@ namespace CityTradeNetwork
         {
             NationalEscortContract c = t.Escort; if (c == null || c.Closed) return; MobileParty carrier = LogisticsParty(t), e = NationalEscortParty(c); if (carrier == null) return;
             Vec2 pos = carrier.GetPosition2D; double dt = Hour - c.LastSampleHour;
-            bool continuous = e != null && e.IsCurrentlyAtSea == carrier.IsCurrentlyAtSea && (e.GetPosition2D - pos).Length <= 10;
+            bool escortNearby = e != null && e.IsCurrentlyAtSea == carrier.IsCurrentlyAtSea && (e.GetPosition2D - pos).Length <= 10;
             // Samples must be at most 0.3 h apart and on the same sea/land state as the last one.
             // The escort must be within 10 and neither party in battle. Otherwise the gap is not
             // credited.
-            bool canSample = c.HasSample && dt > 0 && dt <= .3 && c.SampleAtSea == carrier.IsCurrentlyAtSea && continuous && carrier.Party.MapEvent == null && e.Party.MapEvent == null;
+            bool canSample = c.HasSample && dt > 0 && dt <= .3 && c.SampleAtSea == carrier.IsCurrentlyAtSea && escortNearby && carrier.Party.MapEvent == null && e.Party.MapEvent == null;
             double delta = Math.Sqrt(Math.Pow(pos.X - c.SampleX, 2) + Math.Pow(pos.Y - c.SampleY, 2));
             // A sample counts only if the carrier moved no farther than twice its speed (minimum
             // 2) over the elapsed hours, with a floor of 0.2. Example: 0.25 h at speed 4 allows
@@ -239,7 +239,7 @@ namespace CityTradeNetwork
                 // Distance is credited only when a cell border is crossed, capped at 6 per
                 // crossing. Accumulated movement inside one cell waits in PendingDistance. Once
                 // 40000 segments exist, nothing more is recorded.
-                if (from != to) { double eligible = Math.Min(c.PendingDistance, 6); if (c.DistanceSegments.Count < 40000) NationalEscortRules.RecordDistance(c, eligible, true, key); c.PendingDistance = 0; }
+                if (from != to) { double creditedDistance = Math.Min(c.PendingDistance, 6); if (c.DistanceSegments.Count < 40000) NationalEscortRules.RecordDistance(c, creditedDistance, true, key); c.PendingDistance = 0; }
             }
             else c.PendingDistance = 0;
             c.HasSample = true; c.LastSampleHour = Hour; c.SampleX = pos.X; c.SampleY = pos.Y; c.SampleAtSea = carrier.IsCurrentlyAtSea;

@@ -152,13 +152,13 @@ namespace CityTradeNetwork
             foreach (LogisticsTrip t in changed)
             {
                 NationalEscortContract c = t.Escort; Hero hero = EscortHero(c);
-                MobileParty escort = LogisticsParty(t);
+                MobileParty convoy = LogisticsParty(t);
                 // Only a battle won by the defenders counts as a win here. The notice is shown
                 // only for the player's own contract.
                 if (NationalEscortRules.RecordDefense(c, c.PendingBattleId, c.PendingDefender, c.PendingParticipated,
                     battle.HasWinner && battle.WinningSide == BattleSideEnum.Defender, c.PendingEscortInitiated) && c.Player)
                     Notice("国家运输队援护胜利：交接报酬增加1,000第纳尔。");
-                if (escort != null) NationalEscortRules.ObservePeople(c, escort.MemberRoster.TotalManCount);
+                if (convoy != null) NationalEscortRules.ObservePeople(c, convoy.MemberRoster.TotalManCount);
                 // Clearing the key makes the next battle start a fresh record.
                 c.PendingBattleId = null;
                 if (hero != null && hero.IsPrisoner) CloseNationalEscort(t, "captured");
@@ -263,7 +263,7 @@ namespace CityTradeNetwork
             // The lambda's out value is discarded each time, so the check is run again to get the
             // battle. Add returns false for a battle already in the set, so each battle is offered
             // only once.
-            MapEvent stable; if (!CanDefendNational(candidate, out stable) || !_nationalDefenseOffered.Add(stable)) return;
+            MapEvent candidateBattle; if (!CanDefendNational(candidate, out candidateBattle) || !_nationalDefenseOffered.Add(candidateBattle)) return;
             Campaign.Current.TimeControlMode = CampaignTimeControlMode.Stop;
             // Accepting only stores the trip. The join happens on a later tick, because this
             // method returns early while any inquiry is still open.
@@ -285,9 +285,9 @@ namespace CityTradeNetwork
             if (town == null || !town.IsTown || town.MapFaction != Nation(house.KingdomId) || weight < 0 || weight > 10000) throw new InvalidOperationException("请选本国城市，供货权重应为0至10000。");
             // An entry with an empty ItemId is the city-wide weight. Repeated calls update it in
             // place instead of adding duplicates.
-            CitySupplyWeight item = house.Weights.FirstOrDefault(w => w.TownId == townId && string.IsNullOrEmpty(w.ItemId));
-            if (item == null) { item = new CitySupplyWeight { TownId = townId }; house.Weights.Add(item); }
-            item.Weight = weight;
+            CitySupplyWeight cityWeight = house.Weights.FirstOrDefault(w => w.TownId == townId && string.IsNullOrEmpty(w.ItemId));
+            if (cityWeight == null) { cityWeight = new CitySupplyWeight { TownId = townId }; house.Weights.Add(cityWeight); }
+            cityWeight.Weight = weight;
         }
         void RequireNationalManagement(NationalHouse house)
         { if (!CanManageNational(house)) throw new InvalidOperationException("只有本国国家领袖拥有国家商行经营权限。"); }

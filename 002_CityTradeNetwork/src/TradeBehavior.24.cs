@@ -10,7 +10,7 @@ public sealed partial class TradeBehavior : CampaignBehaviorBase {
    // managed.
    foreach(NationalOrder o in State.NationalOrders.Where(f=>f.Approved&&!f.Closed&&city.MapFaction!=Nation(f.BuyerId))){NationalHouse b=House(o.BuyerId); if(b==null)continue;
     foreach(CityAllocation a in o.Recipients.Where(m=>m.TownId==city.StringId&&!m.Cancelled&&(m.Delivered<m.Quantity||m.ReservedCash>0))){
-     Hero first=city.OwnerClan==null?null:city.OwnerClan.Leader;NationalRules.CancelReceipt(a,first==null?null:first.StringId,CanManageNational(b)?null:"留存");
+     Hero ownerLeader=city.OwnerClan==null?null:city.OwnerClan.Leader;NationalRules.CancelReceipt(a,ownerLeader==null?null:ownerLeader.StringId,CanManageNational(b)?null:"留存");
      foreach(LogisticsTrip t in State.Logistics.Where(t=>!t.Closed&&!t.AssetCustody&&t.OrderId==o.Id&&t.Task=="提货"&&t.OriginTownId==a.TownId)){t.Returning=true;t.Recalled=true;}}}
   });
  }
@@ -54,12 +54,12 @@ public sealed partial class TradeBehavior : CampaignBehaviorBase {
   int budget=128;
   // Proceeds go to the batch while the house is liquidating, otherwise to the house. The town pays
   // p per unit. A failed sale stops that item for this call.
-  foreach(NationalMarketBatch b in State.NationalMarkets.Where(b=>b.Stock.Any()).ToList()){NationalHouse h=House(b.KingdomId);Settlement city=Place(b.TownId);if(h==null||city==null||!city.IsTown||city.IsUnderSiege)continue;Depot d=GetDepot(city,true);foreach(string id in b.Stock.Select(s=>s.ItemId).Distinct().ToList()){ItemObject it=Item(id);if(it==null)continue;while(budget>0&&Inventory.Count(b.Stock,id)>0){int p=Price(city,it,null,false);int cash=h.Liquidating?b.Cash:h.Cash;int petty=city.SettlementComponent.Gold;Stock s;if(!NationalRules.SellMarketUnit(b,id,p,ref petty,ref cash,out s))break;city.ItemRoster.AddToCounts(it,1);city.SettlementComponent.ChangeGold(-p);if(h.Liquidating)b.Cash=cash;else h.Cash=cash;budget--;Record(d,null,city,id,"国家清算市场销售",1,p,p,s.Basis,0,"货款归国家清算账户，非本城经营收益；成本差额 "+(p-s.Basis)+"；"+b.Reason+"；"+b.Id);}if(budget==0)return;}}
+  foreach(NationalMarketBatch b in State.NationalMarkets.Where(b=>b.Stock.Any()).ToList()){NationalHouse h=House(b.KingdomId);Settlement city=Place(b.TownId);if(h==null||city==null||!city.IsTown||city.IsUnderSiege)continue;Depot d=GetDepot(city,true);foreach(string id in b.Stock.Select(s=>s.ItemId).Distinct().ToList()){ItemObject it=Item(id);if(it==null)continue;while(budget>0&&Inventory.Count(b.Stock,id)>0){int p=Price(city,it,null,false);int cash=h.Liquidating?b.Cash:h.Cash;int townGold=city.SettlementComponent.Gold;Stock s;if(!NationalRules.SellMarketUnit(b,id,p,ref townGold,ref cash,out s))break;city.ItemRoster.AddToCounts(it,1);city.SettlementComponent.ChangeGold(-p);if(h.Liquidating)b.Cash=cash;else h.Cash=cash;budget--;Record(d,null,city,id,"国家清算市场销售",1,p,p,s.Basis,0,"货款归国家清算账户，非本城经营收益；成本差额 "+(p-s.Basis)+"；"+b.Reason+"；"+b.Id);}if(budget==0)return;}}
  }
  void DistributeNationalEstates() {
   // Funds stay put while third-party claims exist or an escort is open or unpaid. This also skips
   // the batch sweep below.
-  foreach(NationalHouse h in State.Houses.Where(h=>h.Liquidating)){bool escorted=NationalRules.EstateHasThirdPartyClaims(h,State.NationalOrders)||State.Logistics.Any(t=>t.Escort!=null&&t.KingdomId==h.KingdomId&&(!t.Escort.Closed||t.Escort.Paid<t.Escort.TotalDue));Settlement city=Place(h.LiquidationTownId);if(escorted)continue;if(city!=null&&city.IsTown&&!city.IsUnderSiege){Depot d=GetDepot(city,true);int n=NationalRules.TransferAvailable(ref h.Cash,ref d.Cash);if(n>0)Record(d,null,city,null,"灭国商行清算归集",0,0,n,0,0,"公共资金；国家 "+h.KingdomId);}
+  foreach(NationalHouse h in State.Houses.Where(h=>h.Liquidating)){bool hasOpenClaims=NationalRules.EstateHasThirdPartyClaims(h,State.NationalOrders)||State.Logistics.Any(t=>t.Escort!=null&&t.KingdomId==h.KingdomId&&(!t.Escort.Closed||t.Escort.Paid<t.Escort.TotalDue));Settlement city=Place(h.LiquidationTownId);if(hasOpenClaims)continue;if(city!=null&&city.IsTown&&!city.IsUnderSiege){Depot d=GetDepot(city,true);int n=NationalRules.TransferAvailable(ref h.Cash,ref d.Cash);if(n>0)Record(d,null,city,null,"灭国商行清算归集",0,0,n,0,0,"公共资金；国家 "+h.KingdomId);}
    foreach(NationalMarketBatch b in State.NationalMarkets.Where(b=>b.KingdomId==h.KingdomId&&b.Cash>0)){Settlement town=Place(b.TownId);if(town!=null&&town.IsTown&&!town.IsUnderSiege){Depot d=GetDepot(town,true);int n=NationalRules.TransferAvailable(ref b.Cash,ref d.Cash);if(n>0)Record(d,null,town,null,"灭国商行市场余资归集",0,0,n,0,0,"公共资金；"+b.Id);}}}
  }
  bool LegalLiquidationTown(MobileParty p,Settlement at) {

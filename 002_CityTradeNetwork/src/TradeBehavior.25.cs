@@ -88,9 +88,9 @@ public sealed partial class TradeBehavior : CampaignBehaviorBase
         int people = p.MemberRoster.TotalManCount; float cargo = CargoWeight(p);
         // Nothing is bought when the current ships already carry every member and all the cargo.
         if (p.Ships.Sum(s => s.TotalCrewCapacity) >= people && p.Ships.Sum(s => s.InventoryCapacity) >= cargo) return;
-        var ships = Campaign.Current.Models.ShipCostModel;
+        var shipCostModel = Campaign.Current.Models.ShipCostModel;
         var offers = port.Party.Ships.Where(s => s.Owner == port.Party && s.IsTradeable && !s.IsUsedByQuest && s.HitPoints > 0)
-            .Select(s => new { Ship = s, Value = ships.GetShipTradeValue(s, port.Party, p.Party) })
+            .Select(s => new { Ship = s, Value = shipCostModel.GetShipTradeValue(s, port.Party, p.Party) })
             .Where(s => !float.IsNaN(s.Value) && !float.IsInfinity(s.Value) && s.Value > 0 && s.Value < int.MaxValue)
             .OrderBy(s => s.Value).ToList();
         var chosen = new List<Ship>(); int capacity = p.Ships.Sum(s => s.TotalCrewCapacity), minimum = p.Ships.Sum(s => s.SkeletalCrewCapacity);

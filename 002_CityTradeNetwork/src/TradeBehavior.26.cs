@@ -46,8 +46,8 @@ namespace CityTradeNetwork
                 var detail = trip.CityEscort != null ? "；本站计为已履约，不扣完成比例与信誉。"
                     : trip.RewardVersion >= 4 ? "；本站无成交、无报酬，继续下一站。"
                     : trip.RewardVersion >= 3 ? "；已计本站基础报酬，交易提成为0，返城统一结算。" : "，按旧合同不计本站报酬。";
-                var now = "玩家确认跳过无成交站点：" + settlement.Name + detail;
-                UpdateQuest(trip, now); Notice(now);
+                var message = "玩家确认跳过无成交站点：" + settlement.Name + detail;
+                UpdateQuest(trip, message); Notice(message);
                 return;
             }
             ProcessStop(trip, settlement);
@@ -108,8 +108,8 @@ namespace CityTradeNetwork
             // The list lookup wins. After that, only non-food, non-military oil, planks or garment
             // items get a group: 1 when their product group is 1, otherwise 2 for oil and 4 for
             // the rest. -1 means not a consumption good.
-            int seventeen = CityConsumptionRules.GroupIndex(id);
-            if (seventeen >= 0) return seventeen;
+            int groupIndex = CityConsumptionRules.GroupIndex(id);
+            if (groupIndex >= 0) return groupIndex;
             var item = Item(id);
             if (!IsTradeItem(item) || item.HasArmorComponent || item.HasHorseComponent || item.HasWeaponComponent || item.IsFood) return -1;
             var cat = item.ItemCategory == null ? "" : item.ItemCategory.StringId;

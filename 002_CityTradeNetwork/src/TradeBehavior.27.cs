@@ -139,7 +139,7 @@ namespace CityTradeNetwork
                     Choose("我管理的商栈", "异地可查看资料；资金和货物存取需要亲自到当地。",
                         State.Depots.Where(delegate(Depot d) { return CanManage(d); })
                         .Select(delegate(Depot d) { return Row(d, PlaceName(d.TownId) + " · 城市商栈"); }),
-                        delegate(object value2) { OpenDepot((Depot)value2); }, OpenManagementStatus);
+                        delegate(object selected) { OpenDepot((Depot)selected); }, OpenManagementStatus);
                 }, OpenModSettings, true);
         }
 
@@ -282,20 +282,20 @@ namespace CityTradeNetwork
             // Cap by both the contract's active count and what the roster holds, so the player's
             // own troops of the same type are never taken. With ActiveCount 15: a roster of 18
             // gives 15 removed, and a roster of 12 gives 12.
-            int in_team = Math.Min(escort.ActiveCount, roster.GetTroopCount(type));
-            int casualty_index = roster.FindIndexOfTroop(type);
-            // Wounded are part of the total, so the wounded removed are capped at in_team. With
-            // in_team 5 and 8 wounded, 5 wounded go. If the troop is not in the roster, none are
+            int guardsReturned = Math.Min(escort.ActiveCount, roster.GetTroopCount(type));
+            int troopIndex = roster.FindIndexOfTroop(type);
+            // Wounded are part of the total, so the wounded removed are capped at guardsReturned. With
+            // guardsReturned 5 and 8 wounded, 5 wounded go. If the troop is not in the roster, none are
             // removed.
-            int wounded_removed = casualty_index < 0 ? 0 : Math.Min(in_team, roster.GetElementCopyAtIndex(casualty_index).WoundedNumber);
+            int woundedRemoved = troopIndex < 0 ? 0 : Math.Min(guardsReturned, roster.GetElementCopyAtIndex(troopIndex).WoundedNumber);
             _changingTaskGuards = true;
-            try { if (in_team > 0) roster.AddToCounts(type, -in_team, false, -wounded_removed, 0, true, -1); }
+            try { if (guardsReturned > 0) roster.AddToCounts(type, -guardsReturned, false, -woundedRemoved, 0, true, -1); }
             finally { _changingTaskGuards = false; }
-            TaskEscortRules.Return(escort, in_team);
+            TaskEscortRules.Return(escort, guardsReturned);
             // Attempted right away. RetryTaskEscortRefunds later repeats it for every contract
             // still unsettled.
             RetryTaskEscortRefund(trip);
-            Notice("护卫已离队：归还" + in_team + "，损失" + escort.Lost + "，扣押金" + escort.LossDue + "，应退" + escort.RefundDue + "第纳尔。");
+            Notice("护卫已离队：归还" + guardsReturned + "，损失" + escort.Lost + "，扣押金" + escort.LossDue + "，应退" + escort.RefundDue + "第纳尔。");
         }
 
         void RetryTaskEscortRefund(Shipment trip)
@@ -309,19 +309,19 @@ namespace CityTradeNetwork
             // Refund works on copies of the player's gold and the depot cash. Depot cash is
             // written back in full. The player is credited only the increase: gold 1000 raised to
             // 1600 pays out 600. A decrease is never charged here.
-            int available_gold = Hero.MainHero.Gold, original_gold = available_gold, before = depot.Cash;
+            int playerGold = Hero.MainHero.Gold, originalGold = playerGold, depotCash = depot.Cash;
             // Snapshot so only the compensation added by this call is recorded. Repeated retries
             // then never log the same amount twice.
-            int city_loss_before = escort.LossPaidToCity;
-            TaskEscortRules.Refund(escort, ref available_gold, ref before);
-            depot.Cash = before;
-            if (available_gold > original_gold)
+            int cityLossBefore = escort.LossPaidToCity;
+            TaskEscortRules.Refund(escort, ref playerGold, ref depotCash);
+            depot.Cash = depotCash;
+            if (playerGold > originalGold)
             {
-                Hero.MainHero.ChangeHeroGold(available_gold - original_gold);
-                Record(depot, trip, Place(depot.TownId), null, "退还护卫押金", 0, 0, available_gold - original_gold, 0, 0, "独立押金返还，不扣经营资金；满额余额保留待退。");
+                Hero.MainHero.ChangeHeroGold(playerGold - originalGold);
+                Record(depot, trip, Place(depot.TownId), null, "退还护卫押金", 0, 0, playerGold - originalGold, 0, 0, "独立押金返还，不扣经营资金；满额余额保留待退。");
             }
-            if (escort.LossPaidToCity > city_loss_before)
-                Record(depot, trip, Place(depot.TownId), null, "护卫损失赔偿", escort.Lost, 40, escort.LossPaidToCity - city_loss_before, 0, 0, "押金中实际扣除，归城市公共资金。");
+            if (escort.LossPaidToCity > cityLossBefore)
+                Record(depot, trip, Place(depot.TownId), null, "护卫损失赔偿", escort.Lost, 40, escort.LossPaidToCity - cityLossBefore, 0, 0, "押金中实际扣除，归城市公共资金。");
         }
 
         void RetryTaskEscortRefunds()

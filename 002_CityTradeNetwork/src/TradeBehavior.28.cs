@@ -36,12 +36,12 @@ namespace CityTradeNetwork
                 try
                 {
                     AdjustPlayerStop(trip);
-                    string officeReceipt = "本站已履约，按实际成交离站。\n" + CityEscortText(trip) + "\n下一站：" + PlaceName(NextStop(trip));
+                    string escortReceipt = "本站已履约，按实际成交离站。\n" + CityEscortText(trip) + "\n下一站：" + PlaceName(NextStop(trip));
                     // Each trip keeps one receipt, and every stop overwrites the previous one.
-                    _playerStopReceipts[trip.Id] = officeReceipt;
+                    _playerStopReceipts[trip.Id] = escortReceipt;
                     Notice("本站已履约，下一站：" + PlaceName(NextStop(trip)));
-                    Action office = CharterReceiptContinuation(trip, true);
-                    Alert("本站已处理", officeReceipt, office, office == null ? "关闭" : "继续自动护送");
+                    Action continuation = CharterReceiptContinuation(trip, true);
+                    Alert("本站已处理", escortReceipt, continuation, continuation == null ? "关闭" : "继续自动护送");
                 }
                 finally { _playerStopExecuting = false; }
                 return;
@@ -49,14 +49,14 @@ namespace CityTradeNetwork
             // Earned reward and next stop are captured before adjusting, so the receipt shows only
             // this stop's increase. The continuation is then offered only if the next stop
             // changed.
-            long stopEarned = TaskRewards.Earned(trip);
+            long earnedBefore = TaskRewards.Earned(trip);
             string nextBefore = NextStop(trip);
             _playerStopExecuting = true;
             try
             {
                 AdjustPlayerStop(trip);
                 string receipt = stopPlace.Name + " · 已离站\n\n已放弃未完成货量。\n本站新增应计报酬："
-                                 + Math.Max(0, TaskRewards.Earned(trip) - stopEarned).ToString("N0")
+                                 + Math.Max(0, TaskRewards.Earned(trip) - earnedBefore).ToString("N0")
                                  + " 第纳尔\n本趟应计报酬：" + TaskRewards.Earned(trip).ToString("N0")
                                  + " 第纳尔；返城交接后统一结算。\n下一站：" + PlaceName(NextStop(trip));
                 _playerStopReceipts[trip.Id] = receipt;
@@ -175,17 +175,17 @@ namespace CityTradeNetwork
                     catch (Exception ex) { Log.Write("TASK RECEIPT sound unavailable: " + ex.Message); }
                 }
                 Action receiptContinuation = CharterReceiptContinuation(trip, completed);
-                PlayerStopPlan completion = PlayerPlan(trip, location.StringId);
+                PlayerStopPlan plan = PlayerPlan(trip, location.StringId);
                 // The leave-or-retry prompt replaces the plain alert only when a plan for this
                 // town was attempted and left incomplete on the outward leg.
-                if (!completed && !trip.Returning && completion != null && completion.Attempted && !completion.Completed)
+                if (!completed && !trip.Returning && plan != null && plan.Attempted && !plan.Completed)
                 {
                     InformationManager.ShowInquiry(new InquiryData(
                         "本站交易未完成 · 确认离站",
                         body + "\n\n可放弃缺口，按实际成交离站；也可留城补货后重试。",
                         true,
                         true,
-                        PlayerTaskRules.HasTrade(completion) ? "按实际成交离站" : "跳过本站",
+                        PlayerTaskRules.HasTrade(plan) ? "按实际成交离站" : "跳过本站",
                         "留城重试",
                         () => { try { ExecutePlayerAdjustment(trip); } catch (Exception ex) { Notice(ex.Message); } },
                         null), true, false);

@@ -48,10 +48,10 @@ namespace CityTradeNetwork
         private double PlannedFoodWeight(MobileParty p,Settlement at,IList<string> route)
         {
             var missing=Math.Max(0,Rations(p,SupplyWindowDays(p,at,route,0,false,at))-AvailableFood(p));
-            var food=at.ItemRoster.Where(r=>IsTradeItem(r.EquipmentElement.Item)&&r.EquipmentElement.Item.IsFood).Select(r=>r.EquipmentElement.Item.Weight).ToList();
+            var foodWeights=at.ItemRoster.Where(r=>IsTradeItem(r.EquipmentElement.Item)&&r.EquipmentElement.Item.IsFood).Select(r=>r.EquipmentElement.Item.Weight).ToList();
             // Conservative weight estimate using the heaviest listed food, at least 0.1, or 10
             // when the market lists none; 12 missing rations at weight 2 give 24.
-            return missing*(food.Count==0?10f:Math.Max(0.1f,food.Max()));
+            return missing*(foodWeights.Count==0?10f:Math.Max(0.1f,foodWeights.Max()));
         }
         private void BuyTravelFood(Shipment trip,Settlement at)
         {
@@ -64,10 +64,10 @@ namespace CityTradeNetwork
             // settlement component never buy.
             if(trip==null||trip.Closed||(trip.PlayerLed&&trip.Charter==null)||at==null||at.SettlementComponent==null)return;
             var p=Party(trip);if(p==null||p.Party.MapEvent!=null||!SupplyPresent(trip,p,at))return;
-            var depot=Place(State.FindDepot(trip.DepotId).TownId);
+            var depotTown=Place(State.FindDepot(trip.DepotId).TownId);
             // A trip returning to its depot needs no further operating food, so its reserve drops
             // to zero.
-            if(trip.Returning&&at==depot){trip.OperatingReserve=0;return;}
+            if(trip.Returning&&at==depotTown){trip.OperatingReserve=0;return;}
             var days=SupplyWindowDays(trip,p,at);var goal=Math.Max(trip.ResupplyGoal,Rations(p,days));
             var before=AvailableFood(p);var missing=Math.Max(0,goal-before);
             // With nothing to buy, a nominal unit food price of 1 is passed to the reserve
@@ -116,10 +116,10 @@ namespace CityTradeNetwork
                 // Operating food is still supply from that place once the party is
                 // on the settlement side of its gate; requiring a zero-gate
                 // coincidence can keep a fully supplied ship sailing past the dock.
-                var target=trip.ResupplyArrivalId==at.StringId||trip.ArrivalLocationId==at.StringId;
+                var isArrivalTarget=trip.ResupplyArrivalId==at.StringId||trip.ArrivalLocationId==at.StringId;
                 // Only a village this trip is heading to counts while outside it, and only on the
                 // same land or sea side as its gate and within 0.25 of it.
-                return at.IsVillage&&target&&party.Position.IsOnLand==at.GatePosition.IsOnLand&&
+                return at.IsVillage&&isArrivalTarget&&party.Position.IsOnLand==at.GatePosition.IsOnLand&&
                     (party.GetPosition2D-at.GatePosition.ToVec2()).Length<=.25f;
             }
             return true;

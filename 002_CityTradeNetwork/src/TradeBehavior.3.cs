@@ -17,13 +17,13 @@ namespace CityTradeNetwork
         public string ConsumptionSummary(Depot depot)
         {
             if (depot == null) return "城市生活供给：无城市";
-            var item = State.CityConsumption.FirstOrDefault(s => s.TownId == depot.TownId);
-            if (item == null) return "城市生活供给：等待每日记录。";
+            var consumption = State.CityConsumption.FirstOrDefault(s => s.TownId == depot.TownId);
+            if (consumption == null) return "城市生活供给：等待每日记录。";
             int day = (int)Math.Floor(Hour / 24.0);
             // A record from today or yesterday is shown; anything older is treated as stale.
-            if (day - item.LastDay > 1) return "城市生活供给：暂无最新消费记录。";
-            return "近7日生活供给满足率 " + (CityConsumptionRules.Fulfilment(item, day) * 100.0).ToString("0") +
-                "% · 繁荣收益 +" + item.ProsperityBonus.ToString("0.###") + "/日";
+            if (day - consumption.LastDay > 1) return "城市生活供给：暂无最新消费记录。";
+            return "近7日生活供给满足率 " + (CityConsumptionRules.Fulfilment(consumption, day) * 100.0).ToString("0") +
+                "% · 繁荣收益 +" + consumption.ProsperityBonus.ToString("0.###") + "/日";
         }
 
         void PlanLogisticsFood(LogisticsTrip t, MobileParty p, Settlement origin)
@@ -114,10 +114,10 @@ namespace CityTradeNetwork
                 if (outbound.Count==0 && back.Count==0) continue;
                 // When both directions have work, the hour's parity picks one: even hours ship
                 // supply, odd hours pick up. With only one direction available, that one is used.
-                bool dir = outbound.Count>0 && (back.Count==0 || ((long)Hour%2)==0);
-                var items = dir ? outbound : back;
+                bool isSupply = outbound.Count>0 && (back.Count==0 || ((long)Hour%2)==0);
+                var items = isSupply ? outbound : back;
                 if (items.Count==0) continue;
-                string result=ExecuteMixedLoad(cityId,dir ? "供货" : "提货",items);
+                string result=ExecuteMixedLoad(cityId,isSupply ? "供货" : "提货",items);
                 // Only a result starting with 已 counts as a dispatch; anything else, including
                 // null, schedules a retry.
                 if (result!=null && result.StartsWith("已",StringComparison.Ordinal)){any=true;dispatched++;}

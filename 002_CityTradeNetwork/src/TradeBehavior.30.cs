@@ -119,8 +119,8 @@ namespace CityTradeNetwork
             }
             // Finances show whenever CanManage holds, even away from town, while the management
             // rows above also need presence.
-            var almanac = "库存 " + Inventory.Units(depot.Stock) + " 件 · " + depot.Policy + " / " + depot.Mode + "\n已结算 " + depot.TotalTrips + " 趟" + (CanManage(depot) ? " · 资金 " + depot.Cash + " · 库存成本 " + Inventory.Value(depot.Stock) : " · 外城公开资料") + "\n" + CityReputationLine(town) + "\n" + (_faulted ? "异常暂停，请保留日志。" : "销售收入与利润分别核算；在途货物单独记录。");
-            Choose(town.Name + " · 城市客栈", almanac, rows, value => { switch (value as string) { case "stock": OpenStock(depot); break; case "routes": OpenRoute(depot); break; case "trips": OpenTrips(depot); break; case "ledger": OpenQuarters(depot); break; case "world": OpenWorld(); break; case "fund": OpenFunds(depot); break; case "config": OpenRules(depot); break; case "cargo": OpenCargo(depot); break; case "self": StartPlayer(depot); break; case "assign": AssignExisting(depot); break; case "create": CreateCaravanMenu(depot); break; } });
+            var summary = "库存 " + Inventory.Units(depot.Stock) + " 件 · " + depot.Policy + " / " + depot.Mode + "\n已结算 " + depot.TotalTrips + " 趟" + (CanManage(depot) ? " · 资金 " + depot.Cash + " · 库存成本 " + Inventory.Value(depot.Stock) : " · 外城公开资料") + "\n" + CityReputationLine(town) + "\n" + (_faulted ? "异常暂停，请保留日志。" : "销售收入与利润分别核算；在途货物单独记录。");
+            Choose(town.Name + " · 城市客栈", summary, rows, value => { switch (value as string) { case "stock": OpenStock(depot); break; case "routes": OpenRoute(depot); break; case "trips": OpenTrips(depot); break; case "ledger": OpenQuarters(depot); break; case "world": OpenWorld(); break; case "fund": OpenFunds(depot); break; case "config": OpenRules(depot); break; case "cargo": OpenCargo(depot); break; case "self": StartPlayer(depot); break; case "assign": AssignExisting(depot); break; case "create": CreateCaravanMenu(depot); break; } });
         }
         private void OpenStock(Depot depot)
         {
@@ -180,15 +180,15 @@ namespace CityTradeNetwork
                     var town = Place(depot.TownId);
                     // Only templates with no ship hulls count as land caravans; the first match is
                     // used.
-                    var template = town.Culture.CaravanPartyTemplates.Where(t => t.ShipHulls.Count == 0).ToList();
-                    if (!template.Any()) { Alert("无法招募", "本城没有陆上商队模板。"); return; }
+                    var landTemplates = town.Culture.CaravanPartyTemplates.Where(t => t.ShipHulls.Count == 0).ToList();
+                    if (!landTemplates.Any()) { Alert("无法招募", "本城没有陆上商队模板。"); return; }
                     // A string selection such as "hired" is not a Hero, so the cast yields null
                     // and CaravanPartyComponent gets no companion leader.
                     var leader = value as Hero; string reason;
                     // Dispatch is checked before any gold moves or a party is created, so a
                     // refusal leaves the player and the town unchanged.
                     if (!CanDispatch(depot, MobileParty.MainParty, out reason)) { Alert("先准备订单", reason); return; }
-                    var party = CaravanPartyComponent.CreateCaravanParty(Hero.MainHero, town, template[0], false, leader, new ItemRoster(), false);
+                    var party = CaravanPartyComponent.CreateCaravanParty(Hero.MainHero, town, landTemplates[0], false, leader, new ItemRoster(), false);
                     // Total 15,000 splits as 10,000 to the town's gold and 5,000 as the caravan's
                     // own trade gold; order goods are paid from the depot separately.
                     party.PartyTradeGold = 5000; Hero.MainHero.ChangeHeroGold(-15000); town.Town.ChangeGold(10000);

@@ -125,10 +125,10 @@ namespace CityTradeNetwork
         internal int WorkingCapitalTarget(Depot depot)
         {
             // 168 hours is the same seven-day window used for funding.
-            long sevenDays = State.Ledger.Where(e => e.DepotId == depot.Id && e.Hour >= Hour - 168 &&
+            long weeklyCosts = State.Ledger.Where(e => e.DepotId == depot.Id && e.Hour >= Hour - 168 &&
                 (e.Kind == "采购" || e.Kind == "运输开支" || e.Kind == "运输口粮" || e.Kind == "受托商队工资"))
                 .Sum(e => e.Amount);
-            return WorkingCapitalRules.Suggest(PlayerTaskRules.DispatchBudget(Config, false), sevenDays);
+            return WorkingCapitalRules.Suggest(PlayerTaskRules.DispatchBudget(Config, false), weeklyCosts);
         }
 
         private void MaintainWorkingCapital(Depot depot)

@@ -33,9 +33,9 @@ namespace CityTradeNetwork
 
         private static void Postfix(MobileParty mobileParty, ref ExplainedNumber __result)
         {
-            TradeBehavior B = TradeBehavior.Instance;
-            if (B == null) return;
-            float bonus = B.MountedSpeedBonus(mobileParty, __result.ResultNumber);
+            TradeBehavior behavior = TradeBehavior.Instance;
+            if (behavior == null) return;
+            float bonus = behavior.MountedSpeedBonus(mobileParty, __result.ResultNumber);
             ApplyBonus(ref __result, bonus);
         }
     }
@@ -50,8 +50,8 @@ namespace CityTradeNetwork
         /// </summary>
         private static bool Prefix(TroopRoster __instance, CharacterObject character, int count, ref int __result)
         {
-            TradeBehavior B = TradeBehavior.Instance;
-            if (count <= 0 || character == null || character.IsHero || character.IsMounted || B == null || !B.IsMountedRoster(__instance)) return true;
+            TradeBehavior behavior = TradeBehavior.Instance;
+            if (count <= 0 || character == null || character.IsHero || character.IsMounted || behavior == null || !behavior.IsMountedRoster(__instance)) return true;
             __result = -1;
             return false;
         }
@@ -121,29 +121,29 @@ namespace CityTradeNetwork
 
         private static bool Protected(MobileParty party)
         {
-            TradeBehavior B = TradeBehavior.Instance;
-            return B != null && B.SessionReady && party != null && (B.State.Shipments.Any(t => !t.Closed && t.PartyId == party.StringId && t.Cargo.Count > 0)
-                || B.State.Logistics.Any(t => !t.Closed && t.PartyId == party.StringId && t.Cargo.Count > 0));
+            TradeBehavior behavior = TradeBehavior.Instance;
+            return behavior != null && behavior.SessionReady && party != null && (behavior.State.Shipments.Any(t => !t.Closed && t.PartyId == party.StringId && t.Cargo.Count > 0)
+                || behavior.State.Logistics.Any(t => !t.Closed && t.PartyId == party.StringId && t.Cargo.Count > 0));
         }
 
         private static FoodView CreateView(MobileParty party)
         {
-            TradeBehavior B = TradeBehavior.Instance;
+            TradeBehavior behavior = TradeBehavior.Instance;
             ItemRoster real = party.ItemRoster;
             ItemRoster available = new ItemRoster(real);
             // Reserved cargo is taken only from stacks with no modifier, spread across them in
             // order. For example, reserving 30 against stacks of 20 and 15 removes 20, then 10.
             foreach (var group in real.Where(r => r.EquipmentElement.Item != null).GroupBy(r => r.EquipmentElement.Item))
             {
-                long reserved = PlayerCargoRules.Reserved(B.State.Shipments, party.StringId, group.Key.StringId)
-                    + B.State.Logistics.Where(t => !t.Closed && t.PartyId == party.StringId)
+                long reserved = PlayerCargoRules.Reserved(behavior.State.Shipments, party.StringId, group.Key.StringId)
+                    + behavior.State.Logistics.Where(t => !t.Closed && t.PartyId == party.StringId)
                         .SelectMany(t => t.Cargo).Where(c => c.ItemId == group.Key.StringId).Sum(c => c.Quantity);
                 foreach (ItemRosterElement element in group.Where(r => r.EquipmentElement.ItemModifier == null))
                 {
                     // Clamps the reservation to int range before comparing it with a stack amount.
-                    int v = Math.Min(element.Amount, (int)Math.Min(int.MaxValue, reserved));
-                    if (v > 0) available.AddToCounts(element.EquipmentElement, -v);
-                    reserved -= v;
+                    int taken = Math.Min(element.Amount, (int)Math.Min(int.MaxValue, reserved));
+                    if (taken > 0) available.AddToCounts(element.EquipmentElement, -taken);
+                    reserved -= taken;
                 }
             }
             return new FoodView { Real = real, Available = available, Before = new ItemRoster(available) };
@@ -167,15 +167,15 @@ namespace CityTradeNetwork
             // Inside a scope, counts from the cached view. Outside, it computes the same total
             // without building rosters.
             if (_depth > 0) return AvailableRoster(party).Where(r => r.EquipmentElement.Item != null && r.EquipmentElement.Item.IsFood).Sum(r => r.Amount);
-            TradeBehavior B = TradeBehavior.Instance;
+            TradeBehavior behavior = TradeBehavior.Instance;
             Dictionary<string, long> reserved = new Dictionary<string, long>();
             long x;
-            if (B != null && B.SessionReady)
+            if (behavior != null && behavior.SessionReady)
             {
-                foreach (Shipment s in B.State.Shipments)
+                foreach (Shipment s in behavior.State.Shipments)
                     if (!s.Closed && s.PartyId == party.StringId)
                         foreach (Stock c in s.Cargo) { reserved.TryGetValue(c.ItemId, out x); reserved[c.ItemId] = x + c.Quantity; }
-                foreach (LogisticsTrip t in B.State.Logistics)
+                foreach (LogisticsTrip t in behavior.State.Logistics)
                     if (!t.Closed && t.PartyId == party.StringId)
                         foreach (Stock c in t.Cargo) { reserved.TryGetValue(c.ItemId, out x); reserved[c.ItemId] = x + c.Quantity; }
             }
@@ -184,13 +184,13 @@ namespace CityTradeNetwork
             {
                 ItemObject item = e.EquipmentElement.Item;
                 if (item == null || !item.IsFood) continue;
-                long capacity = 0L;
-                if (e.EquipmentElement.ItemModifier == null) reserved.TryGetValue(item.StringId, out capacity);
+                long remainingReserve = 0L;
+                if (e.EquipmentElement.ItemModifier == null) reserved.TryGetValue(item.StringId, out remainingReserve);
                 // Protected amount is at most the stack amount and never negative. Any reservation
                 // left over carries on to later stacks of the same item.
-                int protect = (int)Math.Min(Math.Max(0, e.Amount), Math.Max(0L, capacity));
+                int protect = (int)Math.Min(Math.Max(0, e.Amount), Math.Max(0L, remainingReserve));
                 available += Math.Max(0, e.Amount - protect);
-                if (protect > 0) reserved[item.StringId] = capacity - protect;
+                if (protect > 0) reserved[item.StringId] = remainingReserve - protect;
             }
             return (int)Math.Min(int.MaxValue, available);
         }
@@ -206,7 +206,7 @@ namespace CityTradeNetwork
                 // are still written back.
                 foreach (EquipmentElement element in v.Before.Select(r => r.EquipmentElement).Concat(v.Available.Select(r => r.EquipmentElement)).Distinct().ToList())
                 {
-                    int before = v.Before.Where(r => r.EquipmentElement.Equals(element)).Sum(r => r.Amount), result = v.Available.Where(r => r.EquipmentElement.Equals(element)).Sum(r => r.Amount), delta = result - before;
+                    int before = v.Before.Where(r => r.EquipmentElement.Equals(element)).Sum(r => r.Amount), after = v.Available.Where(r => r.EquipmentElement.Equals(element)).Sum(r => r.Amount), delta = after - before;
                     // Applies only what changed in the view to the real roster, so reserved cargo
                     // stays untouched.
                     if (delta != 0) v.Real.AddToCounts(element, delta);

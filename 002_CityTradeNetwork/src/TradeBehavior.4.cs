@@ -71,7 +71,7 @@ namespace CityTradeNetwork
             var requestedSoFar = new Dictionary<string, int>();
             // Payments planned so far per order. ProcurementCash is only charged at commit, so
             // later lines must subtract what earlier lines of the same order already claimed.
-            var loanReservedSoFar = new Dictionary<string, int>();
+            var paymentReservedSoFar = new Dictionary<string, int>();
             try
             {
                 foreach (var line in plans)
@@ -89,11 +89,11 @@ namespace CityTradeNetwork
                         var depot = GetDepot(city, true);
                         int needed = 0;
                         int stock = Inventory.Count(depot.Stock, order.ItemId);
-                        int targetNeed = Math.Max(needed, stock - depot.Needs.Where(n => n.ItemId == order.ItemId).Sum(n => n.Target));
-                        market = targetNeed == 0;
+                        int spare = Math.Max(needed, stock - depot.Needs.Where(n => n.ItemId == order.ItemId).Sum(n => n.Target));
+                        market = spare == 0;
                         price = market ? Price(city, item, null, true) : order.UnitPrice;
                         int reserve = Math.Max(depot.Reserve, depot.Needs.Where(n => n.ItemId == order.ItemId).Sum(n => n.Target));
-                        if (market) targetNeed = price > order.UnitPrice ? 0 : Math.Max(0, city.ItemRoster.GetItemNumber(item) - reserve);
+                        if (market) spare = price > order.UnitPrice ? 0 : Math.Max(0, city.ItemRoster.GetItemNumber(item) - reserve);
                         // A market line is escrowed at the order's unit price, the amount the
                         // acceptance settlement pays the city for each unit.
                         if (market) price = order.UnitPrice;
@@ -101,10 +101,10 @@ namespace CityTradeNetwork
                         // keys.
                         string key = order.ItemId + "|" + (market ? "m" : "d");
                         requestedSoFar.TryGetValue(key, out var alreadyRequested);
-                        int demand = Math.Max(0, targetNeed - alreadyRequested);
+                        int demand = Math.Max(0, spare - alreadyRequested);
                         int budget = order.ProcurementCash;
-                        loanReservedSoFar.TryGetValue(order.Id, out var loanUsed);
-                        budget = Math.Max(0, budget - loanUsed);
+                        paymentReservedSoFar.TryGetValue(order.Id, out var paymentReserved);
+                        budget = Math.Max(0, budget - paymentReserved);
                         // Limits market buying so city gold plus the payment stays within int
                         // range. For example, with price 100 and gold 1,000 below int.MaxValue, at
                         // most 10 units can be bought.
@@ -151,8 +151,8 @@ namespace CityTradeNetwork
                     string itemKey = order.ItemId + "|" + (direction == "供货" ? (market ? "m" : "d") : "p");
                     requestedSoFar.TryGetValue(itemKey, out var itemTotal);
                     requestedSoFar[itemKey] = itemTotal + fit;
-                    loanReservedSoFar.TryGetValue(order.Id, out var loanTotal);
-                    loanReservedSoFar[order.Id] = loanTotal + plan.Payment;
+                    paymentReservedSoFar.TryGetValue(order.Id, out var paymentTotal);
+                    paymentReservedSoFar[order.Id] = paymentTotal + plan.Payment;
                 }
             }
             catch (OverflowException)
@@ -273,9 +273,9 @@ namespace CityTradeNetwork
             if (t.Manifest == null) t.Manifest = new List<NationalCargoAllocation>();
             if (!t.Returning)
             {
-                var coop = Place(h.TownId);
-                if (coop == null || !LegalHouseTown(h, coop) || coop.IsUnderSiege) { t.Status = "国家商行不可用，暂停提货"; p.SetMoveModeHold(); return; }
-                if (p.CurrentSettlement != coop) { MoveLogistics(t, p, coop); return; }
+                var houseTown = Place(h.TownId);
+                if (houseTown == null || !LegalHouseTown(h, houseTown) || houseTown.IsUnderSiege) { t.Status = "国家商行不可用，暂停提货"; p.SetMoveModeHold(); return; }
+                if (p.CurrentSettlement != houseTown) { MoveLogistics(t, p, houseTown); return; }
                 LoadMixedPickup(t, p);
             }
             else

@@ -17,9 +17,9 @@ namespace CityTradeNetwork
             t.Manifest.ToList())
         {
             NationalOrder order=State.NationalOrders.FirstOrDefault(o=>o.Id==entry.OrderId);
-            CityAllocation origin=order?.Recipients.FirstOrDefault(a=>a.TownId==t.OriginTownId);
+            CityAllocation allocation=order?.Recipients.FirstOrDefault(a=>a.TownId==t.OriginTownId);
             ItemObject item=Item(entry.ItemId);if (order==null||
-                origin==null||item==null) continue;
+                allocation==null||item==null) continue;
             int available=Inventory.Count(order.Imported,entry.ItemId);
             // A shortfall against the reservation is written off rather than kept pending: 50
             // reserved with 30 available loads 30 and books 20 as lost.
@@ -27,15 +27,15 @@ namespace CityTradeNetwork
             int shortage=Math.Max(0,entry.Reserved-load);
             if (load<=0)
             {
-                origin.Dispatched=Math.Max(0,origin.Dispatched-entry.Reserved);
-                origin.Lost+=entry.Reserved;t.Manifest.Remove(entry);
+                allocation.Dispatched=Math.Max(0,allocation.Dispatched-entry.Reserved);
+                allocation.Lost+=entry.Reserved;t.Manifest.Remove(entry);
                 Log.Write("MIXED PICKUP SHORT "+t.Id+" order="+order.Id+" quantity="+entry.Reserved);
                 continue;
             }
             if (shortage>0)
             {
-                origin.Dispatched=Math.Max(0,origin.Dispatched-shortage);
-                origin.Lost+=shortage;
+                allocation.Dispatched=Math.Max(0,allocation.Dispatched-shortage);
+                allocation.Lost+=shortage;
                 Log.Write("MIXED PICKUP SHORT "+t.Id+" order="+order.Id+" quantity="+shortage);
             }
             Stock lot=Inventory.Take(order.Imported,entry.ItemId,load);

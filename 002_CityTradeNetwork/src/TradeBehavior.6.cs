@@ -81,11 +81,11 @@ namespace CityTradeNetwork
             // Relay buying only applies to version 1 outbound caravans. Player-led and returning
             // trips never buy here.
             if (trip.ActivityVersion != 1 || trip.PlayerLed || trip.Returning) return;
-            MobileParty party = Party(trip); Depot target = State.FindDepot(trip.DepotId);
+            MobileParty party = Party(trip); Depot depot = State.FindDepot(trip.DepotId);
             // The relay target is the first town later on the route. Villages and unknown stops
             // are skipped.
             Settlement destination = trip.Route.Skip(trip.Stop + 1).Select(Place).FirstOrDefault(s => s != null && s.IsTown);
-            if (party == null || destination == null || !IsAllowed(destination, party, Place(target.TownId))) return;
+            if (party == null || destination == null || !IsAllowed(destination, party, Place(depot.TownId))) return;
             double distance = RouteDistance(at, destination);
             // Items this trip already sold at this stop are excluded, so it does not buy back its
             // own sales.
@@ -124,7 +124,7 @@ namespace CityTradeNetwork
                     at.ItemRoster.AddToCounts(item, -1); party.ItemRoster.AddToCounts(item, 1); at.SettlementComponent.ChangeGold(unitBuyingPrice);
                     Inventory.Put(trip.Cargo, new Stock { ItemId = item.StringId, Quantity = 1, Basis = unitBuyingPrice, Source = "沿途转卖", DestinationId = destination.StringId, PlayerShare = playerShare });
                     units--; cash -= unitBuyingPrice; weight += item.Weight;
-                    Record(target, trip, at, item.StringId, "采购", 1, unitBuyingPrice, unitBuyingPrice, 0, 0,
+                    Record(depot, trip, at, item.StringId, "采购", 1, unitBuyingPrice, unitBuyingPrice, 0, 0,
                         "沿途转卖至" + destination.Name + "；实际库存缺口与资金运力限制");
                 }
             }
@@ -223,14 +223,14 @@ namespace CityTradeNetwork
                 SessionReady = true;
                 // Escort samples are invalidated so they are retaken in this session instead of
                 // reusing saved values.
-                foreach (LogisticsTrip partial in State.Logistics.Where(t => t.Escort != null)) partial.Escort.HasSample = false;
+                foreach (LogisticsTrip escorted in State.Logistics.Where(t => t.Escort != null)) escorted.Escort.HasSample = false;
                 MaintainNationalEscorts();
                 PlayerProtectionCompatibility.Install();
                 ManagedFinanceCompatibility.Install();
                 foreach (TradeQuest quest in Campaign.Current.QuestManager.Quests.OfType<TradeQuest>())
                 {
-                    Shipment merchandise = State.Shipments.FirstOrDefault(s => s.Id == quest.ShipmentId);
-                    if (merchandise != null) quest.ClearLegacyTracking(merchandise);
+                    Shipment shipment = State.Shipments.FirstOrDefault(s => s.Id == quest.ShipmentId);
+                    if (shipment != null) quest.ClearLegacyTracking(shipment);
                 }
                 RestorePlayerTaskMarker();
                 ObserveTaskGuards();

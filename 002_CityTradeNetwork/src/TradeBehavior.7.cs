@@ -45,7 +45,7 @@ namespace CityTradeNetwork
                 // the trip loop below, so only closed shipments with unsettled escorts are handled
                 // here. A failure is logged and tried again next hour, and task maintenance still
                 // runs.
-                try { if (!Running) MaintainCityEscorts(); else foreach (var settled in State.Shipments.Where(delegate (Shipment s) { return s.Closed && s.CityEscort != null && !s.CityEscort.Settled; }).ToList()) MaintainCityEscort(settled); }
+                try { if (!Running) MaintainCityEscorts(); else foreach (var unsettled in State.Shipments.Where(delegate (Shipment s) { return s.Closed && s.CityEscort != null && !s.CityEscort.Settled; }).ToList()) MaintainCityEscort(unsettled); }
                 catch (Exception escortError) { Log.Write("CITY ESCORT maintenance deferred: " + escortError); }
                 try
                 {
@@ -186,19 +186,19 @@ namespace CityTradeNetwork
             {
                 using (_performance.Measure("daily"))
                 {
-                    foreach (var depotCache in State.Depots.ToList())
+                    foreach (var depot in State.Depots.ToList())
                     {
-                var c = Place(depotCache.TownId); if (c == null || !depotCache.CanOperate || !depotCache.Enabled) continue;
-                EnsureCityStartup(depotCache);
-                RefreshNeeds(depotCache);
-                if (Config.Enabled && (!depotCache.IsPublic || depotCache.IsPurchased || Config.AiEconomyEnabled)) DeliverDepotInputs(depotCache);
+                var c = Place(depot.TownId); if (c == null || !depot.CanOperate || !depot.Enabled) continue;
+                EnsureCityStartup(depot);
+                RefreshNeeds(depot);
+                if (Config.Enabled && (!depot.IsPublic || depot.IsPurchased || Config.AiEconomyEnabled)) DeliverDepotInputs(depot);
                 // Public depots are capped at MaxAiCaravansPerCity open shipments and others at 2.
                 // No dispatch happens during a siege.
-                if (Config.Enabled && (!depotCache.IsPublic || depotCache.IsPurchased || Config.AiEconomyEnabled) && depotCache.AutoDispatch && !c.IsUnderSiege && State.Shipments.Count(delegate (Shipment t) { return !t.Closed && t.DepotId == depotCache.Id; })
-                    < (depotCache.IsPublic ? Config.MaxAiCaravansPerCity : 2))
+                if (Config.Enabled && (!depot.IsPublic || depot.IsPurchased || Config.AiEconomyEnabled) && depot.AutoDispatch && !c.IsUnderSiege && State.Shipments.Count(delegate (Shipment t) { return !t.Closed && t.DepotId == depot.Id; })
+                    < (depot.IsPublic ? Config.MaxAiCaravansPerCity : 2))
                 {
-                    MaintainWorkingCapital(depotCache);
-                    TryAttachAi(depotCache);
+                    MaintainWorkingCapital(depot);
+                    TryAttachAi(depot);
                 }
                     }
                     // This daily cash reconcile adds to the hourly one and covers AI trips of

@@ -258,9 +258,9 @@ namespace CityTradeNetwork
             // after it is settled.
             if (c == null || !c.HandedBack || c.Settled || d == null) return;
             // The hero's gold is changed by the net difference once, and only gains are recorded.
-            int heroGold = Hero.MainHero.Gold, oldHero = heroGold, depotCash = d.Cash, oldLoss = c.LossPaid;
-            CharterRules.Refund(c, ref heroGold, ref depotCash); d.Cash = depotCash; Hero.MainHero.ChangeHeroGold(heroGold - oldHero);
-            if (heroGold > oldHero) Record(d, trip, Place(d.TownId), null, "返还受托押金", 0, 0, heroGold - oldHero, 0, 0, "1000押金独立托管；人员损失" + c.LostPeople + "/" + c.InitialPeople);
+            int heroGold = Hero.MainHero.Gold, oldHeroGold = heroGold, depotCash = d.Cash, oldLoss = c.LossPaid;
+            CharterRules.Refund(c, ref heroGold, ref depotCash); d.Cash = depotCash; Hero.MainHero.ChangeHeroGold(heroGold - oldHeroGold);
+            if (heroGold > oldHeroGold) Record(d, trip, Place(d.TownId), null, "返还受托押金", 0, 0, heroGold - oldHeroGold, 0, 0, "1000押金独立托管；人员损失" + c.LostPeople + "/" + c.InitialPeople);
             if (c.LossPaid > oldLoss) Record(d, trip, Place(d.TownId), null, "受托人员损失赔偿", c.LostPeople, 0, c.LossPaid - oldLoss, 0, 0, "按出发实际人数比例扣除，不叠加逐人40");
         }
 
@@ -347,9 +347,9 @@ namespace CityTradeNetwork
                     Log.Write("CHARTER DEFENSE joined " + trip.Id + " diplomatic exemption scoped to this defender battle");
                     return;
                 }
-                MapEvent offered; Shipment item = State.Shipments.FirstOrDefault(s => CanDefendCharter(s, out offered));
-                if (item == null) return; CanDefendCharter(item, out offered); if (!_charterDefenseOffered.Add(offered)) return; Campaign.Current.TimeControlMode = CampaignTimeControlMode.Stop;
-                InformationManager.ShowInquiry(new InquiryData("受托商队遭到袭击", PlaceName(State.FindDepot(item.DepotId).TownId) + "商队正在附近遭袭。可作为护送者加入守方，使用正常战斗流程；本次援助不主动改变玩家家族或王国的外交敌对关系。已有战争保持。人员与货物仍承受真实战损。", true, true, "帮助商队参战", "暂不参战", () => QueueCharterDefense(), null), true, false);
+                MapEvent offered; Shipment attackedTrip = State.Shipments.FirstOrDefault(s => CanDefendCharter(s, out offered));
+                if (attackedTrip == null) return; CanDefendCharter(attackedTrip, out offered); if (!_charterDefenseOffered.Add(offered)) return; Campaign.Current.TimeControlMode = CampaignTimeControlMode.Stop;
+                InformationManager.ShowInquiry(new InquiryData("受托商队遭到袭击", PlaceName(State.FindDepot(attackedTrip.DepotId).TownId) + "商队正在附近遭袭。可作为护送者加入守方，使用正常战斗流程；本次援助不主动改变玩家家族或王国的外交敌对关系。已有战争保持。人员与货物仍承受真实战损。", true, true, "帮助商队参战", "暂不参战", () => QueueCharterDefense(), null), true, false);
             }
             catch (Exception ex)
             {

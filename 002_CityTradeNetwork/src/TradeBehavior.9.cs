@@ -314,13 +314,13 @@ namespace CityTradeNetwork {
             float legacy;
             var nav = p.Ships.Count > 0 && p.HasNavalNavigationCapability ?
                 MobileParty.NavigationType.All : MobileParty.NavigationType.Default;
-            float model = Campaign.Current.Models.MapDistanceModel.GetDistance(
+            float modelDistance = Campaign.Current.Models.MapDistanceModel.GetDistance(
                 p, to, false, nav, out legacy);
             // Invalid or huge model results count as unreachable, so callers only test for
             // infinity.
-            double value = float.IsNaN(model) || float.IsInfinity(model) ||
-                model < 0f || model >= 1.7014117e+38f ?
-                double.PositiveInfinity : model;
+            double value = float.IsNaN(modelDistance) || float.IsInfinity(modelDistance) ||
+                modelDistance < 0f || modelDistance >= 1.7014117e+38f ?
+                double.PositiveInfinity : modelDistance;
             _cityDistances.Put(key, value, Hour);
             return value;
         }
@@ -344,7 +344,7 @@ namespace CityTradeNetwork {
             var depotTown = Place(d.TownId);
             if (plans.Count == 0) { reason = "本城当前没有可执行货单，请等待货物或城市需求积累。"; return false; }
             long purchase = 0L, sales = 0L, basis = 0L; double distance = 0d; var prev = depotTown;
-            var neutral = new List<string> { d.TownId };
+            var handoffs = new List<string> { d.TownId };
             foreach (var plan in plans) {
                 var town = Place(plan.TownId);
                 double leg = DepotDistance(d, prev, town);
@@ -359,7 +359,7 @@ namespace CityTradeNetwork {
                 if (CityEscortRules.MinimumReportDays(leg / (Math.Max(1f, Math.Min(p.Speed, MobileParty.MainParty.Speed)) * 24f), 1.5) > 10) {
                     reason = "路段过长，无法保证十日内事故交接，请缩短商路。"; return false;
                 }
-                if (CitySafe(town, p, d)) neutral.Add(town.StringId);
+                if (CitySafe(town, p, d)) handoffs.Add(town.StringId);
                 foreach (var line in plan.Purchases) {
                     var item = Item(line.ItemId);
                     int price = Price(town, item, p, true);
@@ -379,15 +379,15 @@ namespace CityTradeNetwork {
                     qty = Math.Max(0, qty - promised);
                     int sellPrice = Price(town, item, p, false);
                     qty = (int)Math.Min(qty, left / Math.Max(1, sellPrice));
-                    long line2 = 0L;
+                    long lineSales = 0L;
                     for (int i = 0; i < qty; i++)
-                        line2 += Math.Max(1L, (long)sellPrice * Math.Max(50, 90 - i / 5) / 100L);
-                    left -= line2; sales += line2;
+                        lineSales += Math.Max(1L, (long)sellPrice * Math.Max(50, 90 - i / 5) / 100L);
+                    left -= lineSales; sales += lineSales;
                     // Cost basis is the average over depot stock with no player share, or the item
                     // value when there is none.
-                    double bb = d.Stock.Where(s => s.ItemId == line.ItemId && s.PlayerShare == 0d).Sum(s => (double)s.Basis);
-                    int bq = d.Stock.Where(s => s.ItemId == line.ItemId && s.PlayerShare == 0d).Sum(s => s.Quantity);
-                    basis += (long)Math.Ceiling((bb > 0 ? bb / Math.Max(1, bq) : item.Value) * qty);
+                    double stockBasis = d.Stock.Where(s => s.ItemId == line.ItemId && s.PlayerShare == 0d).Sum(s => (double)s.Basis);
+                    int stockQuantity = d.Stock.Where(s => s.ItemId == line.ItemId && s.PlayerShare == 0d).Sum(s => s.Quantity);
+                    basis += (long)Math.Ceiling((stockBasis > 0 ? stockBasis / Math.Max(1, stockQuantity) : item.Value) * qty);
                 }
             }
             double tail = DepotDistance(d, prev, depotTown);
@@ -417,14 +417,14 @@ namespace CityTradeNetwork {
                     continue;
                 bool fundable = cashOffer >= CityEscortRules.RequiredCash(fee, purchase,
                     operating, 1000L);
-                bool commanded = type == "盈利贸易" ?
+                bool publishable = type == "盈利贸易" ?
                     CityEscortRules.CanPublishTrade(cashOffer, fee, purchase, operating,
                         1000L, sales, basis) :
                     plans.Any(s => s.Purchases.Count > 0) && fee <= cashOffer / 5L;
-                if (!fundable || !commanded) continue;
+                if (!fundable || !publishable) continue;
                 offer = new CityOffer { Tier = tier, Operating = (int)operating,
                     Purchases = (int)purchase, Sales = sales, Basis = basis, Type = type,
-                    Handoffs = neutral.Distinct().ToList() };
+                    Handoffs = handoffs.Distinct().ToList() };
                 return true;
             }
             string tierReason = CityHealthyPeople() < 20 ?
@@ -452,9 +452,9 @@ namespace CityTradeNetwork {
 
         void RecordCitySale(Shipment t, int price) {
             var c = t.CityEscort; if (c == null) return; int cash = t.Cash;
-            long sales = CityEscortRules.RecordSale(c, price, ref cash);
+            long commission = CityEscortRules.RecordSale(c, price, ref cash);
             // The trip's cash is reduced by the sales amount RecordSale returns.
-            if (sales > 0L) ChangeTripCash(t, -(int)sales, 0d);
+            if (commission > 0L) ChangeTripCash(t, -(int)commission, 0d);
         }
 
         internal bool IsCityAccident(Shipment t) {

@@ -49,13 +49,13 @@ namespace CityTradeNetwork
         [DataSourceProperty] public bool HasThird { get { return !string.IsNullOrEmpty(Third); } }
         [DataSourceProperty] public bool Selected { get; private set; }
         public TradeDashboardRowVM(string key, string name, string summary, string value, string detail, Action select,
-            string primary = "", Action first=null, string secondary = "", Action second=null, string third = "", Action last=null, bool selected = false)
+            string primary = "", Action first=null, string secondary = "", Action second=null, string third = "", Action thirdAction=null, bool selected = false)
         { Key = key; Name = name; Summary = summary; Value = value; Detail = detail; _select = select; Selected = selected;
           Primary = primary; Secondary = secondary; Third = third;
-          _primary = first; _secondary = second; _third = last;
+          _primary = first; _secondary = second; _third = thirdAction;
           // A label can show without an action (HasPrimary true, CanPrimary false), and such a
           // button does nothing.
-          CanPrimary = first != null; CanSecondary = second != null; CanThird = last != null; }
+          CanPrimary = first != null; CanSecondary = second != null; CanThird = thirdAction != null; }
         public void ExecuteSelect() { if(_select != null) _select(); }
         public void ExecutePrimary() { if(CanPrimary) _primary(); }
         public void ExecuteSecondary() { if(CanSecondary) _secondary(); }

@@ -64,12 +64,12 @@ namespace CityTradeNetwork
         /// "2 年 夏季".
         /// </summary>
         private string QuarterName(int q) { return (q / 4) + " 年 " + new[] { "春", "夏", "秋", "冬" }[q % 4] + "季"; }
-        private void Add(string key, string name, string summary, string value, string detail, string p = "", Action first = null, string s = "", Action second = null, string t = "", Action third = null)
+        private void Add(string key, string name, string summary, string value, string detail, string primaryLabel = "", Action first = null, string secondaryLabel = "", Action second = null, string thirdLabel = "", Action third = null)
         {
             // The search filter is applied when a row is added, so non-matching rows never enter
             // _allRows. Paging, counts and selection lookup therefore only see matching rows.
             if (!Matches(name + " " + summary + " " + detail)) { return; }
-            _allRows.Add(new TradeDashboardRowVM(key, name, summary, value, detail, Act(() => { _selectedKey = key; _showTaskDetails = false; _flash = "已选择：" + name + "；详情在列表下方。"; }), p, first, s, second, t, third, _selectedKey == key));
+            _allRows.Add(new TradeDashboardRowVM(key, name, summary, value, detail, Act(() => { _selectedKey = key; _showTaskDetails = false; _flash = "已选择：" + name + "；详情在列表下方。"; }), primaryLabel, first, secondaryLabel, second, thirdLabel, third, _selectedKey == key));
         }
         public void Refresh()
         {
@@ -87,7 +87,7 @@ namespace CityTradeNetwork
             PrimaryLabel = "经营资金"; PrimaryValue = Number(_depot.Cash); SecondaryText = "建议周转 " + Number(_b.WorkingCapitalTarget(_depot)) + " · 可取用 " + (ReadPrivate ? Number(_depot.PlayerFunds) : "—"); TertiaryText = ReadPrivate ? "库存 " + Number(Inventory.Units(_depot.Stock)) + " 件" : "库存未公开";
             Balance = "经营资金  " + Number(_depot.Cash) + " · 建议周转 " + Number(_b.WorkingCapitalTarget(_depot)) + " · 可取用 " + (ReadPrivate ? Number(_depot.PlayerFunds) : "—"); Stock = ReadPrivate ? "库存  " + Number(Inventory.Units(_depot.Stock)) + " 件" : "库存  未公开";
             var sh = _b.State.Shipments.Where(s => s.DepotId == _depot.Id && !s.Closed).ToList(); Transit = "在途商队  " + sh.Count + " 支  /  已结算 " + _depot.TotalTrips + " 趟";
-            var led = _b.DashboardLedger(_depot).Where(e => e.Quarter == TradeBehavior.Quarter).ToList(); Profit = CanReadLedger ? "本季已实现损益  " + Number(Accounting.Realized(led)) : "季度账本  需家族持有本城";
+            var quarterEntries = _b.DashboardLedger(_depot).Where(e => e.Quarter == TradeBehavior.Quarter).ToList(); Profit = CanReadLedger ? "本季已实现损益  " + Number(Accounting.Realized(quarterEntries)) : "季度账本  需家族持有本城";
             Feedback = _flash.Length > 0 ? _flash : _b.DashboardFaulted ? "系统异常暂停，请在设置页导出诊断。" : (Manage ? "本城可管理 · 选择条目查看详情。" : "城市经营中 · 可接受交易任务。");
             StateText = OperationState();
             AccessText = !_depot.IsPurchased ? (_b.PurchaseDepotReason(_depot) ?? "本城属于玩家家族，可以购买经营权；请从左侧确认购置。") : (Manage ? "经营权限：已取得，可在本城管理。" : "需家族持有本城并亲自到达才能管理。旧个人资金可到城取回；可以接受城市交易任务。");

@@ -142,8 +142,8 @@ namespace CityTradeNetwork
                 ItemObject item=_b.Item(id); if (item == null) continue;Need need=_b.IsTradeItem(item)?_depot.Needs.FirstOrDefault(n=>n.ItemId==id):null;
                 // A player reserve ignores market demand, so it passes 0 for demand. Other needs
                 // count the town market's stock of the item.
-                int stocked=Inventory.Count(_depot.Stock,id), incoming=_b.CityIncomingUnits(_depot,id), demand=_b.Place(_depot.TownId).ItemRoster.GetItemNumber(item), gap=need==null?0:TradeActivityRules.Gap(need.Target,need.Purpose=="玩家储备"?0:demand,stocked,incoming);
-                string status=ReadPrivate?"市场 "+demand+" · 商栈 "+stocked+" · 在途 "+incoming:"公开需求 · "+(need==null?"暂无":need.Purpose);
+                int stocked=Inventory.Count(_depot.Stock,id), incoming=_b.CityIncomingUnits(_depot,id), marketStock=_b.Place(_depot.TownId).ItemRoster.GetItemNumber(item), gap=need==null?0:TradeActivityRules.Gap(need.Target,need.Purpose=="玩家储备"?0:marketStock,stocked,incoming);
+                string status=ReadPrivate?"市场 "+marketStock+" · 商栈 "+stocked+" · 在途 "+incoming:"公开需求 · "+(need==null?"暂无":need.Purpose);
                 string detail=_b.ItemName(id)+"\n用途："+(need==null?"暂无采购":need.Purpose)+"\n"+status+"\n采购目标："+(need==null?0:need.Target)+"\n指定储备采购回城后留在商栈；工坊原料和保供采购回城后按需求供应本地市场。";
                 Add("item:"+id,_b.ItemName(id),status,"待补 "+gap,detail,"储备 +25",Manage&&_b.IsTradeItem(item)?Act(()=>ChangeNeed(id,25),true,null):null,"存入 20",Manage&&_b.IsTradeItem(item)?Act(()=>MoveCargo(id,true),true,null):null,"取出 20",Manage&&stocked>0?Act(()=>MoveCargo(id,false),true,null):null); } }
         private void StockDetails(string key)
@@ -180,13 +180,13 @@ namespace CityTradeNetwork
                 // Units already carried as cargo by the player's own open, uncharted player-led
                 // orders are held back from deposit. For example, 30 in the roster with 12 held
                 // back leaves 18 to deposit.
-                int ownedOrdersBefore=_b.State.Shipments
+                int reservedForOrders=_b.State.Shipments
                     .Where(s=>!s.Closed&&s.PlayerLed&&s.Charter==null&&s.PartyId==party.StringId)
                     .Sum(s=>Inventory.Count(s.Cargo,id));
                 int playerCap=20,available=0;
                 // Only items without a modifier count.
                 foreach(ItemRosterElement row in party.ItemRoster.Where(r=>r.EquipmentElement.Item==item&&r.EquipmentElement.ItemModifier==null))available+=row.Amount;
-                available=Math.Max(0,available-ownedOrdersBefore);
+                available=Math.Max(0,available-reservedForOrders);
                 amount=Math.Min(playerCap,available);
                 if(amount==0){_flash="队伍没有可调拨商品，订单货物已被保留。";return;}
                 // Cost basis uses the item's base value. For example, value 40 × 20 units gives

@@ -17,12 +17,12 @@ namespace CityTradeNetwork
         MixedCityData CollectMixedCity(Settlement city)
         {
             var result = new MixedCityData { Id = city.StringId, Name = city.Name.ToString() };
-            var cells = new CityAllocations { Owner = this, City = city };
+            var cityFilter = new CityAllocations { Owner = this, City = city };
             // Only this kingdom's open, unrecalled orders as seller are listed, earliest deadline first. Orders with
             // Deadline <= 0 have no deadline and therefore sort ahead of dated ones.
-            foreach (var order in _b.State.NationalOrders.Where(ActiveLogistics).OrderBy(OrderDeadline))
+            foreach (var order in _b.State.NationalOrders.Where(ActiveSupply).OrderBy(OrderDeadline))
             {
-                var allocation = order.Supply.FirstOrDefault(cells.IsOpenForCity);
+                var allocation = order.Supply.FirstOrDefault(cityFilter.IsOpenForCity);
                 if (allocation == null) continue;
                 var item = _b.Item(order.ItemId); if (item == null) continue;
                 int remain = MixedLoadRules.SupplyRemaining(allocation);
@@ -42,7 +42,7 @@ namespace CityTradeNetwork
             }
             foreach (var order in _b.State.NationalOrders.Where(o => o.Kind == "贸易" && ActivePickup(o)).OrderBy(PickupDeadline))
             {
-                var allocation = order.Recipients.FirstOrDefault(cells.IsOpenAllocation);
+                var allocation = order.Recipients.FirstOrDefault(cityFilter.IsOpenAllocation);
                 if (allocation == null) continue;
                 var item = _b.Item(order.ItemId); if (item == null) continue;
                 // The open quantity is what is neither delivered, dispatched, lost nor disposed,
@@ -77,7 +77,7 @@ namespace CityTradeNetwork
         }
         void BuildMixedLines(MixedCityData city, List<MixedLineData> lines)
         {
-            int units = 0; long weight = 0; int selected = 0;
+            int units = 0; long weight = 0; int selectedCount = 0;
             foreach (var line in lines)
             {
                 // A line seen for the first time starts selected only if it has ready units. A
@@ -89,7 +89,7 @@ namespace CityTradeNetwork
                 int selectedUnits = selectedLine ? line.Ready : 0;
                 int selectedWeight = MixedLoadRules.Weight(selectedUnits, line.UnitWeight);
                 units += selectedUnits; weight += selectedWeight;
-                if (selectedLine) selected++;
+                if (selectedLine) selectedCount++;
                 var captured = line;
                 // The toggle flips the stored flag for this key; a missing key reads as false and
                 // becomes selected. It only records the choice and a flash message.
@@ -98,40 +98,40 @@ namespace CityTradeNetwork
             MixedLinesEmpty = lines.Count == 0 ? "本方向暂无可装货单。" : "";
             IsMixedLinesEmpty = lines.Count == 0;
             // The writ closes once nothing is selected, so it never shows an empty load.
-            if (_mixedWritOpen && selected == 0) _mixedWritOpen = false;
+            if (_mixedWritOpen && selectedCount == 0) _mixedWritOpen = false;
             // Only the first open trip from this town that is not national transport counts. The
             // party is used only while it is active and standing in this city; otherwise capacity
             // and cargo read as 0, and the texts tell "no trip" apart from "trip en route".
             var trip = _b.State.Logistics.FirstOrDefault(t => !t.Closed && t.Task != "国家运输" && t.OriginTownId == city.Id);
-            var ptrip = trip == null ? null : MobileParty.All.FirstOrDefault(p => p.StringId == trip.PartyId && p.IsActive);
-            if (ptrip != null && ptrip.CurrentSettlement != _b.Place(city.Id)) ptrip = null;
-            int capacity = ptrip == null ? 0 : ptrip.InventoryCapacity;
-            int cargo = ptrip == null ? 0 : (int)_b.DashboardCargoWeight(ptrip);
+            var tripParty = trip == null ? null : MobileParty.All.FirstOrDefault(p => p.StringId == trip.PartyId && p.IsActive);
+            if (tripParty != null && tripParty.CurrentSettlement != _b.Place(city.Id)) tripParty = null;
+            int capacity = tripParty == null ? 0 : tripParty.InventoryCapacity;
+            int cargo = tripParty == null ? 0 : (int)_b.DashboardCargoWeight(tripParty);
             int remainder = Math.Max(0, capacity - cargo);
             // The total weight is summed as a long and clamped before the cast, so a very large
             // selection cannot wrap to a negative int.
-            int weight32 = (int)Math.Min(int.MaxValue, weight);
+            int cappedWeight = (int)Math.Min(int.MaxValue, weight);
             // With a known capacity, the bar is capped at that capacity. Without a party, the
             // bar's maximum is the selected weight itself, at least 1, so the maximum is never
             // zero.
-            MixedLoadCurrent = capacity > 0 ? Math.Min(weight32, capacity) : weight32;
-            MixedLoadMax = capacity > 0 ? capacity : Math.Max(1, weight32);
-            MixedLoadText = MixedLoadRules.LoadText(weight32, capacity);
-            MixedCapacityText = ptrip == null ? (trip == null ? "本城暂无临时队，发车时自动编队" : "本城临时队在途，发车时重新计算") : "余量 " + remainder + " · 已载 " + cargo;
-            MixedTotalText = $"已选 {selected} 单 · {units} 件 · 载重 {weight32}";
-            MixedWritTotal = $"合计 {selected} 单 · {units} 件 · 载重 {weight32}";
-            MixedTeamText = ptrip == null ? (trip == null ? "未编队" : "队伍在途") : ptrip.MemberRoster.TotalManCount + " / 60";
+            MixedLoadCurrent = capacity > 0 ? Math.Min(cappedWeight, capacity) : cappedWeight;
+            MixedLoadMax = capacity > 0 ? capacity : Math.Max(1, cappedWeight);
+            MixedLoadText = MixedLoadRules.LoadText(cappedWeight, capacity);
+            MixedCapacityText = tripParty == null ? (trip == null ? "本城暂无临时队，发车时自动编队" : "本城临时队在途，发车时重新计算") : "余量 " + remainder + " · 已载 " + cargo;
+            MixedTotalText = $"已选 {selectedCount} 单 · {units} 件 · 载重 {cappedWeight}";
+            MixedWritTotal = $"合计 {selectedCount} 单 · {units} 件 · 载重 {cappedWeight}";
+            MixedTeamText = tripParty == null ? (trip == null ? "未编队" : "队伍在途") : tripParty.MemberRoster.TotalManCount + " / 60";
             MixedBudgetText = trip == null ? "未编队" : trip.Cash + " 第纳尔";
             // When the party has no room left but weight is selected, a full-load message replaces
             // the split calculation.
-            MixedSplitText = ptrip == null ? (trip == null ? "等待自动编队后计算分趟" : "队伍在途，回城后计算分趟") : remainder <= 0 && weight32 > 0 ? "本趟已满载，需另派一队或分趟" : MixedLoadRules.SplitText(weight32, remainder);
+            MixedSplitText = tripParty == null ? (trip == null ? "等待自动编队后计算分趟" : "队伍在途，回城后计算分趟") : remainder <= 0 && cappedWeight > 0 ? "本趟已满载，需另派一队或分趟" : MixedLoadRules.SplitText(cappedWeight, remainder);
             MixedNote = "国家商行按游戏时间自动编队；本页只查看货单、载重和分趟，不需要确认装车。";
             MixedConfirmText = "自动装车";
             MixedConfirmReason = "无需玩家或领袖操作；下一小时按实际订单、库存和运力自动装车。";
             // Trip details are appended to the detail text only while the writ is closed.
-            if (!_mixedWritOpen) MixedDetailText += "\n\n" + (ptrip == null ? (trip == null ? "本城暂无临时队，发车时由自动调度编队。" : "本城临时队在途，发车时按回城队伍重新计算。") : "本城临时队：" + ptrip.Name + " · " + ptrip.MemberRoster.TotalManCount + " / 60。");
+            if (!_mixedWritOpen) MixedDetailText += "\n\n" + (tripParty == null ? (trip == null ? "本城暂无临时队，发车时由自动调度编队。" : "本城临时队在途，发车时按回城队伍重新计算。") : "本城临时队：" + tripParty.Name + " · " + tripParty.MemberRoster.TotalManCount + " / 60。");
             // Writ lines repeat only the selected lines, each at its full ready quantity.
-            if (selected > 0)
+            if (selectedCount > 0)
                 foreach (var line in lines)
                     if (_mixedChecked.TryGetValue(line.Key, out bool selectedLine) && selectedLine)
                         WritLines.Add(new WritLineVM(line.ItemName, line.Source, line.Ready + " 件", MixedLoadRules.Weight(line.Ready, line.UnitWeight) + " 载重"));
@@ -212,9 +212,9 @@ namespace CityTradeNetwork
             // The highlighted stage comes from the tab first, then the view. Any other view on the
             // trade tab falls to stage 8.
             string active = ActiveTab == "城市供货与提货" ? "4" : ActiveTab == "国家运输队" ? "5" : ActiveTab == "国库账本" ? "7" : _nationalView == "demandcities" ? "1" : _nationalView == "demands" ? "2" : _nationalView == null ? "3" : "8";
-            Action<string,string,string,string> Stage = (key,label,tab,view) => NationalStages.Add(new TradeDashboardButtonVM(label,Act(()=>{ActiveTab=tab;_nationalView=view;_page=0;_selectedKey=null;_weightTown=null;_logisticsOrderId=null;Search="";_flash="已定位到阶段 "+key+"："+label;}),true,active==key));
-            Stage("1","1 申报","贸易与纳贡","demandcities"); Stage("2","2 审批","贸易与纳贡","demands"); Stage("3","3 签约","贸易与纳贡",null); Stage("4","4 集货","城市供货与提货",null);
-            Stage("5","5 跨境","国家运输队",null); Stage("6","6 提货","城市供货与提货",null); Stage("7","7 付款","国库账本",null); Stage("8","8 完成","贸易与纳贡",null);
+            Action<string,string,string,string> addStage = (key,label,tab,view) => NationalStages.Add(new TradeDashboardButtonVM(label,Act(()=>{ActiveTab=tab;_nationalView=view;_page=0;_selectedKey=null;_weightTown=null;_logisticsOrderId=null;Search="";_flash="已定位到阶段 "+key+"："+label;}),true,active==key));
+            addStage("1","1 申报","贸易与纳贡","demandcities"); addStage("2","2 审批","贸易与纳贡","demands"); addStage("3","3 签约","贸易与纳贡",null); addStage("4","4 集货","城市供货与提货",null);
+            addStage("5","5 跨境","国家运输队",null); addStage("6","6 提货","城市供货与提货",null); addStage("7","7 付款","国库账本",null); addStage("8","8 完成","贸易与纳贡",null);
         }
 
         void RefreshNational()
@@ -266,8 +266,8 @@ namespace CityTradeNetwork
             // empty list shows "1 / 1".
             OnPropertyChanged("CanPrevious"); OnPropertyChanged("CanNext"); PageText=(_page+1)+" / "+Math.Max(1,(_allRows.Count+4-1)/4)+" 页 · "+_allRows.Count+" 条";
             {
-                var first=_allRows.FirstOrDefault(r=>r.Key==_selectedKey);
-                DetailTitle=first==null?"国家商行":first.Name; DetailText=first!=null?first.Detail:ActiveTab=="城市供货与提货"?(_nationalView=="cities"?"选择城市查看供货与提货汇总。国家领袖可点击编辑权重，保存后只影响新订单。":"选择任务查看进度；点击“查看运输”定位运输队。"):ActiveTab=="国家运输队"?"选择队伍查看货物和目的地，可标记到大地图。":"选择记录查看详情。国家领袖可经营，本国领主可查看进度并申报本家族城市需求。";
+                var selectedRow=_allRows.FirstOrDefault(r=>r.Key==_selectedKey);
+                DetailTitle=selectedRow==null?"国家商行":selectedRow.Name; DetailText=selectedRow!=null?selectedRow.Detail:ActiveTab=="城市供货与提货"?(_nationalView=="cities"?"选择城市查看供货与提货汇总。国家领袖可点击编辑权重，保存后只影响新订单。":"选择任务查看进度；点击“查看运输”定位运输队。"):ActiveTab=="国家运输队"?"选择队伍查看货物和目的地，可标记到大地图。":"选择记录查看详情。国家领袖可经营，本国领主可查看进度并申报本家族城市需求。";
                 RefreshTaskSummary();
                 foreach(var n in new[] {"Title","Subtitle","HeaderKicker","ReputationText","PrimaryLabel","PrimaryValue","SecondaryText","TertiaryText","Balance","Stock","Transit","Profit",
                     "Feedback","AccessText","StateText","EmptyText","IsContextVisible","ContextText","PageText",

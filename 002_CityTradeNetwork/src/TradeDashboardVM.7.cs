@@ -218,7 +218,7 @@ namespace CityTradeNetwork
             // Income (sales and local supply) and purchases (with workshop intake) are summed from
             // Amount while operating costs are summed from Cost.
             r.AppendLine("销售收入  " + Number(list.Where(IncomeLine).Sum(IncomeAmount)) + " 第纳尔");
-            r.AppendLine("采购支出  " + Number(list.Where(CurrentSupply).Sum(CurrentSupplyAmount)) + " 第纳尔");
+            r.AppendLine("采购支出  " + Number(list.Where(PurchaseLine).Sum(PurchaseAmount)) + " 第纳尔");
             r.AppendLine("运营支出  " + Number(list.Where(CurrentLoss).Sum(CurrentLossCost)) + " 第纳尔");
             long loss = list.Where(StoredLoss).Sum(StoredLossCost);
             // The loss line is printed only when losses are positive.
@@ -275,7 +275,7 @@ namespace CityTradeNetwork
         private static bool ClosedShip(Shipment shipment) { return shipment.Closed; }
         private static double ShipDate(Shipment shipment) { return shipment.StartHour; }
         private bool TradeGood(Stock cargo) { return _b.IsTradeItemId(cargo.ItemId); }
-        private static long CargoValue(Stock cargo) { return cargo.Quantity; }
+        private static long CargoQuantity(Stock cargo) { return cargo.Quantity; }
         private bool TrackedLocal(LogisticsTrip trip) { return trip.Task != "国家运输" && trip.OriginTownId == _depot.TownId && (_filter != 0 || !trip.Closed); }
         private static bool ClosedTrip(LogisticsTrip trip) { return trip.Closed; }
         private static double TripDate(LogisticsTrip trip) { return trip.StartedHour; }
@@ -296,7 +296,7 @@ namespace CityTradeNetwork
         private static long LedgerAmount(LedgerEntry x) { return x.Amount; }
         private static long LedgerCost(LedgerEntry x) { return x.Cost; }
         private static long LedgerProfit(LedgerEntry x) { return x.Profit; }
-        private bool ActiveLogistics(NationalOrder o) { return !o.Closed && !o.Recalled && o.SellerId == _national.KingdomId; }
+        private bool ActiveSupply(NationalOrder o) { return !o.Closed && !o.Recalled && o.SellerId == _national.KingdomId; }
         private static double OrderDeadline(NationalOrder o) { return o.Deadline; }
         private bool ActivePickup(NationalOrder o) { return !o.Closed && o.BuyerId == _national.KingdomId; }
         private static double PickupDeadline(NationalOrder o) { return o.Deadline; }

@@ -35,8 +35,8 @@ namespace CityTradeNetwork
         private static long ArrivalOrder(LedgerEntry e) { return e.Sequence; }
         private static bool IncomeLine(LedgerEntry e) { return e.Kind == "销售" || e.Kind == "本地供货" || e.Kind == "本地销售"; }
         private static long IncomeAmount(LedgerEntry e) { return e.Amount; }
-        private static bool CurrentSupply(LedgerEntry e) { return e.Kind == "采购" || e.Kind == "工坊收货"; }
-        private static long CurrentSupplyAmount(LedgerEntry e) { return e.Amount; }
+        private static bool PurchaseLine(LedgerEntry e) { return e.Kind == "采购" || e.Kind == "工坊收货"; }
+        private static long PurchaseAmount(LedgerEntry e) { return e.Amount; }
         /// <summary>
         /// Counts only lines with negative profit and positive amount, excluding the funds-loss
         /// kind; item lines count only when they are of the ration kind.

@@ -38,7 +38,7 @@ namespace CityTradeNetwork
             // 5..60.
             return (int)System.Math.Max(5,System.Math.Min(60,System.Math.Ceiling(raw)+towns+2));
         }
-        public static bool NeedsResupply(int available,int twoDays){return available<twoDays;}
+        public static bool NeedsResupply(int available,int threshold){return available<threshold;}
         public static bool RefillComplete(int before,int after,int goal,int twoDays){return after>=System.Math.Max(goal,twoDays);}
         public static bool ShouldPollDiversion(bool hasTarget,double hour,double lastAttempt,double interval)
         {return !hasTarget||hour<lastAttempt||hour-lastAttempt>=System.Math.Max(0.1,interval);}
@@ -101,8 +101,8 @@ namespace CityTradeNetwork
             if(cash<0||assets<0||target<0||day<0||history==null)return 0;
             // A loss greater than 500 or a tenth of sales, whichever is larger, blocks grants.
             // Example: sales 8000 allow a loss of up to 800.
-            long trading=System.Math.Max(500,System.Math.Max(0,ordinarySales)/10);
-            if(ordinaryProfit<-trading)return 0;
+            long lossAllowance=System.Math.Max(500,System.Math.Max(0,ordinarySales)/10);
+            if(ordinaryProfit<-lossAllowance)return 0;
             // The daily budget is capped at 2500, and seven days may total three budgets.
             long budget=System.Math.Min(2500,System.Math.Max(0,seed));
             long recent=System.Linq.Enumerable.Sum(System.Linq.Enumerable.Where(history,g=>g.Day>=day-6&&g.Day<=day),g=>(long)g.Amount);
