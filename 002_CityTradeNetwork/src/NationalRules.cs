@@ -137,7 +137,7 @@ namespace CityTradeNetwork
         public static void Validate(NationalHouse house)
         {
             // A granted initial capital must have been paid in full, 500000.
-            if (house.Cash < 0 || house.InitialCapitalPaid < 0 || house.InitialCapitalPaid > 500000 || (house.InitialCapitalGranted && house.InitialCapitalPaid != 500000)) throw new InvalidOperationException("国家商行余额或初始拨款记录无效。");
+            if (house.Cash < 0 || house.InitialCapitalPaid < 0 || house.InitialCapitalPaid > NationalEscortRules.InitialCapital || (house.InitialCapitalGranted && house.InitialCapitalPaid != NationalEscortRules.InitialCapital)) throw new InvalidOperationException("国家商行余额或初始拨款记录无效。");
             Inventory.Validate(house.Stock);
         }
         public static void Validate(NationalOrder order)

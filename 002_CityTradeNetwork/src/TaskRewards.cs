@@ -153,7 +153,7 @@ namespace CityTradeNetwork
         public static void Validate(Shipment trip)
         {
             // Version 6 is the city-escort form and skips the per-stop checks below.
-            if (trip.RewardVersion == 6)
+            if (trip.RewardVersion == CityEscortRules.CurrentRewardVersion)
             {
                 CityEscortRules.Validate(trip.CityEscort);
                 if (trip.CityEscort == null || trip.RewardDue < 0 || trip.RewardPaid < 0 || trip.RewardPaid > trip.RewardDue)

@@ -170,10 +170,10 @@ namespace CityTradeNetwork
             if (p.MemberRoster.TotalManCount < 1 || p.MemberRoster.TotalManCount > 60) return "现有编制须为1至60人，不会免费补满。";
             if (p.MemberRoster.GetTroopRoster().Any(r => r.Number > 0 && r.Character.IsHero && !r.Character.IsMounted)) return "首领尚未骑乘，请先为该首领装备坐骑。";
             if (MountedTrainingTroop(home) == null) return "本城文化没有可用的中阶骑乘兵种。";
-            if (d.Cash < 20000) return "商栈运营金不足20,000第纳尔。";
+            if (d.Cash < MountedRules.UpgradeCost) return "商栈运营金不足20,000第纳尔。";
             // ChangeGold takes an int, so town gold plus the 20,000 fee must not pass
             // int.MaxValue.
-            if (home.Town.Gold + 20000L > int.MaxValue) return "城镇无法收取整编费用，请稍后重试。";
+            if (home.Town.Gold + (long)MountedRules.UpgradeCost > int.MaxValue) return "城镇无法收取整编费用，请稍后重试。";
             return null;
         }
         internal void UpgradeMountedCaravan(Depot d, MobileParty p)
@@ -182,10 +182,10 @@ namespace CityTradeNetwork
             var reason=MountedUpgradeReason(d,p); if(reason!=null) throw new InvalidOperationException(reason);
             var home=Place(d.TownId); var troop=MountedTrainingTroop(home);
             var converted=ApplyMountedTraining(p.MemberRoster,troop);
-            CityModel.Spend(ref d.Cash,ref d.PlayerFunds,20000); home.Town.ChangeGold(20000);
+            CityModel.Spend(ref d.Cash,ref d.PlayerFunds,MountedRules.UpgradeCost); home.Town.ChangeGold(MountedRules.UpgradeCost);
             // Target is the headcount after conversion, and the caravan is left on hold.
             var f=FleetProfile(d,p,true); f.Upgraded=true; f.Target=p.MemberRoster.TotalManCount; f.Hold=true; f.Status="升级完成；现有"+f.Target+"人，已留城整备";
-            Record(d,null,home,null,"骑乘整编",converted,0,20000,20000,-20000,"现役护卫等量骑乘训练为"+troop.Name+"；保留人数、伤员和经验；不使用任务坐骑；目标编制"+f.Target);
+            Record(d,null,home,null,"骑乘整编",converted,0,MountedRules.UpgradeCost,MountedRules.UpgradeCost,-MountedRules.UpgradeCost,"现役护卫等量骑乘训练为"+troop.Name+"；保留人数、伤员和经验；不使用任务坐骑；目标编制"+f.Target);
             p.SetMoveModeHold(); p.Party.SetVisualAsDirty();
             Log.Write("MOUNTED UPGRADE party="+p.StringId+" target="+f.Target+" troop="+troop.StringId);
         }

@@ -66,7 +66,7 @@ public sealed partial class TradeBehavior : CampaignBehaviorBase
   if(string.IsNullOrEmpty(order.BatchId)){
    long total=orders.Sum(o=>(long)o.Quantity);
    // Below 2000 units nothing ships and every order shows the pooled total, for example 1500/2000.
-   if(total<2000){foreach(var o in orders)o.Status=$"国内集货；实际备货 {total}/2000 件";return new List<NationalOrder>();}
+   if(total<NationalEscortRules.MinimumInternationalUnits){foreach(var o in orders)o.Status=$"国内集货；实际备货 {total}/2000 件";return new List<NationalOrder>();}
    // The batch id is set once, when the total first reaches 2000. Later calls skip the threshold.
    var id="nb_"+Guid.NewGuid().ToString("N");foreach(var o in orders)o.BatchId=id;
   }

@@ -29,7 +29,7 @@ namespace CityTradeNetwork
             // The checks run in order and the first failure supplies the reason.
             if (!SessionReady || !Config.Enabled || t.Closed || t.Returning || t.Task != "国家运输" || t.Escort != null ||
                 order == null || order.Recalled || carrier == null) reason = "该运输已出发、结束或已签有护送合同。";
-            else if (Hero.MainHero.IsPrisoner || player == null || player.Army != null || player.Party.MapEvent != null || player.MemberRoster.TotalHealthyCount < 200)
+            else if (Hero.MainHero.IsPrisoner || player == null || player.Army != null || player.Party.MapEvent != null || player.MemberRoster.TotalHealthyCount < NationalEscortRules.MinimumTroops)
                 reason = "需本人独立队伍至少200名健康人员，且不在军团、战斗或被俘状态。";
             else if (CurrentNationalEscort() != null || ActivePlayerTrip() != null) reason = "请先交接现有护送或城市交易任务。";
             else if (!EscortNonHostile(player, order) || !TreatyValid(order.SellerId, order.BuyerId)) reason = "须与交接两国非敌对，且两国贸易关系有效。";
@@ -115,13 +115,13 @@ namespace CityTradeNetwork
             Kingdom k = Nation(t.KingdomId); if (k == null || k.Leader == Hero.MainHero) return false;
             // While the player qualifies during the window, no AI lord is picked, so the offer
             // stays open for the player.
-            if (k.Leader != null && k.Leader.GetRelation(Hero.MainHero) >= 80 && MobileParty.MainParty != null && MobileParty.MainParty.MemberRoster.TotalHealthyCount >= 200 && EscortNonHostile(MobileParty.MainParty, LogisticsOrder(t)) && CurrentNationalEscort() == null && ActivePlayerTrip() == null) return false;
+            if (k.Leader != null && k.Leader.GetRelation(Hero.MainHero) >= 80 && MobileParty.MainParty != null && MobileParty.MainParty.MemberRoster.TotalHealthyCount >= NationalEscortRules.MinimumTroops && EscortNonHostile(MobileParty.MainParty, LogisticsOrder(t)) && CurrentNationalEscort() == null && ActivePlayerTrip() == null) return false;
             // Picks the nearest idle lord of the kingdom within 20 units, ties broken by StringId.
             // The kingdom leader, owned parties and parties already escorting another open
             // contract are excluded.
             MobileParty protector = _parties.Values.Where(x => x != p && x != MobileParty.MainParty && x.IsActive && x.LeaderHero != null && x.LeaderHero != k.Leader &&
                 x.LeaderHero.Clan != null && x.LeaderHero.Clan.Kingdom == k && !x.LeaderHero.IsPrisoner && x.Army == null && x.Party.MapEvent == null &&
-                x.MemberRoster.TotalHealthyCount >= 200 && (x.DefaultBehavior == AiBehavior.None || x.DefaultBehavior == AiBehavior.Hold || x.DefaultBehavior == AiBehavior.GoToSettlement || x.DefaultBehavior == AiBehavior.GoToPoint || x.DefaultBehavior == AiBehavior.PatrolAroundPoint) &&
+                x.MemberRoster.TotalHealthyCount >= NationalEscortRules.MinimumTroops && (x.DefaultBehavior == AiBehavior.None || x.DefaultBehavior == AiBehavior.Hold || x.DefaultBehavior == AiBehavior.GoToSettlement || x.DefaultBehavior == AiBehavior.GoToPoint || x.DefaultBehavior == AiBehavior.PatrolAroundPoint) &&
                 !State.Logistics.Any(a => a.Escort != null && !a.Escort.Closed && a.Escort.EscortPartyId == x.StringId) && !OwnsParty(x) && x.Position.IsOnLand == p.Position.IsOnLand &&
                 (x.GetPosition2D - p.GetPosition2D).Length <= 20).OrderBy(x => (x.GetPosition2D - p.GetPosition2D).Length).ThenBy(x => x.StringId).FirstOrDefault();
             if (protector == null) return false;

@@ -220,10 +220,10 @@ namespace CityTradeNetwork
             // skip every check.
             if (State.Shipments.Any(delegate(Shipment s) { return s.TaskEscort != null && !s.TaskEscort.ReturnedToDepot; }))
                 reason = "请先返还上次任务仍在队的商栈护卫。";
-            else if (party.MemberRoster.TotalManCount >= 20) return true;
-            else if (Hero.MainHero.Gold < 800) reason = "队伍不足20人，借20名护卫需要800第纳尔押金。";
+            else if (party.MemberRoster.TotalManCount >= TaskEscortRules.MinimumPeople) return true;
+            else if (Hero.MainHero.Gold < TaskEscortRules.DepositAmount) reason = "队伍不足20人，借20名护卫需要800第纳尔押金。";
             else if (TaskGuardType(depot) == null) reason = "本城可用护卫兵种尚未载入。";
-            else if (party.MemberRoster.TotalManCount + 20 > party.Party.PartySizeLimit)
+            else if (party.MemberRoster.TotalManCount + TaskEscortRules.LoanPeople > party.Party.PartySizeLimit)
                 reason = "借用整队20名护卫会超过部队人数上限，请先腾出名额或自行补足20人。";
             return reason == null;
         }
@@ -232,7 +232,7 @@ namespace CityTradeNetwork
         {
             // Guards are lent only to parties under 20. A trip that already has a contract is
             // never given a second one.
-            if (!trip.CityTask || trip.TaskEscort != null || MobileParty.MainParty.MemberRoster.TotalManCount >= 20) return;
+            if (!trip.CityTask || trip.TaskEscort != null || MobileParty.MainParty.MemberRoster.TotalManCount >= TaskEscortRules.MinimumPeople) return;
             Depot depot = State.FindDepot(trip.DepotId);
             // Throws with the player-facing reason instead of returning quietly.
             string reason; if (!CanStartTaskEscort(depot, out reason)) throw new InvalidOperationException(reason);
@@ -244,17 +244,17 @@ namespace CityTradeNetwork
             // Otherwise our own additions and removals would be counted as guards joining or
             // dying. The finally clears the flag even if AddToCounts throws.
             _changingTaskGuards = true;
-            try { roster.AddToCounts(type, 20, false, 0, 0, true, -1); }
+            try { roster.AddToCounts(type, TaskEscortRules.LoanPeople, false, 0, 0, true, -1); }
             finally { _changingTaskGuards = false; }
             // The deposit is charged only after the roster change succeeded. If AddToCounts
             // throws, no gold is taken.
-            Hero.MainHero.ChangeHeroGold(-800);
+            Hero.MainHero.ChangeHeroGold(-TaskEscortRules.DepositAmount);
             // Taken after the guards are added. This is the whole count of that troop type,
             // including any the party already had.
             escort.ObservedCount = roster.GetTroopCount(type);
             trip.TaskEscort = escort;
             Log.Write("TASK ESCORT issued trip=" + trip.Id + " troop=" + type.StringId + " borrowed=20 observed=" + escort.ObservedCount);
-            Record(depot, trip, Place(depot.TownId), null, "护卫押金托管", 20, 40, 800, 0, 0, "玩家交押金；独立托管，不进入商栈可花资金。");
+            Record(depot, trip, Place(depot.TownId), null, "护卫押金托管", TaskEscortRules.LoanPeople, TaskEscortRules.CostPerGuard, TaskEscortRules.DepositAmount, 0, 0, "玩家交押金；独立托管，不进入商栈可花资金。");
         }
 
         internal void ObserveTaskGuards()
@@ -321,7 +321,7 @@ namespace CityTradeNetwork
                 Record(depot, trip, Place(depot.TownId), null, "退还护卫押金", 0, 0, playerGold - originalGold, 0, 0, "独立押金返还，不扣经营资金；满额余额保留待退。");
             }
             if (escort.LossPaidToCity > cityLossBefore)
-                Record(depot, trip, Place(depot.TownId), null, "护卫损失赔偿", escort.Lost, 40, escort.LossPaidToCity - cityLossBefore, 0, 0, "押金中实际扣除，归城市公共资金。");
+                Record(depot, trip, Place(depot.TownId), null, "护卫损失赔偿", escort.Lost, TaskEscortRules.CostPerGuard, escort.LossPaidToCity - cityLossBefore, 0, 0, "押金中实际扣除，归城市公共资金。");
         }
 
         void RetryTaskEscortRefunds()

@@ -445,7 +445,7 @@ namespace CityTradeNetwork {
             // Begin draws from a local copy of operating cash; the depot is charged only what it
             // consumed.
             t.CityEscort = CityEscortRules.Begin(offer.Type, offer.Tier, MBRandom.RandomInt(3, 6), p.MemberRoster.TotalManCount, t.Route, ref cash);
-            d.Cash -= before - cash; t.CityEscort.AccidentHandoffs = offer.Handoffs; t.RewardVersion = 6;
+            d.Cash -= before - cash; t.CityEscort.AccidentHandoffs = offer.Handoffs; t.RewardVersion = CityEscortRules.CurrentRewardVersion;
             t.OperatingReserve = offer.Operating;
             Record(d, t, Place(d.TownId), null, "护送保障费预留", 0, 0, t.CityEscort.BaseFee, 0L, 0L, "公共资金独立托管，玩家无押金；" + offer.Type);
         }

@@ -107,11 +107,11 @@ namespace CityTradeNetwork
             else BuildLedger();
             // Clamps the page to the last page of 4 rows, e.g. 9 rows gives a highest page of
             // (9-1)/4 = 2. With no rows, (0-1)/4 truncates to 0, so the page stays 0.
-            _page = Math.Max(0, Math.Min(_page, Math.Max(0, (_allRows.Count - 1) / 4)));
-            foreach (var r in _allRows.Skip(_page * 4).Take(4)) Rows.Add(r);
+            _page = Math.Max(0, Math.Min(_page, Math.Max(0, (_allRows.Count - 1) / PageSize)));
+            foreach (var r in _allRows.Skip(_page * PageSize).Take(PageSize)) Rows.Add(r);
             // Page count rounds up, e.g. 9 rows gives (9+3)/4 = 3. An empty list still shows "1 /
             // 1".
-            OnPropertyChanged("CanPrevious"); OnPropertyChanged("CanNext"); PageText = (_page + 1) + " / " + Math.Max(1, (_allRows.Count + 3) / 4) + " 页 · " + _allRows.Count + " 条";
+            OnPropertyChanged("CanPrevious"); OnPropertyChanged("CanNext"); PageText = (_page + 1) + " / " + Math.Max(1, (_allRows.Count + PageSize - 1) / PageSize) + " 页 · " + _allRows.Count + " 条";
             // With nothing selected, the detail pane lists the town's workshops instead of row
             // details.
             var sel = _allRows.FirstOrDefault(r => r.Key == _selectedKey); DetailTitle = sel == null ? (_allRows.Count == 0 ? "暂无记录" : "选择一条记录") : sel.Name; DetailText = sel == null ? "关联工坊：" + (workshops.Length == 0 ? "暂无" : workshops) + "\n查看本城商队、需求与账目。" : sel.Detail;
@@ -172,7 +172,7 @@ namespace CityTradeNetwork
         /// Uses the row count from the last Refresh. It advances only when the next page would
         /// start before the end of that list.
         /// </summary>
-        public void ExecuteNext() { if ((_page + 1) * 4 < _allRows.Count) _page++; _dirty = true; }
+        public void ExecuteNext() { if ((_page + 1) * PageSize < _allRows.Count) _page++; _dirty = true; }
         public void ExecutePreviousCity() { _cityPage = Math.Max(0, _cityPage - 1); _dirty = true; }
         public void ExecuteNextCity() { _cityPage++; _dirty = true; }
         public void ExecuteLegacy() { if (TradeDashboardScreen.Current != null) TradeDashboardScreen.Current.RequestLegacy(); }

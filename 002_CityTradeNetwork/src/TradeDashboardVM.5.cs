@@ -260,11 +260,11 @@ namespace CityTradeNetwork
             // Rows show four per page, and the page is clamped to the last valid index. With 9
             // rows the last index is (9-1)/4 = 2. With 0 rows, (0-1)/4 truncates to 0, so the page
             // stays at 0.
-            _page=Math.Max(0,Math.Min(_page,Math.Max(0,(_allRows.Count-1)/4)));
-            foreach(var r in _allRows.Skip(_page*4).Take(4)) Rows.Add(r);
+            _page=Math.Max(0,Math.Min(_page,Math.Max(0,(_allRows.Count-1)/PageSize)));
+            foreach(var r in _allRows.Skip(_page*PageSize).Take(PageSize)) Rows.Add(r);
             // The page count rounds up and never drops below 1. With 9 rows, (9+3)/4 = 3 pages; an
             // empty list shows "1 / 1".
-            OnPropertyChanged("CanPrevious"); OnPropertyChanged("CanNext"); PageText=(_page+1)+" / "+Math.Max(1,(_allRows.Count+4-1)/4)+" 页 · "+_allRows.Count+" 条";
+            OnPropertyChanged("CanPrevious"); OnPropertyChanged("CanNext"); PageText=(_page+1)+" / "+Math.Max(1,(_allRows.Count+PageSize-1)/PageSize)+" 页 · "+_allRows.Count+" 条";
             {
                 var selectedRow=_allRows.FirstOrDefault(r=>r.Key==_selectedKey);
                 DetailTitle=selectedRow==null?"国家商行":selectedRow.Name; DetailText=selectedRow!=null?selectedRow.Detail:ActiveTab=="城市供货与提货"?(_nationalView=="cities"?"选择城市查看供货与提货汇总。国家领袖可点击编辑权重，保存后只影响新订单。":"选择任务查看进度；点击“查看运输”定位运输队。"):ActiveTab=="国家运输队"?"选择队伍查看货物和目的地，可标记到大地图。":"选择记录查看详情。国家领袖可经营，本国领主可查看进度并申报本家族城市需求。";

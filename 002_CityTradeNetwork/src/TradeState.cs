@@ -73,7 +73,7 @@ namespace CityTradeNetwork{public sealed class TradeState{
   foreach(var trip in Shipments){TaskRewards.Validate(trip);TaskEscortRules.Validate(trip.TaskEscort);CharterRules.Validate(trip.Charter);CityEscortRules.Validate(trip.CityEscort);
    // A city escort requires reward version 6, charter version 2, matching closed flags,
    // destinations equal to the route in the same order, and the same initial people count.
-   if(trip.CityEscort!=null&&(trip.RewardVersion!=6||!trip.PlayerLed||!trip.CityTask||trip.Charter==null||trip.Charter.Version!=2||trip.Closed!=trip.CityEscort.Closed||!trip.CityEscort.Destinations.SequenceEqual(trip.Route)||trip.CityEscort.OriginalPeople!=trip.Charter.InitialPeople))
+   if(trip.CityEscort!=null&&(trip.RewardVersion!=CityEscortRules.CurrentRewardVersion||!trip.PlayerLed||!trip.CityTask||trip.Charter==null||trip.Charter.Version!=2||trip.Closed!=trip.CityEscort.Closed||!trip.CityEscort.Destinations.SequenceEqual(trip.Route)||trip.CityEscort.OriginalPeople!=trip.Charter.InitialPeople))
     throw new InvalidOperationException("城市护送合同与订单状态不一致。");
    if(trip.Charter!=null&&(!trip.PlayerLed||trip.TaskEscort!=null||trip.Charter.HandedBack!=trip.Closed))throw new InvalidOperationException("受托合同与订单状态不一致。");
    // The last resupply attempt may go as low as -24 but not lower.
