@@ -14,7 +14,6 @@ using TaleWorlds.Localization;
 using TaleWorlds.ObjectSystem;
 using TaleWorlds.SaveSystem;
 using TaleWorlds.ScreenSystem;
-using TroopCampaign = TaleWorlds.CampaignSystem.CharacterObject;
 
 namespace CityTradeNetwork
 {
@@ -140,10 +139,10 @@ namespace CityTradeNetwork
         /// Breadth-first search from the culture's basic troop for a mounted non-hero of tier 3–4.
         /// Branches above tier 4 are not followed.
         /// </summary>
-        private TroopCampaign MountedTrainingTroop(Settlement home)
+        private CharacterObject MountedTrainingTroop(Settlement home)
         {
             if (home == null || home.Culture == null) return null;
-            var queue = new Queue<TroopCampaign>(); var seen = new HashSet<TroopCampaign>();
+            var queue = new Queue<CharacterObject>(); var seen = new HashSet<CharacterObject>();
             if (home.Culture.BasicTroop != null) queue.Enqueue(home.Culture.BasicTroop);
             while (queue.Count > 0)
             {
@@ -151,11 +150,11 @@ namespace CityTradeNetwork
                 // Skips troops already visited when upgrade paths rejoin.
                 if (!seen.Add(t)) continue;
                 if (!t.IsHero && t.IsMounted && t.Tier >= 3 && t.Tier <= 4) return t;
-                foreach (var next in t.UpgradeTargets ?? new TroopCampaign[0]) if (next != null && next.Tier <= 4) queue.Enqueue(next);
+                foreach (var next in t.UpgradeTargets ?? new CharacterObject[0]) if (next != null && next.Tier <= 4) queue.Enqueue(next);
             }
             // Fallback when the upgrade tree has no match: any soldier of the culture meeting the
             // same tier and mount rules.
-            return TroopCampaign.All.FirstOrDefault(t => !t.IsHero && t.Culture == home.Culture && t.IsMounted && t.Tier >= 3 && t.Tier <= 4 && t.Occupation == Occupation.Soldier);
+            return CharacterObject.All.FirstOrDefault(t => !t.IsHero && t.Culture == home.Culture && t.IsMounted && t.Tier >= 3 && t.Tier <= 4 && t.Occupation == Occupation.Soldier);
         }
         internal string MountedUpgradeReason(Depot d, MobileParty p)
         {
