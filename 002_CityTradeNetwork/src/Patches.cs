@@ -189,8 +189,7 @@ public sealed class TradeQuest : QuestBase
     }
     public void SetProgress(Shipment trip, string message)
     {
-        var trade = TradeBehavior.Instance;
-        trade.RefreshPlayerTaskMarker(trip);
+        TradeBehavior.Instance.RefreshPlayerTaskMarker(trip);
         // Once the journal holds more than 20 entries, the oldest is dropped before each add. This
         // keeps it at 21 at most.
         if (JournalEntries.Count > 20) RemoveLog(JournalEntries[0]);

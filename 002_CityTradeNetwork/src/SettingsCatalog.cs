@@ -136,8 +136,7 @@ namespace CityTradeNetwork
                 // A normalized copy is saved, so the caller's object is not changed and the file
                 // holds only normalized values.
                 Settings candidate = proposed.Copy(); candidate.Normalize();
-                string dir = Path.GetDirectoryName(UserPath);
-                Directory.CreateDirectory(dir);
+                Directory.CreateDirectory(Path.GetDirectoryName(UserPath));
                 // The unique temp name sits next to the target, which keeps Replace and Move on
                 // one volume and stops concurrent saves from colliding.
                 temp = UserPath + "." + Guid.NewGuid().ToString("N") + ".tmp";

@@ -339,8 +339,7 @@ namespace CityTradeNetwork
                 Alert("暂时无法出发", reason, null, "关闭");
                 return false;
             }
-            Shipment trip = LoadTrip(depot, party, player, owned: true);
-            OpenTrip(trip);
+            OpenTrip(LoadTrip(depot, party, player, owned: true));
             return true;
         }
 

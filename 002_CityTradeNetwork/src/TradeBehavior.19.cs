@@ -101,8 +101,7 @@ namespace CityTradeNetwork
         // Being at war with each other voids the treaty even if an agreement exists.
         if (seller == null || buyer == null || seller.IsEliminated || buyer.IsEliminated || FactionManager.IsAtWarAgainstFaction(seller, buyer)) return false;
         var behavior = Campaign.Current.GetCampaignBehavior<ITradeAgreementsCampaignBehavior>();
-        TradeAgreementsCampaignBehavior.TradeAgreement t;
-        return behavior != null && behavior.HasTradeAgreement(seller, buyer, out t);
+        return behavior != null && behavior.HasTradeAgreement(seller, buyer, out _);
     }
     private IEnumerable<Depot> NationalCities(string id) { return State.Depots.Where(d => { var t = Place(d.TownId); return t != null && t.IsTown && t.MapFaction != null && t.MapFaction.StringId == id; }); }
     private void RefreshHouses()

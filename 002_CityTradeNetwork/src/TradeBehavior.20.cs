@@ -134,8 +134,7 @@ public sealed partial class TradeBehavior : CampaignBehaviorBase
  }
  public void OpenNationalTrade(){
   if(!SessionReady) { NationalEntryUnavailable("战役贸易数据尚未就绪，请稍后重试。"); return; }
-  var clan=Clan.PlayerClan;
-  var k=clan?.Kingdom;
+  var k=Clan.PlayerClan?.Kingdom;
   if(k==null){ NationalEntryUnavailable("加入或建立王国后，才能查看本国国家商行。"); return; }
   IndexWorld();var h=House(k.StringId);var t=h==null?null:Place(h.TownId);
   // A stale house or seat is refreshed once, then checked again.

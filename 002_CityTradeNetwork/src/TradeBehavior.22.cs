@@ -80,7 +80,7 @@ namespace CityTradeNetwork
         private double NationalRouteDistance(LogisticsTrip t)
         {
             MobileParty p = LogisticsParty(t); Settlement target = Place(t.TargetTownId);
-            if (p == null || target == null) return 0; float bridge; float d = Campaign.Current.Models.MapDistanceModel.GetDistance(p, target, false, MobileParty.NavigationType.All, out bridge);
+            if (p == null || target == null) return 0; float d = Campaign.Current.Models.MapDistanceModel.GetDistance(p, target, false, MobileParty.NavigationType.All, out _);
             // Falls back to straight-line distance when the map model returns NaN, infinity, a
             // negative value or anything above 100000.
             return float.IsNaN(d) || float.IsInfinity(d) || d < 0 || d > 100000 ? (p.GetPosition2D - target.GetPosition2D).Length : d;

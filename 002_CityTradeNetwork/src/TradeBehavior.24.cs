@@ -74,8 +74,7 @@ public sealed partial class TradeBehavior : CampaignBehaviorBase {
   return Settlement.All.Where(s=>LegalLiquidationTown(p,s)).Select(s=>new{City=s,Distance=LiquidationDistance(p,s)}).Where(s=>!float.IsNaN(s.Distance)&&!float.IsInfinity(s.Distance)&&s.Distance>=0f&&s.Distance<1.7014117E+38f).OrderBy(s=>s.Distance).ThenBy(s=>s.City.StringId).Select(s=>s.City).FirstOrDefault();
  }
  float LiquidationDistance(MobileParty p,Settlement city) {
-  float distance;
-  return Campaign.Current.Models.MapDistanceModel.GetDistance(p,city,false,p.IsCurrentlyAtSea||p.HasNavalNavigationCapability?MobileParty.NavigationType.All:MobileParty.NavigationType.Default,out distance);
+  return Campaign.Current.Models.MapDistanceModel.GetDistance(p,city,false,p.IsCurrentlyAtSea||p.HasNavalNavigationCapability?MobileParty.NavigationType.All:MobileParty.NavigationType.Default,out _);
  }
  void ClearEstateTrip(LogisticsTrip t,MobileParty p,NationalOrder o,NationalHouse h,Settlement at) {
   // Acts only once the party is inside a legal town.

@@ -294,10 +294,9 @@ namespace CityTradeNetwork
         {
             // A party already inside the settlement is at distance zero.
             if(party.CurrentSettlement==at)return 0;
-            float travel;
             var distance=Campaign.Current.Models.MapDistanceModel.GetDistance(party,at,
                 party.IsCurrentlyAtSea&&at.HasPort,
-                party.IsCurrentlyAtSea?MobileParty.NavigationType.All:MobileParty.NavigationType.Default,out travel);
+                party.IsCurrentlyAtSea?MobileParty.NavigationType.All:MobileParty.NavigationType.Default,out _);
             // An unusable distance becomes infinity, which the radius filter then drops.
             return !float.IsNaN(distance)&&!float.IsInfinity(distance)&&distance>=0?distance:double.PositiveInfinity;
         }

@@ -78,7 +78,7 @@ namespace CityTradeNetwork
                 {
                     var order = line.Order; var allocation = line.Allocation;
                     // A validation failure clears all planned lines and loads nothing. A line that
-                    // merely lacks space is skipped at 104 and waits for a later trip.
+                    // merely lacks space is skipped below and waits for a later trip.
                     var item = Item(order.ItemId); if (item == null || !IsTradeItem(item)) { committed.Clear(); message = "货单物品无效。"; break; }
                     int remaining = Math.Min(line.Quantity, direction == "供货" ? Math.Max(0, allocation.Quantity - allocation.Collected - allocation.Dispatched - allocation.Lost) : Math.Max(0, allocation.Quantity - allocation.Delivered - allocation.Dispatched - allocation.Lost - allocation.Disposed));
                     if (remaining <= 0) continue;
@@ -87,9 +87,8 @@ namespace CityTradeNetwork
                     if (direction == "供货")
                     {
                         var depot = GetDepot(city, true);
-                        int needed = 0;
                         int stock = Inventory.Count(depot.Stock, order.ItemId);
-                        int spare = Math.Max(needed, stock - depot.Needs.Where(n => n.ItemId == order.ItemId).Sum(n => n.Target));
+                        int spare = Math.Max(0, stock - depot.Needs.Where(n => n.ItemId == order.ItemId).Sum(n => n.Target));
                         market = spare == 0;
                         price = market ? Price(city, item, null, true) : order.UnitPrice;
                         int reserve = Math.Max(depot.Reserve, depot.Needs.Where(n => n.ItemId == order.ItemId).Sum(n => n.Target));

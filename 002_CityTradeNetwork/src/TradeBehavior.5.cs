@@ -78,12 +78,10 @@ namespace CityTradeNetwork
             int delivered=Math.Min(entry.LoadedQuantity,loaded);
             if (delivered>0)
             {
-                int cost=order.UnitPrice;
-                long total=(long)delivered*cost;
                 // The payment check and receipt validation run before anything is taken from
                 // cargo, so a hold leaves stock and counts untouched; entries already released are
                 // skipped on the next call, so delivery resumes where it stopped.
-                if (total>city.ReservedCash)
+                if ((long)delivered*order.UnitPrice>city.ReservedCash)
                 {
                     t.Status="城市付款预留不足，保留货物";
                     p.SetMoveModeHold();return;

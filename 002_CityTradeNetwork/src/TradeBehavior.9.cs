@@ -311,11 +311,10 @@ namespace CityTradeNetwork {
             var key = p.StringId + "|" + to.StringId + "|" + p.Ships.Count;
             double cached;
             if (_cityDistances.TryGet(key, Hour, 0.25, out cached)) return cached;
-            float legacy;
             var nav = p.Ships.Count > 0 && p.HasNavalNavigationCapability ?
                 MobileParty.NavigationType.All : MobileParty.NavigationType.Default;
             float modelDistance = Campaign.Current.Models.MapDistanceModel.GetDistance(
-                p, to, false, nav, out legacy);
+                p, to, false, nav, out _);
             // Invalid or huge model results count as unreachable, so callers only test for
             // infinity.
             double value = float.IsNaN(modelDistance) || float.IsInfinity(modelDistance) ||
