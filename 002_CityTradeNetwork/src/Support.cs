@@ -77,7 +77,7 @@ namespace CityTradeNetwork
         internal static void Install() { }
     }
 
-    /// <summary>Named by a using static in TradeBehavior.13.cs; it holds no members.</summary>
+    /// <summary>Named by a using static in TradeBehavior.TripLoadingAndStops.cs; it holds no members.</summary>
     public static class Ui { }
 
     /// <summary>
